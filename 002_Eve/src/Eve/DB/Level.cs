@@ -1,0 +1,13 @@
+namespace Eve.DB;
+
+internal static class Level
+{
+	/// <summary>
+	/// Log level names as strings.
+	/// </summary>
+	public static string All = "All";
+	public static string Debug = "Debug";
+	public static string Error = "Error";
+	public static string Info = "Info";
+	public static string Off = "Off";
+}
