@@ -17,7 +17,7 @@ using Quanedex.LicenseInformation;
 using Quanedex.License.Products;
 using Quanedex.Next.LegacyCommunication;
 using Quanedex.Next.LegacyCommunication.Models;
-using DbUtil;
+using static Quanedex.Common.DbUtil;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using NHibernate;

@@ -16,7 +16,7 @@ namespace Eve
         {
         }
 
-        public EveException(string message, Exception inner) : base(message, inner)
+        public EveException(string message, System.Exception inner) : base(message, inner)
         {
         }
 

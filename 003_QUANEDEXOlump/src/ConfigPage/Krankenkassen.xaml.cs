@@ -25,7 +25,7 @@ using Exception = System.Exception;
 using OSTCException = Quanedex.Common.OSTC.V2_5.OSTCException;
 using Quanedex.Entities;
 using Quanedex.Communication;
-using Quanedex.Common.DbUtil;
+using static Quanedex.Common.DbUtil;
 using Quanedex.Next.LegacyCommunication.Models;
 using Org.BouncyCastle.Pkcs;
 using Quanedex.Common;

@@ -84,7 +84,7 @@ namespace Eve.EveTasks
 								else
 									logger.Info(e.Message);
 							}
-							catch (Exception e)
+							catch (System.Exception e)
 							{
 								logger.Info(e.Message);
 							}
@@ -110,7 +110,7 @@ namespace Eve.EveTasks
 						else
 							logger.Info(e.Message);
 					}
-					catch (Exception e)
+					catch (System.Exception e)
 					{
 						logger.Info(e.Message);
 					}
@@ -281,7 +281,7 @@ namespace Eve.EveTasks
 						transaction.Commit();
 					}
 				}
-				catch (Exception)
+				catch (System.Exception)
 				{
 					throw;
 				}

@@ -86,7 +86,7 @@ namespace Eve.MeldeDaten
 
 
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 throw new EveException("Fehler beim Entschlüsseln der Datei " + _dateiname, e);
             }

@@ -280,7 +280,7 @@ namespace Eve.Uebertragung
         }
 
 
-        private class A1ResponseHandlingException : Exception
+        private class A1ResponseHandlingException : System.Exception
         {
             public A1ResponseHandlingException(string message) : base(message)
             {

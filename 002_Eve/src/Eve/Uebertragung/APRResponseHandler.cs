@@ -202,7 +202,7 @@ namespace Eve.Uebertragung
             Session.Save(dabpvMeldung);
         }
 
-        private class DaBPVResponseHandlingException : Exception
+        private class DaBPVResponseHandlingException : System.Exception
         {
             public DaBPVResponseHandlingException(string message) : base(message)
             {

@@ -192,7 +192,7 @@ namespace Eve.Uebertragung
             return ProcessARVFileError(fileName, senderId, receiverId, error, tenant);
         }
 
-        private class ARVResponseHandlingException : Exception
+        private class ARVResponseHandlingException : System.Exception
         {
             public ARVResponseHandlingException(string message) : base(message)
             {

@@ -37,7 +37,7 @@ namespace Eve.Uebertragung
             {
                 Mdd = MessageInfo.Create(Message.Read(Sendung.MeldeDaten.Daten), Sendung.MeldeDaten.DateiName, Sendung.MeldeDaten.VerfahrensKuerzel);
             }
-            catch (Exception e)
+            catch (System.Exception e)
             {
                 Log.Error(e, "Erstellung des Meldedatensatzes aus Datensendung fehlgeschlagen");
                 throw new EveException("Erstellung des Meldedatensatzes aus Datensendung fehlgeschlagen", e);

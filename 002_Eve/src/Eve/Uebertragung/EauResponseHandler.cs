@@ -45,7 +45,7 @@ namespace Eve.Uebertragung
             {
                 handler.Process(file.Data, packageTransfers, errors);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 // Exceptions become error text, so transfers the handler added before failing are
                 // still returned.

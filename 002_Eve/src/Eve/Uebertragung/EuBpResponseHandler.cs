@@ -130,7 +130,7 @@ namespace Eve.Uebertragung
 
                     HandleUnprocessed(package, "Die Antwort war keine gültige euBP-Nachricht.", transmission);
                 }
-                catch (Exception ex)
+                catch (System.Exception ex)
                 {
                     HandleUnprocessed(package, "Beim Verarbeiten der Meldung trat ein Fehler auf: " + ex.Message, transmission);
                 }

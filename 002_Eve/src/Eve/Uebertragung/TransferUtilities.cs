@@ -1,5 +1,5 @@
 using Quanedex.Common;
-using Quanedex.Common.DbUtil;
+using static Quanedex.Common.DbUtil;
 using Quanedex.Common.Storage.Blob;
 using Quanedex.Entities;
 using Quanedex.Oluemp.KomServer;
