@@ -13,11 +13,11 @@ if(!filter.Func(val)){return false;}}
 return true;}
 /// <summary>
 /// A null or non-numeric value on either side fails every ordering comparison, including
-/// NotEqual-style expectations. Parsing uses the current culture, so "1,5" reads differently
-/// depending on locale.
+/// NotEqual-style expectations. Parsing uses the invariant culture, so "1.5" reads the same in
+/// every locale.
 /// </summary>
 static bool DecimalCompare(string? val1,string? val2,Func<decimal,decimal,bool> comparer){if(val1==null||val2==null){return false;}
-if(!decimal.TryParse(val1,out decimal value1)||!decimal.TryParse(val2,out decimal value2)){return false;}
+if(!decimal.TryParse(val1,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out decimal value1)||!decimal.TryParse(val2,System.Globalization.NumberStyles.Number,System.Globalization.CultureInfo.InvariantCulture,out decimal value2)){return false;}
 return comparer(value1,value2);}
 struct Filter{public readonly string Key;public readonly FilterFunc Func;public Filter(string key,FilterFunc func){Key=key;Func=func;}}
 delegate bool FilterFunc(string? value);}}

@@ -1,6 +1,6 @@
 using System;using System.Collections.Generic;using System.IO;using System.Linq;using System.Threading.Tasks;using Quanedex.ApplicationManagement.Configuration;using Quanedex.ApplicationManagement.Ipc;using Quanedex.ApplicationManagement.Platform;using Quanedex.ApplicationManagement.Verctl;namespace Quanedex.ApplicationManagement.Update{public class Uninstaller: BaseEngine{readonly InvocationInfo _info;readonly Application _application;readonly VersionInfoType _versionInfo;readonly IFileSystemHelper _fsHelper=PlatformDependent.Get().GetFileSystemHelper();public Uninstaller(InvocationInfo info,RequestFlags flags,Application application):base(application.RootPath,flags){_info=info;_application=application;_versionInfo=_application.VersionInfo
 ??throw new ApplicationManagementException(ErrorCode.InvalidVersionInfo,"Versions-Info nicht gefunden");}
-public IProgress<TaskStatus> Progress{get;set;}
+public IProgress<Ipc.TaskStatus> Progress{get;set;}
 /// <summary>
 /// Runs the configured pre-uninstall commands in their listed order and awaits each one before the
 /// next starts. Shortcuts and associations go next, then the recorded files, then the version info,

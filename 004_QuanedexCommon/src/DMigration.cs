@@ -701,7 +701,7 @@ namespace Quanedex.Common
             {
                 // Only a connector that was actually created and started successfully is disposed.
                 // A faulted or never-started one is left alone.
-                if (_lazyTask.IsValueCreated && _lazyTask.Value.Status == TaskStatus.RanToCompletion)
+                if (_lazyTask.IsValueCreated && _lazyTask.Value.Status == System.Threading.Tasks.TaskStatus.RanToCompletion)
                 {
                     _lazyTask.Value.Result.Dispose();
                 }

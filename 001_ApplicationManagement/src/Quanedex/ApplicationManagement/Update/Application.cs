@@ -152,7 +152,7 @@ namespace Quanedex.ApplicationManagement.Update
                 return null;
 
             using (var stream = File.OpenRead(VersionInfoPath))
-                return ConfigurationSerializer.DeserializeVersionContentType(stream);
+                return ConfigurationSerializer.DeserializeVersionInfoType(stream);
         }
     }
 }
