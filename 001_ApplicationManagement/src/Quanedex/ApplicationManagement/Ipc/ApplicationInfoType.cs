@@ -7,10 +7,6 @@ namespace Quanedex.ApplicationManagement.Ipc
     /// </summary>
     public class ApplicationInfoType
     {
-        public ApplicationInfoType()
-        {
-        }
-
         public ApplicationInfoType(string application, string targetPath, bool isApplicationManagement)
         {
             Application = application;

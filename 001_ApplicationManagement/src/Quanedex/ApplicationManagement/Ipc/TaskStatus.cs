@@ -40,10 +40,6 @@ namespace Quanedex.ApplicationManagement.Ipc
     /// </summary>
     public class FlagType
     {
-        public FlagType()
-        {
-        }
-
         public FlagType(string name, bool negated)
         {
             Name = name;
