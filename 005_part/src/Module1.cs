@@ -1,27 +1,10 @@
 using System;
 using System.Transactions;
 
-using AUSWERTUNG.Lohn;
-using Quanedex.Common.BusinessLogic.NHibernate.Interfaces;
-using Quanedex.Common.Database.Access;
 using Quanedex.Common.Dialogs;
-using Quanedex.Common.Dto.QuanedexAccount;
-using Quanedex.Common.Dto.QuanedexAccount.Registration2023.FMS;
-using Quanedex.Common.Dto.QuanedexAccount.Registration2023.Base;
-using Quanedex.Common.Enums;
-using Quanedex.Common.OSTC.AntragGui.TransientObjects.Antrag;
-using Quanedex.Common.Protocol;
-using Quanedex.Common.ProDialogManager;
-using Quanedex.Company;
 using Quanedex.Controls.ProCommonLib;
-using Quanedex.Deuev.Mappings;
-using Quanedex.Deuev.Pocos.Storage;
-using Quanedex.Entities.Enums;
-using Quanedex.ExtraStandard.Validation;
 using Quanedex.Lohn.Common.Legacy;
 using Quanedex.Lohn.Common.Legacy.Persondaten;
-
-using Glob_PerStSV.Vse;
 
 internal partial class Module1 {
     /// <summary>
@@ -314,10 +297,10 @@ internal partial class Module1 {
     }
     internal static unsafe int haj(CPerStSVSVDlg* dlg, double dProRundenWert1, double dProRundenWert2) {
         int result;
-        // Compares at cent precision by truncating both values times 100 to int, so 1.239 and
-        // 1.231 both become 123 and count as equal. Returns 1 only when the first truncated value
+        // Compares at cent precision by rounding both values times 100 to whole cents, so 1.239 and
+        // 1.241 both become 124 and count as equal. Returns 1 only when the first rounded value
         // is strictly greater.
-        if ((int)(dProRundenWert1 * 100d) > (int)(dProRundenWert2 * 100d)) {
+        if ((int)System.Math.Round(dProRundenWert1 * 100d, System.MidpointRounding.AwayFromZero) > (int)System.Math.Round(dProRundenWert2 * 100d, System.MidpointRounding.AwayFromZero)) {
             result = 1;
         } else {
             result = 0;
