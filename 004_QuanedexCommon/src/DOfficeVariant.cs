@@ -1,0 +1,8 @@
+namespace Quanedex.Common
+{
+    public enum DOfficeVariant
+    {
+        QuanedexOffice,
+        TalrotorLohn,
+    }
+}
