@@ -20,6 +20,9 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null; then
   for _ in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.1/3050) 2>/dev/null && break; sleep 1; done
 fi
 
+# The database tests reach the local server as SYSDBA: ISC_USER/ISC_PASSWORD from the server's password file.
+if [ -r /etc/firebird/3.0/SYSDBA.password ]; then set -a; . /etc/firebird/3.0/SYSDBA.password; set +a; fi
+
 dotnet build Backend.sln -c Release -nologo -v q
 
 export MONO_IOMAP=all
