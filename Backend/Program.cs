@@ -1,4 +1,7 @@
 using System;
+using System.IO;
+using Microsoft.Extensions.Configuration;
+using Quanedex.AppConfiguration;
 using Quanedex.Common;
 
 namespace Backend;
@@ -17,13 +20,55 @@ public static class Program
             return 0;
         }
 
+        SetUp(args, Path.Combine(DSystem.AppDir, "config.json"));
+
+        if (cmd.ParamExists("import"))
+        {
+            var file = cmd.GetParamString("import");
+            DConfiguration.SetValues(file);
+            Console.WriteLine($"Settings imported from {file} into {LegacySettings.Global.Describe()} and {LegacySettings.User.Describe()}");
+            return 0;
+        }
+        if (cmd.ParamExists("setting"))
+        {
+            var name = cmd.GetParamString("setting");
+            if (!DefaultWellKnownSettingsProvider.Instance.TryGetWellKnownSetting(name, out var setting))
+            {
+                Console.Error.WriteLine($"Unknown setting {name}");
+                return 1;
+            }
+            Console.WriteLine($"{setting.Name}={setting.Info.GetValue(null)}");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
+
+    /// <summary>
+    /// Sets up what the program's classes expect before any job runs: the defaults of the settings
+    /// for the environment from the command line (/environment:Test), and the configuration: the
+    /// global and the user's settings store over these defaults, overlaid by the file config.json.
+    /// </summary>
+    public static void SetUp(string[] args, string configFile)
+    {
+        LegacyInitialization.DefaultConfiguration = DOffice.CreateDefaultConfiguration(DOffice.GetOfficeEnvironment(args, null));
+        LegacyInitialization.SetConfiguration(new ConfigurationBuilder()
+            .AddConfiguration(LegacyInitialization.DefaultConfiguration)
+            .AddLegacySettings()
+            .AddJsonFile(configFile, optional: true, reloadOnChange: false)
+            .Build());
+    }
+
+    private static string Describe(this ISettingsDatabase database) => database.TryGetFileName(out var file) ? file : "(no file)";
 
     private static void PrintUsage()
     {
         Console.WriteLine("Usage: Backend.exe /command[:value] ...");
         Console.WriteLine("  /help                     this text");
+        Console.WriteLine("  /import:<file>            import a settings file into the global and the user's settings");
+        Console.WriteLine("  /setting:<name>           print the value of a setting (e.g. SysDbType)");
+        Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
+                        + "                            unless config.json names an Environment");
     }
 }

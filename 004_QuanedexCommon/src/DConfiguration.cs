@@ -24,7 +24,7 @@ using Quanedex.LegacyConfiguration;
 using Quanedex.Next.LegacyCommunication;
 using Quanedex.Security;
 using Microsoft.Extensions.Configuration;
-using DbHelper = Quanedex.Common.DbUtil.DatabaseHelper;
+using static Quanedex.Common.DbUtil;
 
 namespace Quanedex.Common {
     [SuppressMessage("", "IDE1006", Justification = "Zugriff auf Konstanten wäre sonst aufwändig")]
@@ -624,7 +624,7 @@ namespace Quanedex.Common {
         }
 
         private static bool GetLohnPortalConfigured() {
-            using var session = DbHelper.SessionFactory.OpenSession();
+            using var session = DatabaseHelper.SessionFactory.OpenSession();
             var mandant = session.Get<Mandant>(DOffice.MandantId);
             // Opens a database session on every read and counts the portal as configured only when
             // a bearer token is present.
@@ -686,7 +686,7 @@ namespace Quanedex.Common {
 
         public static T GetEnum<T>(string path, string key, T defaultValue)
                 where T : struct, Enum {
-            return GetEnum(LegacySettings.Global, path, key, defaultValue)!.Value;
+            return GetEnum<T>(LegacySettings.Global, path, key, defaultValue)!.Value;
         }
 
         public static T? GetEnum<T>(ISettingsDatabase settingDatabase, string path, string key)
@@ -720,7 +720,7 @@ namespace Quanedex.Common {
             // Scalars and strings are read with GetValue. Other types are bound from a
             // configuration section, because GetValue cannot bind complex objects.
             if (typeof(T).IsValueType || typeof(T) == typeof(string)) {
-                var value1 = configuration.GetValue<T>(confPath);
+                var value1 = configuration.GetValue<T>(confPath, defaultValue);
                 return value1 is null ? defaultValue : value1;
             }
 
