@@ -25,7 +25,15 @@ public static class Program
         if (cmd.ParamExists("import"))
         {
             var file = cmd.GetParamString("import");
-            DConfiguration.SetValues(file);
+            try
+            {
+                DConfiguration.SetValues(file);
+            }
+            catch (Exception e) when (e is InvalidDataException or IOException)
+            {
+                Console.Error.WriteLine($"Settings not imported: {e.Message}");
+                return 1;
+            }
             Console.WriteLine($"Settings imported from {file} into {LegacySettings.Global.Describe()} and {LegacySettings.User.Describe()}");
             return 0;
         }
