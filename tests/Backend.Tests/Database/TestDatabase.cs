@@ -39,6 +39,7 @@ public sealed class TestDatabase : IDisposable
             Charset = "UTF8",
         }.ConnectionString;
         Database = new DefaultFbDatabase(ConnectionString);
+        DbUtil.DatabaseHelper = Database;
     }
 
     public string ConnectionString { get; }
@@ -47,6 +48,7 @@ public sealed class TestDatabase : IDisposable
 
     public void Dispose()
     {
+        DbUtil.DatabaseHelper = null;
         Database.SessionFactory.Dispose();
         FbConnection.ClearAllPools();
         FbConnection.DropDatabase(ConnectionString);

@@ -44,7 +44,8 @@ namespace Quanedex.Common.Database.Firebird
 
     public Configuration Configuration => _configuration.Value;
 
-    public string ConnectionString => _connectionString.Value;
+    /// <summary>The connection string of the database, which is created and updated first if need be.</summary>
+    public string ConnectionString => SessionFactory != null ? _connectionString.Value : null;
 
     public DbProviderFactory GetProvider() => FirebirdClientFactory.Instance;
 
@@ -57,7 +58,7 @@ namespace Quanedex.Common.Database.Firebird
       {
         db.Dialect<FirebirdDialect>();
         db.Driver<FirebirdClientDriver>();
-        db.ConnectionString = ConnectionString;
+        db.ConnectionString = _connectionString.Value;
       });
       var mapper = new ModelMapper();
       mapper.AddMappings(typeof(DbVersion).Assembly.GetExportedTypes()
@@ -81,12 +82,12 @@ namespace Quanedex.Common.Database.Firebird
     {
       try
       {
-        using var connection = new FbConnection(ConnectionString);
+        using var connection = new FbConnection(_connectionString.Value);
         connection.Open();
       }
       catch (FbException e) when (e.ErrorCode == IoErrorDuringOpen)
       {
-        FbConnection.CreateDatabase(ConnectionString, overwrite: false);
+        FbConnection.CreateDatabase(_connectionString.Value, overwrite: false);
       }
     }
   }
