@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Net;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Communication;
@@ -20,6 +22,7 @@ public class SettingsImportTests
             "SysDbUserPassword=geheim",
             "SysUpdateTime=5",
             "SysProxyServer=127.0.0.1:3128",
+            "SysProxyUse=1",
             "[/settings]",
             "ToolTip=0",
             "[App/Oluemp]",
@@ -35,7 +38,7 @@ public class SettingsImportTests
         Assert.Equal("geheim", DConfiguration.SysDbUserPassword);
         Assert.False(DConfiguration.SysTooltips);
         Assert.True(DConfiguration.OluempLogExtraTransmissions);
-        Assert.Equal("127.0.0.1:3128", ProxyConfiguration.ProxyAddress);
+        Assert.Equal(new Uri("http://127.0.0.1:3128/"), ((WebProxy)ProxyConfiguration.CreateProxy()!).Address);
         Assert.Equal("abc", DConfiguration.GetString("eigenes", "wert"));
         Assert.Equal(5, DConfiguration.SysUpdateTime);
         Assert.Contains("UpdateTime", File.ReadAllText(folders.UserStore));
