@@ -22,6 +22,14 @@ public class DbUtilTests
     }
 
     [Fact]
+    public void ADatabaseFileIsReachedThroughTheServerOnThisMachine()
+    {
+        using var db = new TestDatabase(DDatabaseType.DatabaseOverLocalServer);
+
+        Assert.Equal(Newest, DbUtil.GetMaxDbVersion());
+    }
+
+    [Fact]
     public void MissingUpdatesAreFoundUnlessTheNewestIsTheGivenVersion()
     {
         using var db = new TestDatabase();
