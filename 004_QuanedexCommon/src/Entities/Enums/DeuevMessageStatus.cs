@@ -1,0 +1,8 @@
+namespace Quanedex.Entities.Enums
+{
+    public enum DeuevMessageStatus
+    {
+        OrgmeldungOk = 1,
+        OrgmeldungMitFehler,
+    }
+}
