@@ -1219,7 +1219,7 @@ namespace Eve
                                         var uebertragungsVerfahren = GetUebertragungsVerfahren(infoXml, null);
 
                                         DbOperation.WriteDatenSendung(action.Session, uebertragungsVerfahren, EveVersandStatus.Prepared, infoXml,
-                                            import.Mandant, GetOperationId());
+                                            import.Mandant, GetOperationId(), 0);
                                         break;
                                 }
 
@@ -1614,7 +1614,7 @@ namespace Eve
             // still leaves them in the session for the caller's commit.
             session.Flush();
 
-            if (result.Status != AakImportResultStatus.Ok)
+            if (result.Status != ImportStatus.Ok)
                 return false;
 
             return true;
@@ -1632,7 +1632,7 @@ namespace Eve
             var result = importer.Import(messageInfo, firmen);
             session.Flush();
 
-            if (result.Status != AakImportResultStatus.Ok)
+            if (result.Status != ImportStatus.Ok)
                 return false;
 
             return true;
@@ -1650,7 +1650,7 @@ namespace Eve
             if (string.IsNullOrWhiteSpace(absender.Betriebsnummer))
                 return false;
 
-            var certEntry = CertStoreDatabase.LoadCert(absender, CertStoreEntryType.Itsg, EveCertStoreStatus.Active);
+            var certEntry = CertStoreDatabase.LoadCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active);
             return certEntry != null && certEntry.Status == EveCertStoreStatus.Active;
         }
 
@@ -1659,7 +1659,7 @@ namespace Eve
             if (string.IsNullOrWhiteSpace(absender.Betriebsnummer))
                 return false;
 
-            var certEntry = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Itsg, EveCertStoreStatus.Active);
+            var certEntry = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active);
             return certEntry != null && certEntry.Status == EveCertStoreStatus.Active;
         }
 

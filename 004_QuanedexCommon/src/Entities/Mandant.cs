@@ -10,6 +10,11 @@ namespace Quanedex.Entities
   {
     public virtual int Id { get; set; }
 
+    public virtual string Name { get; set; }
+
+    /// <summary>The sender of the Mandant's online messages.</summary>
+    public virtual AbsenderOnlineversand Absender { get; set; }
+
     public virtual LohnPortal LohnPortal { get; set; }
   }
 
@@ -31,6 +36,8 @@ namespace Quanedex.Entities
         m.Column("ID");
         m.Generator(Generators.Assigned);
       });
+      Property(x => x.Name, m => m.Column("NAME"));
+      ManyToOne(x => x.Absender, m => m.Column("ABSENDER_ID"));
       Component(x => x.LohnPortal, c =>
       {
         c.Property(x => x.EncryptedBearerToken, m => m.Column("LOHNPORTAL_TOKEN"));

@@ -4,11 +4,13 @@ using NHibernate.Mapping.ByCode.Conformist;
 namespace Quanedex.Entities
 {
     /// <summary>
-    /// An employee of a company (table PERSON).
+    /// An employee of a company (table PERSON). IDs are assigned by the payroll.
     /// </summary>
     public class Person
     {
         public virtual int Id { get; set; }
+        public virtual Firma Firma { get; set; }
+        public virtual Betriebsstaette Betriebsstaette { get; set; }
         public virtual string Personalnummer { get; set; }
         public virtual string RVN { get; set; }
         public virtual string Vorname { get; set; }
@@ -23,14 +25,16 @@ namespace Quanedex.Entities
         public PersonMap()
         {
             Table("PERSON");
-            Id(x => x.Id, m => m.Generator(Generators.Native));
-            Property(x => x.Personalnummer);
-            Property(x => x.RVN);
-            Property(x => x.Vorname);
-            Property(x => x.Nachname);
-            Property(x => x.IstGeloescht);
-            Property(x => x.Dabpv_Abo_Status);
-            Property(x => x.DabpvIgnorieren);
+            Id(x => x.Id, m => { m.Column("ID"); m.Generator(Generators.Assigned); });
+            ManyToOne(x => x.Firma, m => m.Column("FIRMA_ID"));
+            ManyToOne(x => x.Betriebsstaette, m => m.Column("BETRIEBSSTAETTE_ID"));
+            Property(x => x.Personalnummer, m => m.Column("PERSONALNUMMER"));
+            Property(x => x.RVN, m => m.Column("RVN"));
+            Property(x => x.Vorname, m => m.Column("VORNAME"));
+            Property(x => x.Nachname, m => m.Column("NACHNAME"));
+            Property(x => x.IstGeloescht, m => m.Column("ISTGELOESCHT"));
+            Property(x => x.Dabpv_Abo_Status, m => m.Column("DABPV_ABO_STATUS"));
+            Property(x => x.DabpvIgnorieren, m => m.Column("DABPVIGNORIEREN"));
         }
     }
 }

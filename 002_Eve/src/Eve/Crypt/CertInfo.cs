@@ -12,7 +12,7 @@ namespace Eve.Crypt
     {
         /// <summary>
         /// Gives years, months and days between two dates in either order, e.g. 15 Jan 2020 to 10
-        /// Mar 2023 is 3 years, 1 month and the day count of the previous month.
+        /// Mar 2023 is 3 years, 1 month and 23 days.
         /// </summary>
         public static string GetPeriod(DateTime von, DateTime bis)
         {
@@ -32,8 +32,8 @@ namespace Eve.Crypt
                 var menos = new DateTime(end.Year, end.Month, end.Day);
                 menos = menos.AddMonths(-1);
                 // When the end day is before the start day, the days of the month before the end
-                // date are used, e.g. 28 or 31.
-                diaDif = (end - menos).Days;
+                // date are added, e.g. 15 Jan to 10 Mar gives 1 month and 23 days.
+                diaDif += (end - menos).Days;
             }
             if (mesDif >= 0)
             {

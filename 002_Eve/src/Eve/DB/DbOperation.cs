@@ -1,5 +1,6 @@
 using Quanedex.Entities;
 
+using Eve.MeldeDaten;
 using NHibernate;
 using NHibernate.Linq;
 
@@ -27,14 +28,14 @@ namespace Eve.DB
             try {
                 duplSvnrDatensatzVsnr = session.Query<EveSvnr>()
                                                 .Where(svnrEntry => svnrEntry.Versicherungsnummer == svnr.Versicherungsnummer)
-                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == EveDatenHerkunft.Fitas)
+                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == DatenHerkunft.Fitas)
                                                 .Where(svnrEntry => svnrEntry.DatenHerkunft == svnr.DatenHerkunft)
                                                 .Where(svnrEntry => svnrEntry.DatenSendung == svnr.DatenSendung)
                                                 .FirstOrDefault();
                 if (duplSvnrDatensatzVsnr == null) {
                     duplSvnrDatensatzDV = session.Query<EveSvnr>()
                                                 .Where(svnrEntry => svnrEntry.Versicherungsnummer == svnr.Versicherungsnummer)
-                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == EveDatenHerkunft.Unkorrekt)
+                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == DatenHerkunft.Unkorrekt)
                                                 .Where(svnrEntry => svnrEntry.DatenHerkunft == svnr.DatenHerkunft)
                                                 .Where(svnrEntry => svnrEntry.Dateiname == svnr.Dateiname)
                                                 .FirstOrDefault();
@@ -91,7 +92,7 @@ namespace Eve.DB
 
             EveDatenSendung datenSendung = new EveDatenSendung
             {
-                Verfahren = verfahren,
+                Verfahren = verfahren.ToEveUebertragungsVerfahren(),
                 VersandStatus = status,
                 MeldeDaten = meldeDaten,
                 OperationId = operationId,

@@ -34,6 +34,18 @@ namespace Eve.MeldeDaten
         public override int Dateinummer =>
             int.TryParse(Vorlaufsaetze.FirstOrDefault()?.Dateinummer, out var number) ? number : base.Dateinummer;
 
+        /// <summary>A new, unsaved protocol entry for an action on this file.</summary>
+        public EveMessageProtocol CreateProtocolEntry(string action)
+        {
+            return new EveMessageProtocol
+            {
+                Action = action,
+                MessageType = Verfahren.ToString(),
+                FileName = Dateiname.OriginalName,
+                Timestamp = DateTime.Now,
+            };
+        }
+
         public static MessageInfo Create(Message message, string dateiname, EveMeldeDatenVerfahrensKuerzel verfahren)
         {
             return new MessageInfo(message, CreateName(dateiname, verfahren),

@@ -21,8 +21,7 @@ using Eve.Uebertragung.Extra11;
 using Eve.Uebertragung.Extra13;
 using Eve.Uebertragung.Extra14;
 using Quanedex.Entities;
-using EveMain = Eve.Uebertragung.Extra14.EveMain;
-using EveConvert = Eve.Common.Convert;
+using EveConvert = Eve.MeldeDaten.EveConvert;
 using NHibernate;
 using NHibernate.Linq;
 

@@ -1,0 +1,188 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Backend.Tests.Database;
+using Eve;
+using Eve.Crypt;
+using Eve.MeldeDaten;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Quanedex.Entities;
+using Xunit;
+
+namespace Backend.Tests.Eve;
+
+public class EveDataTests
+{
+    private const string Header = "DEUEV123456780000000987654320000002024031512000000000000";
+
+    private static string Line(string ke, string vernr, string rest) =>
+        ke + "DEUEV" + "12345678".PadRight(15) + "98765432".PadRight(15) + vernr + "20240315120000000000" + "00" + rest;
+
+    private static readonly string DskkMessage = string.Join("\r\n",
+        Line("VOSZ", "01", "0000042" + "Muster GmbH".PadRight(30)),
+        Line("DSKK", "01", "11111111".PadRight(15) + "P-17".PadRight(20) + "12150380M001" + "J" + "DBNA" + "Muster".PadRight(30) + "Max".PadRight(30)),
+        Line("DSKK", "02", "22222222".PadRight(15) + "P-18".PadRight(20) + "".PadRight(12) + "N" + "DBFE" + "DSKK010 Fehler".PadRight(60)),
+        Line("NCSZ", "01", "0000042" + "000000004")) + "\r\n";
+
+    [Fact]
+    public void J8_MessageFile_IsReadIntoRecords_AndWrittenBackByTheMapping()
+    {
+        var info = MessageInfo.Create(Encoding.ASCII.GetBytes(DskkMessage), "EDME0000042", EveMeldeDatenVerfahrensKuerzel.DME);
+
+        Assert.Equal(42, info.Dateinummer);
+        Assert.Equal("98765432", info.EmpfaengerBetriebsnummer);
+        Assert.Equal(new DateTime(2024, 3, 15, 12, 0, 0), info.Erstellungsdatum);
+        var dskk = Assert.Single(info.Message.DSKKV01);
+        Assert.True(dskk.MMNA);
+        Assert.Equal("Muster", dskk.DBNA.FMNA);
+        Assert.Equal("DSKK010 Fehler", Assert.Single(info.Message.DSKKV02).DBFE.Single().FE);
+        Assert.Equal(4, info.Message.Datensaetze.Count());
+
+        var factory = BeanIO.StreamFactory.NewInstance();
+        factory.Load(Deuev.Mappings.Meldungen.LoadMeldungen());
+        var text = new StringWriter();
+        using (var writer = factory.CreateWriter("super-message", text))
+            foreach (var record in info.Message.Datensaetze)
+                writer.Write(record);
+        Assert.Equal(DskkMessage, text.ToString());
+    }
+
+    [Fact]
+    public void MessageFile_WithUnknownRecord_IsRefused()
+    {
+        Assert.Throws<FormatException>(() => Message.Read(Line("XXXX", "01", "")));
+    }
+
+    [Theory]
+    [InlineData("EDME0000042.txt", EveMeldeDatenVerfahrensKuerzel.DME, 42, false)]
+    [InlineData("TGKVD110000007", EveMeldeDatenVerfahrensKuerzel.GKVD11, 7, true)]
+    public void MessageFileName_IsParsed(string name, EveMeldeDatenVerfahrensKuerzel method, int number, bool test)
+    {
+        Assert.True(MessageFileName.TryParse(name, out var parsed));
+        Assert.Equal(method, parsed.MethodEnum);
+        Assert.Equal(number, parsed.IntNumber);
+        Assert.Equal(test, parsed.IsTest);
+        Assert.False(MessageFileName.TryParse("readme.txt", out _));
+    }
+
+    [Fact]
+    public void J22_DisplayText_OfATransmission()
+    {
+        var sendung = new EveDatenSendung { MeldeDaten = new EveMeldeDaten { VerfahrensKuerzel = EveMeldeDatenVerfahrensKuerzel.DEUEV } };
+        Assert.Equal("Versand einer DEÜV-Meldung", sendung.GetFixedSendMessageType());
+        sendung.MeldeDaten.VerfahrensKuerzel = EveMeldeDatenVerfahrensKuerzel.UV;
+        Assert.Equal("Versand der Daten des UV-Verfahrens", sendung.GetFixedSendMessageType());
+    }
+
+    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
+    {
+        var generator = new RsaKeyPairGenerator();
+        generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        var keys = generator.GenerateKeyPair();
+        var certGenerator = new X509V3CertificateGenerator();
+        certGenerator.SetSerialNumber(BigInteger.ValueOf(4711));
+        certGenerator.SetSubjectDN(new X509Name(subject));
+        certGenerator.SetIssuerDN(new X509Name(subject));
+        certGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+        certGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
+        certGenerator.SetPublicKey(keys.Public);
+        var certificate = certGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
+        var store = new Pkcs12StoreBuilder().Build();
+        store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+        var pkcs12 = new MemoryStream();
+        store.Save(pkcs12, "geheim".ToCharArray(), new SecureRandom());
+        return (new X509Certificate2(certificate.GetEncoded()), pkcs12.ToArray());
+    }
+
+    [Fact]
+    public void J21_CertificateInfo_OfAReceivingOffice()
+    {
+        var (certificate, _) = CreateCertificate("C=DE,O=Trust Center,OU=Firma,OU=12345678,CN=AOK Test");
+        var agv = new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") };
+
+        var info = agv.GetCertInfo();
+
+        Assert.Equal("AOK Test", info.CnName);
+        Assert.Equal("12345678", info.OuBetrNummer);
+        Assert.Equal(2048, info.PubKeySize);
+        Assert.Equal(certificate.SerialNumber, info.SerienNummer);
+    }
+
+    [Fact]
+    public void CertificatePeriod_CountsTheDaysBetweenTheDates()
+    {
+        Assert.Equal("3 Jahr(e), 1 Monat(e) 23 Tag(e)", CertInfo.GetPeriod(new DateTime(2020, 1, 15), new DateTime(2023, 3, 10)));
+        Assert.Equal("0 Jahr(e), 2 Monat(e) 5 Tag(e)", CertInfo.GetPeriod(new DateTime(2023, 3, 15), new DateTime(2023, 1, 10)));
+    }
+
+    [Fact]
+    public void J18_SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
+    {
+        var (certificate, pkcs12) = CreateCertificate("CN=Sender,OU=12345678,C=DE");
+        using var db = new TestDatabase();
+        using var session = db.Database.SessionFactory.OpenSession();
+        using var tx = session.BeginTransaction();
+        var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = "12345678" };
+        session.Save(absender);
+        var mandant = new Mandant { Id = 1, Name = "Test", Absender = absender };
+        session.Save(mandant);
+        var pwd = new System.Security.SecureString();
+        foreach (var c in "geheim") pwd.AppendChar(c);
+        session.Save(new EveCertStore
+        {
+            Absender = absender, CertStoreType = CertStoreDatabase.ToString(CertStoreEntryType.Certificate),
+            Status = EveCertStoreStatus.Active, CertStoreBlob = pkcs12, CertStorePwd = CertStoreDatabase.EncryptPassword(pwd),
+        });
+        session.Flush();
+
+        var certificates = new OstcCertificates(new OstcCertStore(session, mandant));
+
+        Assert.Equal(certificate.Thumbprint, certificates.SenderCertificate.Thumbprint);
+        var encrypted = CryptSv.EncryptMessage(Encoding.ASCII.GetBytes("VOSZ..."), certificate, null);
+        Assert.Equal("VOSZ...", Encoding.ASCII.GetString(CryptSv.DecryptMessage(encrypted, certificates.DecryptionCertificates)));
+        Assert.Empty(new OstcCertStore(session, new AbsenderOnlineversand { Id = 2, Betriebsnummer = "99" }).GetCertificates(Quanedex.Common.OSTC.SenderId.FromId("99")));
+    }
+
+    [Fact]
+    public void J4_Transmission_WithMessageFile_IsWrittenAndReadBack()
+    {
+        using var db = new TestDatabase();
+        int id;
+        using (var session = db.Database.SessionFactory.OpenSession())
+        using (var tx = session.BeginTransaction())
+        {
+            var mandant = new Mandant { Id = 1, Name = "Test" };
+            session.Save(mandant);
+            var info = MessageInfo.Create(Encoding.ASCII.GetBytes(DskkMessage), "EDME0000042", EveMeldeDatenVerfahrensKuerzel.DME);
+            var meldeDaten = new EveMeldeDaten { Mandant = mandant, Daten = info.Data, DateiName = info.Dateiname.OriginalName, VerfahrensKuerzel = info.Verfahren, ErstellDatum = info.Erstellungsdatum };
+            var sendung = new EveDatenSendung { MeldeDaten = meldeDaten, Verfahren = UebertragungsVerfahren.Kks.ToEveUebertragungsVerfahren(), VersandStatus = EveVersandStatus.Prepared, OperationId = Guid.NewGuid() };
+            meldeDaten.DatenSendung = sendung;
+            sendung.DatenFehler.Add(new EveDatenFehler { DatenSendung = sendung, DatenSatz = "DSKK", FehlerText = "Fehler" });
+            session.Save(meldeDaten);
+            sendung.ProtocolEntry = sendung.CreateProtocolEntry("SvImport", "Import", null, mandant);
+            session.Save(sendung);
+            session.Save(sendung.ProtocolEntry);
+            tx.Commit();
+            id = sendung.EveDatenSendungId;
+        }
+
+        using (var session = db.Database.SessionFactory.OpenSession())
+        {
+            var sendung = session.Get<EveDatenSendung>(id);
+            Assert.Equal(EveUebertragungsVerfahren.EveUvGkvKomServer, sendung.Verfahren);
+            Assert.Equal("Fehler", sendung.DatenFehler.Single().FehlerText);
+            Assert.Equal("SvImport", sendung.ProtocolEntry.Action);
+            var file = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName);
+            Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
+        }
+    }
+}
