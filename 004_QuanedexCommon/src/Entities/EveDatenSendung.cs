@@ -19,6 +19,7 @@ namespace Quanedex.Entities
         public virtual Annahmestelle Annahmestelle { get; set; }
         public virtual string ReceiverMessageId { get; set; }
         public virtual ISet<EveDatenFehler> DatenFehler { get; set; } = new SortedSet<EveDatenFehler>();
+        public virtual ISet<EveUebertragung> Uebertragungen { get; set; } = new SortedSet<EveUebertragung>();
 
         /// <summary>
         /// A new, unsaved protocol entry of this transmission: what was done (action), the kind of
@@ -55,6 +56,13 @@ namespace Quanedex.Entities
             ManyToOne(x => x.Annahmestelle, m => m.Column("ANNAHMESTELLE_ID"));
             Property(x => x.ReceiverMessageId, m => m.Column("RECEIVERMESSAGEID"));
             Set(x => x.DatenFehler, m =>
+            {
+                m.Key(k => k.Column("DATENSENDUNG_ID"));
+                m.Inverse(true);
+                m.Cascade(Cascade.All);
+                m.Sort();
+            }, r => r.OneToMany());
+            Set(x => x.Uebertragungen, m =>
             {
                 m.Key(k => k.Column("DATENSENDUNG_ID"));
                 m.Inverse(true);

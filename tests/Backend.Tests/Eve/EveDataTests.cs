@@ -185,4 +185,13 @@ public class EveDataTests
             Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
         }
     }
+
+    [Fact]
+    public void Schema_HoldsEveryMappedEntity()
+    {
+        using var db = new TestDatabase();
+        using var session = db.Database.SessionFactory.OpenSession();
+        foreach (var entity in db.Database.SessionFactory.GetAllClassMetadata().Keys)
+            session.CreateCriteria(entity).SetMaxResults(1).List();
+    }
 }
