@@ -149,6 +149,12 @@ public class EveDataTests
         Assert.Equal(certificate.Thumbprint, certificates.SenderCertificate.Thumbprint);
         var encrypted = CryptSv.EncryptMessage(Encoding.ASCII.GetBytes("VOSZ..."), certificate, null);
         Assert.Equal("VOSZ...", Encoding.ASCII.GetString(CryptSv.DecryptMessage(encrypted, certificates.DecryptionCertificates)));
+        session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
+        session.Flush();
+        var loaded = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active, true);
+        Assert.True(loaded.WasFixed);
+        Assert.Null(loaded.CertStoreEntry.CertStoreBlob);
+        Assert.Equal(certificate.Thumbprint, new OstcCertStore(session, absender).GetCertificate(Quanedex.Common.OSTC.SenderId.FromId("12345678")).Thumbprint);
         Assert.Empty(new OstcCertStore(session, new AbsenderOnlineversand { Id = 2, Betriebsnummer = "99" }).GetCertificates(Quanedex.Common.OSTC.SenderId.FromId("99")));
     }
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using NHibernate;
 using NHibernate.Linq;
@@ -28,6 +29,9 @@ namespace Eve.Crypt
             }
 
             public EveCertStore CertStoreEntry { get; }
+
+            /// <summary>True when older duplicates of the entry were set to expired.</summary>
+            public bool WasFixed { get; set; }
         }
 
         /// <summary>The stored name of an entry type.</summary>
@@ -54,6 +58,66 @@ namespace Eve.Crypt
             return LoadCerts(session, absender, type)
                 .Select(x => x.CertStoreEntry)
                 .FirstOrDefault(x => x.Status == status);
+        }
+
+        /// <summary>
+        /// The newest entry of the sender with this type and status. With <paramref name="fix"/>,
+        /// older entries of the same type and status are set to expired, so that one stays.
+        /// </summary>
+        public static LoadCertResult LoadCert(ISession session, AbsenderOnlineversand absender, CertStoreEntryType type, EveCertStoreStatus status, bool fix)
+        {
+            var entries = LoadCerts(session, absender, type).Select(x => x.CertStoreEntry).Where(x => x.Status == status).ToList();
+            var result = new LoadCertResult(entries.FirstOrDefault());
+            if (fix)
+            {
+                foreach (var older in entries.Skip(1))
+                {
+                    older.Status = EveCertStoreStatus.Expired;
+                    session.Update(older);
+                    result.WasFixed = true;
+                }
+            }
+
+            return result;
+        }
+
+        /// <summary>As <see cref="LoadCert(ISession, AbsenderOnlineversand, CertStoreEntryType, EveCertStoreStatus)"/>, in a session of its own.</summary>
+        [Obsolete("Use the overload with a session.")]
+        public static EveCertStore LoadCert(AbsenderOnlineversand absender, CertStoreEntryType type, EveCertStoreStatus status)
+        {
+            using (var session = Quanedex.Common.DbUtil.DatabaseHelper.SessionFactory.OpenSession())
+            {
+                return LoadCert(session, absender, type, status);
+            }
+        }
+
+        /// <summary>A new, unsaved entry of the sender.</summary>
+        public static EveCertStore CreateCert(AbsenderOnlineversand absender, CertStoreEntryType type, EveCertStoreStatus status)
+        {
+            return new EveCertStore { Absender = absender, CertStoreType = ToString(type), Status = status };
+        }
+
+        /// <summary>Stores a PKCS#12 container (and a key, if any) with its password in the entry and saves it.</summary>
+        public static void SaveP12(EveCertStore entry, ISession session, byte[] p12, byte[] key, SecureString password)
+        {
+            entry.CertStoreBlob = p12;
+            entry.CertStoreKey = key;
+            entry.CertStorePwd = EncryptPassword(password);
+            session.SaveOrUpdate(entry);
+        }
+
+        /// <summary>The details of the entry's certificate (the sender's one, OU=BN..., when the container holds several).</summary>
+        public static CertInfoPoco GetCertInfo(EveCertStore entry)
+        {
+            if (entry?.CertStoreBlob == null)
+                throw new Eve.Exception.CertStoreException("Zertifikat nicht hinterlegt.");
+
+            var collection = new X509Certificate2Collection();
+            collection.Import(entry.CertStoreBlob, ToString(DecryptPassword(entry.CertStorePwd)), X509KeyStorageFlags.Exportable);
+            var certificates = collection.Cast<X509Certificate2>().ToList();
+            var certificate = certificates.FirstOrDefault(x => x.Subject.Contains("OU=BN")) ?? certificates.FirstOrDefault()
+                              ?? throw new Eve.Exception.CertStoreException("Das Zertifikat enthält keine Daten.");
+            return certificate.GetCertInfo();
         }
 
         public static string EncryptPassword(SecureString password)
