@@ -84,12 +84,14 @@ namespace TrustCentre
             var caName = new X509Name("C=DE, O=Trust Centre Stand-in, CN=Test CA");
             _caCert = Issue(caName, caName, _caKey.Public, DateTime.UtcNow.AddYears(5));
 
-            // The receiving offices' certificates as PEM, one after the other.
+            // The receiving offices' certificates as PEM, one after the other. They share one key,
+            // as the stand-in never decrypts for them.
             var list = new StringBuilder();
+            var receiverKey = NewKeyPair();
             foreach (var bn in receiverOffices)
             {
                 var cert = Issue(_caCert.SubjectDN, new X509Name($"C=DE, O=Annahmestelle {bn}, OU=BN{bn}, CN=Annahmestelle {bn}"),
-                    NewKeyPair().Public, DateTime.UtcNow.AddYears(1));
+                    receiverKey.Public, DateTime.UtcNow.AddYears(1));
                 list.AppendLine("-----BEGIN CERTIFICATE-----")
                     .AppendLine(Convert.ToBase64String(cert.GetEncoded(), Base64FormattingOptions.InsertLineBreaks))
                     .AppendLine("-----END CERTIFICATE-----");
