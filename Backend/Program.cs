@@ -6,6 +6,7 @@ using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace Backend;
 
@@ -88,7 +89,8 @@ public static class Program
     /// Sets up what the program's classes expect before any job runs: the defaults of the settings
     /// for the environment from the command line (/environment:Test), and the configuration: the
     /// global and the user's settings store over these defaults, overlaid by the file config.json;
-    /// NHibernate's logging through NLog, and the services (the database) in DSystem.ServiceProvider.
+    /// NHibernate's logging through NLog, and the services (the database, the certificate services) in
+    /// DSystem.ServiceProvider.
     /// </summary>
     public static void SetUp(string[] args, string configFile)
     {
@@ -101,7 +103,8 @@ public static class Program
 
         NHibernateLogger.SetLoggersFactory(new NLogFactory());
         var services = new ServiceCollection()
-            .AddDatabase();
+            .AddDatabase()
+            .AddSocialInsuranceCertificates();
         DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 

@@ -89,6 +89,10 @@ namespace Quanedex.Entities
         public virtual byte[] CertStoreBlob { get; set; }
         public virtual byte[] CertStoreKey { get; set; }
         public virtual string CertStorePwd { get; set; }
+        public virtual string CertStoreBn { get; set; }
+        public virtual byte[] CertStoreP10 { get; set; }
+        /// <summary>The trust centre's order number of the application (pending entries).</summary>
+        public virtual string CertStoreOrderId { get; set; }
     }
 
     public class EveCertStoreMap : ClassMapping<EveCertStore>
@@ -103,6 +107,9 @@ namespace Quanedex.Entities
             Property(x => x.CertStoreBlob, m => { m.Column("CERTSTOREBLOB"); m.Type(NHibernate.NHibernateUtil.BinaryBlob); });
             Property(x => x.CertStoreKey, m => { m.Column("CERTSTOREKEY"); m.Type(NHibernate.NHibernateUtil.BinaryBlob); });
             Property(x => x.CertStorePwd, m => m.Column("CERTSTOREPWD"));
+            Property(x => x.CertStoreBn, m => m.Column("CERTSTOREBN"));
+            Property(x => x.CertStoreP10, m => { m.Column("CERTSTOREP10"); m.Type(NHibernate.NHibernateUtil.BinaryBlob); });
+            Property(x => x.CertStoreOrderId, m => m.Column("CERTSTOREORDERID"));
         }
     }
 }

@@ -63,10 +63,10 @@ namespace Quanedex.Entities
 
     public enum EveCertStoreStatus
     {
-        Unknown = 0,
-        Active,
-        CsrInfo,
+        Active = 0,
+        CsrInfo = 1,
         Expired,
+        Unknown,
     }
 
     /// <summary>

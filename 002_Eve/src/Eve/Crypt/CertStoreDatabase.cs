@@ -15,7 +15,7 @@ namespace Eve.Crypt
     /// The certificates of the senders (table EVECERTSTORE): a PKCS#12 container per entry, its
     /// password kept encrypted for the current user.
     /// </summary>
-    public static class CertStoreDatabase
+    public static partial class CertStoreDatabase
     {
         private static readonly byte[] PasswordEntropy = Encoding.UTF8.GetBytes("EveCertStore");
 
