@@ -4,6 +4,7 @@ using Quanedex.RvBea;
 using Deuev.eAU;
 using Deuev.Xml;
 using EveMeldeDatenVerfahrensKuerzel = Quanedex.Entities.EveMeldeDatenVerfahrensKuerzel;
+using Quanedex.Entities;
 using Quanedex.Oluemp.KomServer;
 
 #nullable enable

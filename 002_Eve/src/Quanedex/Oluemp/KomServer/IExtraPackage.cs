@@ -1,0 +1,15 @@
+namespace Quanedex.Oluemp.KomServer
+{
+    /// <summary>A reply package fetched from the GKV communication server.</summary>
+    public interface IExtraPackage
+    {
+        /// <summary>The receiver the reply is addressed to.</summary>
+        string ReceiverId { get; }
+
+        /// <summary>The server's id of the reply, used to acknowledge it.</summary>
+        string ResponseId { get; }
+
+        /// <summary>The name of the reply's data (its file name).</summary>
+        string DataName { get; }
+    }
+}
