@@ -24,6 +24,11 @@ internal static class ImportFiles
         Line("DSRA", "01", vsnr + personalnummer.PadRight(20) + bbnrAg.PadRight(15) + "".PadRight(20) + "J"
                            + "DBNA" + nachname.PadRight(30) + vorname.PadRight(30));
 
+    /// <summary>A UV master-data reply (DSSD01) with one hazard tariff entry (DBGT).</summary>
+    public static string Dssd01(string vorgangsId, int jahr, string mitgliedsnummer, string lfdNr) =>
+        Line("DSSD", "01", vorgangsId.PadRight(20) + jahr.ToString("D4") + mitgliedsnummer.PadRight(20) + lfdNr.PadLeft(3) + "Lohnsumme".PadRight(20)
+                           + "20240101" + "20241231" + "DBGT" + "0815".PadRight(10) + "Buero".PadRight(50) + "87654321".PadRight(15) + "20240101" + "        ");
+
     public static byte[] RvBea(string verfahrensmerkmal, string datum) => Encoding.UTF8.GetBytes(
         "<Rueckmeldung xmlns=\"urn:test:rvbea\"><Kommunikationsdaten><Name_Dateiersteller>DRV</Name_Dateiersteller></Kommunikationsdaten>" +
         $"<Vorlaufsatz><Verfahrensmerkmal>{verfahrensmerkmal}</Verfahrensmerkmal><Absendernummer>66667777</Absendernummer>" +

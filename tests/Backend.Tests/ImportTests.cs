@@ -1,7 +1,9 @@
 using System;
 using System.Linq;
 using System.Text;
+using Backend.Tests.Database;
 using Eve.MeldeDaten;
+using NHibernate.Linq;
 using Quanedex.Entities;
 using Xunit;
 using static Backend.Tests.ImportFiles;
@@ -58,5 +60,86 @@ public class ImportTests
         var svnr = Assert.Single(import.Svnr);
         Assert.Equal("65170839J003", svnr.Versicherungsnummer);
         Assert.Equal(DatenHerkunft.Server, svnr.DatenHerkunft);
+    }
+}
+
+public class ImportDatabaseTests : IDisposable
+{
+    private readonly TestDatabase _db = new TestDatabase();
+
+    public void Dispose() => _db.Dispose();
+
+    private T InTransaction<T>(Func<NHibernate.ISession, T> work)
+    {
+        using var session = _db.Database.SessionFactory.OpenSession();
+        using var transaction = session.BeginTransaction();
+        var result = work(session);
+        transaction.Commit();
+        return result;
+    }
+
+    private BerufsgenossenschaftMitgliedsdaten Member(int id, string vorgangsId, int? lfdNr) => new BerufsgenossenschaftMitgliedsdaten
+    {
+        Id = id, VorgangsIdVorlaeufig = vorgangsId, Jahr = 2024, Mitgliedsnummer = "M-100", LfdNr = lfdNr, Status = UVMessageStatus.Requested,
+    };
+
+    [Fact]
+    public void J19_UvMasterDataReply_UpdatesTheMembership_AndKeepsTheReplyAsBlob()
+    {
+        InTransaction(s => s.Save(Member(1, "VG-1", null)));
+        var message = global::Eve.MeldeDaten.Message.Read(Message(Dssd01("VG-1", 2024, "M-100", "7")));
+
+        var imported = InTransaction(s => new UvStammdatenImport(s, message, "EUV0000042").ExecuteImport());
+
+        Assert.True(imported);
+        InTransaction(s =>
+        {
+            var member = s.Get<BerufsgenossenschaftMitgliedsdaten>(1);
+            Assert.Equal(UVMessageStatus.StammdatenVorhanden, member.Status);
+            Assert.Equal("VG-1", member.VorgangsId);
+            Assert.Equal(7, member.LfdNr);
+            var reply = Assert.Single(member.Ruckmeldungen);
+            Assert.Equal("Buero", Assert.Single(reply.Gefahrentarifstellen).Name);
+            var protocol = Assert.Single(s.Query<ProtokollUVMeldung>().ToList());
+            Assert.StartsWith("blob://database/UV/Stammdaten/NoPackage_", protocol.Blobpfad);
+            var blobs = s.CreateSQLQuery("SELECT COUNT(*) FROM BLOBSTORE WHERE CONTAINER = 'UV'").UniqueResult();
+            Assert.Equal(1, Convert.ToInt32(blobs));
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void UvMasterDataReply_WithoutProcessId_PrefersTheMembershipWithItsRunningNumber()
+    {
+        InTransaction(s => { s.Save(Member(1, null, null)); s.Save(Member(2, null, 7)); return 0; });
+        var message = global::Eve.MeldeDaten.Message.Read(Message(Dssd01("UNBEKANNT", 2024, "M-100", "7")));
+
+        InTransaction(s => new UvStammdatenImport(s, message, "EUV0000042").ExecuteImport());
+
+        InTransaction(s =>
+        {
+            Assert.Empty(s.Get<BerufsgenossenschaftMitgliedsdaten>(1).Ruckmeldungen);
+            Assert.Single(s.Get<BerufsgenossenschaftMitgliedsdaten>(2).Ruckmeldungen);
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void UnsupportedReply_IsKeptAsPending_ForTheMandant()
+    {
+        InTransaction(s => s.Save(new Mandant { Id = 3 }));
+        var file = MessageInfo.Create(Message(Dsvv("65170839J003")), "EEEL0000042", EveMeldeDatenVerfahrensKuerzel.EEL);
+
+        var result = InTransaction(s => new global::Eve.Uebertragung.EvePendingResponseHandler(s, EveMeldeDatenVerfahrensKuerzel.EEL)
+            .Process(file, s.Get<Mandant>(3), Array.Empty<EveDatenSendung>()));
+
+        Assert.True(result.Erfolg);
+        InTransaction(s =>
+        {
+            var pending = Assert.Single(s.Query<EvePending>().ToList());
+            Assert.Equal("EEL", pending.Verfahren);
+            Assert.Equal(file.Data, pending.Daten);
+            return 0;
+        });
     }
 }

@@ -1,6 +1,9 @@
 namespace Quanedex.Common.OSTC
 {
-    /// <summary>The sender of OSTC certificates, by its company number.</summary>
+    /// <summary>
+    /// The identity of a sender towards the trust centre and the receiving offices: its
+    /// Betriebsnummer.
+    /// </summary>
     public sealed class SenderId
     {
         private SenderId(string id)
@@ -12,7 +15,7 @@ namespace Quanedex.Common.OSTC
 
         public static SenderId FromId(string id)
         {
-            return new SenderId(id?.Trim());
+            return new SenderId(id);
         }
 
         public override bool Equals(object obj) => obj is SenderId other && other.Id == Id;
