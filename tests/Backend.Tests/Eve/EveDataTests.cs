@@ -15,7 +15,11 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Microsoft.Extensions.DependencyInjection;
+using Quanedex.Common;
+using Quanedex.Common.Database;
 using Quanedex.Entities;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 using Xunit;
 
 namespace Backend.Tests.Eve;
@@ -198,5 +202,36 @@ public class EveDataTests
         using var session = db.Database.SessionFactory.OpenSession();
         foreach (var entity in db.Database.SessionFactory.GetAllClassMetadata().Keys)
             session.CreateCriteria(entity).SetMaxResults(1).List();
+    }
+
+    [Fact]
+    public void J2_SendersSetUp_IsComplete_WithCompanyNumberAndSettings_AndCurrentReceiverCertificates()
+    {
+        using var db = new TestDatabase();
+        DSystem.ServiceProvider = new ServiceCollection()
+            .AddSingleton<IDatabase>(db.Database)
+            .AddSingleton<IReceiverCertificatesStore>(new DefaultReceiverCertificatesStore(db.Database))
+            .BuildServiceProvider();
+        try
+        {
+            using var session = db.Database.SessionFactory.OpenSession();
+            var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = "12345678" };
+
+            Assert.False(new EveInfo(session, absender).IsConfigurationComplete);
+            Assert.True(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+
+            session.Save(new EveSettings());
+            var (certificate, _) = CreateCertificate("CN=AOK Test,OU=98765432,C=DE");
+            session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") });
+            session.Flush();
+
+            Assert.True(new EveInfo(session, absender).IsConfigurationComplete);
+            Assert.False(new EveInfo(session, new AbsenderOnlineversand { Betriebsnummer = " " }).IsConfigurationComplete);
+            Assert.False(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+        }
+        finally
+        {
+            DSystem.ServiceProvider = null;
+        }
     }
 }
