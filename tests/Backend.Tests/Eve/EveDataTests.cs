@@ -149,40 +149,45 @@ public class EveDataTests
         Assert.Equal(certificate.Thumbprint, certificates.SenderCertificate.Thumbprint);
         var encrypted = CryptSv.EncryptMessage(Encoding.ASCII.GetBytes("VOSZ..."), certificate, null);
         Assert.Equal("VOSZ...", Encoding.ASCII.GetString(CryptSv.DecryptMessage(encrypted, certificates.DecryptionCertificates)));
+        session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
+        session.Flush();
+        var loaded = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active, true);
+        Assert.True(loaded.WasFixed);
+        Assert.Null(loaded.CertStoreEntry.CertStoreBlob);
+        Assert.Equal(certificate.Thumbprint, new OstcCertStore(session, absender).GetCertificate(Quanedex.Common.OSTC.SenderId.FromId("12345678")).Thumbprint);
         Assert.Empty(new OstcCertStore(session, new AbsenderOnlineversand { Id = 2, Betriebsnummer = "99" }).GetCertificates(Quanedex.Common.OSTC.SenderId.FromId("99")));
     }
 
     [Fact]
-    public void J4_Transmission_WithMessageFile_IsWrittenAndReadBack()
+    public void J4_Transmission_IsWrittenFromAMessageFile_AndReadBack()
     {
         using var db = new TestDatabase();
         int id;
+        var operationId = Guid.NewGuid();
         using (var session = db.Database.SessionFactory.OpenSession())
         using (var tx = session.BeginTransaction())
         {
             var mandant = new Mandant { Id = 1, Name = "Test" };
             session.Save(mandant);
+            session.Save(new Annahmestelle { Betriebsnummer = "98765432", Name1 = "AOK Test", Email = "aok@example.org" });
             var info = MessageInfo.Create(Encoding.ASCII.GetBytes(DskkMessage), "EDME0000042", EveMeldeDatenVerfahrensKuerzel.DME);
-            var meldeDaten = new EveMeldeDaten { Mandant = mandant, Daten = info.Data, DateiName = info.Dateiname.OriginalName, VerfahrensKuerzel = info.Verfahren, ErstellDatum = info.Erstellungsdatum };
-            var sendung = new EveDatenSendung { MeldeDaten = meldeDaten, Verfahren = UebertragungsVerfahren.Kks.ToEveUebertragungsVerfahren(), VersandStatus = EveVersandStatus.Prepared, OperationId = Guid.NewGuid() };
-            meldeDaten.DatenSendung = sendung;
-            sendung.DatenFehler.Add(new EveDatenFehler { DatenSendung = sendung, DatenSatz = "DSKK", FehlerText = "Fehler" });
-            session.Save(meldeDaten);
-            sendung.ProtocolEntry = sendung.CreateProtocolEntry("SvImport", "Import", null, mandant);
-            session.Save(sendung);
-            session.Save(sendung.ProtocolEntry);
+
+            id = global::Eve.DB.DbOperation.WriteDatenSendung(session, UebertragungsVerfahren.Kks, EveVersandStatus.Prepared, info, mandant, operationId, 0).EveDatenSendungId;
             tx.Commit();
-            id = sendung.EveDatenSendungId;
         }
 
         using (var session = db.Database.SessionFactory.OpenSession())
         {
-            var sendung = session.Get<EveDatenSendung>(id);
+            var sendung = global::Eve.DB.DbOperation.GetDatenSendungById(session, id);
             Assert.Equal(EveUebertragungsVerfahren.EveUvGkvKomServer, sendung.Verfahren);
-            Assert.Equal("Fehler", sendung.DatenFehler.Single().FehlerText);
+            Assert.Equal(operationId, sendung.OperationId);
+            Assert.Equal("000042", sendung.MeldeDaten.DateiNummer);
+            Assert.Equal("AOK Test", sendung.MeldeDaten.EmpfaengerName);
             Assert.Equal("SvImport", sendung.ProtocolEntry.Action);
+            Assert.Equal("aok@example.org", sendung.ProtocolEntry.DestinationEmail);
             var file = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName);
             Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
+            Assert.Null(global::Eve.DB.DbOperation.GetDatenSendungById(session, id + 1000));
         }
     }
 

@@ -60,6 +60,9 @@ namespace Deuev.Pocos
     {
         public string KE { get; set; } = "DBFE";
         public string FE { get; set; }
+
+        /// <summary>An error block reports an error when it carries an error text.</summary>
+        public bool IsError() => !string.IsNullOrWhiteSpace(FE);
     }
 
     /// <summary>Block with the insurance number of the person that a message replaces.</summary>
