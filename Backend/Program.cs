@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 
@@ -58,6 +60,11 @@ public static class Program
             .AddLegacySettings()
             .AddJsonFile(configFile, optional: true, reloadOnChange: false)
             .Build());
+
+        var services = new ServiceCollection();
+        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
+        DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 
     private static string Describe(this ISettingsDatabase database) => database.TryGetFileName(out var file) ? file : "(no file)";

@@ -118,7 +118,7 @@ namespace Eve.Uebertragung.Filters
 				.Split( new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries )
 				.Select( x => x.Trim() )
 				.Where( x => !string.IsNullOrEmpty( x ) )
-				.Select( x => Enum.TryParse<EveMeldeDatenVerfahrensKuerzel>( x, true, out var result ) ? result : default )
+				.Select( x => Enum.TryParse<EveMeldeDatenVerfahrensKuerzel>( x, true, out var result ) ? result : EveMeldeDatenVerfahrensKuerzel.Ohne )
 				.Where( x => x != EveMeldeDatenVerfahrensKuerzel.Ohne )
 				.ToHashSet();
 		}
