@@ -8,7 +8,7 @@ namespace Eve.Uebertragung
     /// <summary>
     /// A transfer failed.
     /// </summary>
-    public class TransferException : Exception
+    public class TransferException : System.Exception
     {
         public TransferException(string message) : base(message)
         {

@@ -3,9 +3,6 @@ using Quanedex.Entities;
 using Eve.Exception;
 using Eve.MeldeDaten;
 using Eve.Uebertragung.ElsterEric;
-using Eve.Uebertragung.Support.Elster;
-using Eve.XCrypt;
-using Eve.XCrypt.Security;
 using NHibernate;
 
 namespace Eve.Uebertragung

@@ -4,22 +4,13 @@ using System.IO;
 using System.Linq;
 
 using Eve.MeldeDaten;
-using Eve.Uebertragung.Utilities;
 
-using ECL = Eve.CL;
-using Eve.XCrypt;
-using Eve.XCrypt.Security;
 using Quanedex.Common.OSTC;
-using Quanedex.Deuev.Xml;
 
-using TransferUtilities = Eve.Uebertragung.ExtraSvMeldung.TransferUtilities;
-using Eve.Uebertragung.Xml.ExtraSvMeldung;
 using Quanedex.Entities;
 using Eve.DB;
-using Eve.DataAccessLayer;
 using NHibernate;
 using NHibernate.Linq;
-using Eve.Uebertragung.Handler;
 using Microsoft.Extensions.DependencyInjection;
 using Eve.Uebertragung.Filters;
 using Quanedex.Common;

@@ -1,16 +1,7 @@
 using System.Linq;
-using Eve.CL;
-using Eve.DataAccessLayer;
 using Eve.Exception;
 using Eve.MeldeDaten;
-using Eve.Uebertragung.Auswertung;
-using Eve.Uebertragung.Com;
-using Eve.Uebertragung.eXTra;
-using Eve.Uebertragung.eXTra.AuslegerCrypt;
-using Eve.Uebertragung.eXTra.ExtraSv;
-using Eve.Uebertragung.OSCI;
 using Eve.Uebertragung.Vb;
-using Eve.Uebertragung.Xml;
 using Eve.Uebertragung.ExtraSvMeldung;
 using Quanedex.Entities;
 using Eve.DB;

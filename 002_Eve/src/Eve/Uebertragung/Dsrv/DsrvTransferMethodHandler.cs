@@ -4,7 +4,6 @@ using System.Linq;
 using Quanedex.Common;
 using Quanedex.Common.OSTC;
 using Quanedex.Entities;
-using Quanedex.Global.Abstractions;
 using Eve.Uebertragung.Dsrv.Messages;
 using Eve.Uebertragung.Extra14;
 using Eve.Uebertragung.ExtraSvMeldung;

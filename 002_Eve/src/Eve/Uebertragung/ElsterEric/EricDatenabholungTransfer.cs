@@ -4,7 +4,6 @@ using System.Xml.Serialization;
 
 using Quanedex.Elster.Eric.Models.Datenabholung.V31;
 
-using EasySec.Crypt;
 
 using NHibernate;
 

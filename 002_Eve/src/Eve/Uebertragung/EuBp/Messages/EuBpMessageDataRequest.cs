@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Quanedex.Entities;
-using Eve.MeldeDaten.EuBp.Tools;
 using Eve.Uebertragung.Extra13;
 using Eve.Uebertragung.ExtraSvMeldung;
 

@@ -5,10 +5,8 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using Quanedex.Common;
-using Quanedex.Common.DInterfaces;
 using Quanedex.Common.OSTC;
 using Quanedex.Entities;
-using Eve.Connect.Mapi;
 using Eve.Crypt;
 using Eve.MeldeDaten.EuBp;
 using Eve.Uebertragung.Extra13;

@@ -1,11 +1,8 @@
 using System;
 using System.Linq;
 using Quanedex.Common;
-using Quanedex.Common.Database;
 using Quanedex.Common.OSTC;
 using Quanedex.Entities;
-using Quanedex.Global.TaskScheduler;
-using Quanedex.Next.LegacyCommunication.Models;
 using Eve.Crypt;
 using Eve.MeldeDaten;
 using Eve.MeldeDaten.Abtractions;
