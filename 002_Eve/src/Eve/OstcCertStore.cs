@@ -3,6 +3,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Eve.Crypt;
 using NHibernate;
+using NHibernate.Linq;
 using Quanedex.Common.OSTC;
 using Quanedex.Entities;
 
@@ -50,6 +51,20 @@ namespace Eve
         public X509Certificate2 GetCertificate(SenderId senderId)
         {
             return GetCertificates(senderId).FirstOrDefault();
+        }
+
+        /// <summary>
+        /// The current certificate of a receiving office from the stored list of the receiving
+        /// offices' certificates (its Betriebsnummer stands in the subject), or null.
+        /// </summary>
+        public X509Certificate2 GetCertificate(ReceiverId receiverId)
+        {
+            var now = System.DateTime.Now;
+            return _session.Query<EveAnnahmeAgv>().ToList()
+                .Select(x => x.GetCert())
+                .Where(x => x.Subject.Contains(receiverId.Bnr) && x.NotBefore <= now && now <= x.NotAfter)
+                .OrderByDescending(x => x.NotBefore)
+                .FirstOrDefault();
         }
 
         private static IEnumerable<X509Certificate2> Open(EveCertStore entry)

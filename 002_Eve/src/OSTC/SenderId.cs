@@ -24,4 +24,29 @@ namespace Quanedex.Common.OSTC
 
         public override string ToString() => Id;
     }
+
+    /// <summary>
+    /// A receiving office (Annahmestelle) by its Betriebsnummer, whose certificate data is
+    /// encrypted for.
+    /// </summary>
+    public sealed class ReceiverId
+    {
+        private ReceiverId(string bnr)
+        {
+            Bnr = bnr;
+        }
+
+        public string Bnr { get; }
+
+        public static ReceiverId FromBnr(string bnr)
+        {
+            return new ReceiverId(bnr?.Trim());
+        }
+
+        public override bool Equals(object obj) => obj is ReceiverId other && other.Bnr == Bnr;
+
+        public override int GetHashCode() => Bnr?.GetHashCode() ?? 0;
+
+        public override string ToString() => Bnr;
+    }
 }

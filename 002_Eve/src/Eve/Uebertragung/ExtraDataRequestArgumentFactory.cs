@@ -34,7 +34,7 @@ namespace Eve.Uebertragung
 					new EXDRArgumentType
 					{
 						property = ExtraPropertyName.SenderID,
-						type = EXXSDPTC13.xsd_string,
+						type = EXXSDPTC13.xs_String,
 						ItemsElementName = new EXItemsChoiceType4_13[1],
 						Items = new object[]
 						{
@@ -52,7 +52,7 @@ namespace Eve.Uebertragung
 				new EXDRArgumentType
 				{
 					property = ExtraPropertyName.Procedure,
-					type = EXXSDPTC13.xsd_string,
+					type = EXXSDPTC13.xs_String,
 					ItemsElementName = new EXItemsChoiceType4_13[1],
 					Items = new object[]
 					{
@@ -81,7 +81,7 @@ namespace Eve.Uebertragung
 				new EXDRArgumentType14
 				{
 					property = ExtraPropertyName.Procedure,
-					type = EXXSDPTC14.xsd_string,
+					type = EXXSDPTC14.xs_String,
 					ItemsElementName = new EXItemsChoiceType4_14[1],
 					Items = new object[]
 					{
@@ -104,7 +104,7 @@ namespace Eve.Uebertragung
 				new EXDRArgumentType15
 				{
 					property = ExtraPropertyName.Procedure,
-					type = EXXSDPTC15.xsd_string,
+					type = EXXSDPTC15.xs_String,
 					ItemsElementName = new EXItemsChoiceType4_15[1],
 					Items = new object[]
 					{

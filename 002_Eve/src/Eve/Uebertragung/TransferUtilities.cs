@@ -7,6 +7,7 @@ using Quanedex.RvBea;
 using Deuev.Pocos;
 using ExtraStandard;
 using ExtraStandard.EuBP;
+using ExtraDataType = ExtraStandard.EuBP.ExtraDataType;
 using ExtraStandard.Extra13;
 using Eve.MeldeDaten;
 using Eve.MeldeDaten.Abtractions;

@@ -166,7 +166,7 @@ namespace Eve.Uebertragung.EuBp
 			}
 			// Safe only after the check above; an empty collection would throw here.
 			Mandant mandant = transmissionInfos.First().Mandant;
-			DataRequestInfo requestInfo = CreateDataRequest().Create(transmissionInfos, debugValues: true);
+			DataRequestInfo requestInfo = CreateDataRequest().Create(transmissionInfos, filterByResponseId: true);
 			DataRequestResult queryResult = Query(requestInfo);
 			queryResult.QueriedTransmissions = transmissions;
 			return ProcessQueryResult(mandant, queryResult).SelectMany((ExtraQueryProcessingResult x) => x.AckRequests).ToList();

@@ -1,7 +1,7 @@
 using Quanedex.Entities;
 using Eve.MeldeDaten;
 
-namespace Eve.Uebertragung.EuBp
+namespace Eve.Uebertragung
 {
 	public class TransmissionInfo
 	{
@@ -11,11 +11,15 @@ namespace Eve.Uebertragung.EuBp
 
 		public Mandant Mandant { get; private set; }
 
+		/// <summary>The name of the receiving office, where the caller knows it.</summary>
+		public string ReceiverName { get; private set; }
+
 		/// <summary>
 		/// Mandant comes from the transmission's MeldeDaten, so MeldeDaten must not be null.
 		/// </summary>
-		public TransmissionInfo(EveDatenSendung transmission, EveFileInfo file)
+		public TransmissionInfo(EveDatenSendung transmission, EveFileInfo file, string receiverName = null)
 		{
+			ReceiverName = receiverName;
 			Transmission = transmission;
 			File = file;
 			Mandant = transmission.MeldeDaten.Mandant;

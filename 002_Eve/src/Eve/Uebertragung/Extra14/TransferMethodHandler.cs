@@ -75,7 +75,7 @@ namespace Eve.Uebertragung.Extra14
 		{
 			var result = base.Transfer(absender, url, request, simulation);
 
-			if (ExtraUtilities.TryDeserializeError(result, out ExtraErrorType error))
+			if (ExtraStandard.Extra14.ExtraUtilities.TryDeserializeError(result, out ExtraErrorType error))
 			{
 				throw new ExtraProtocolException(error.GetFlags().Select(x=>x.AsExtraFlag()).ToList());
 			}
@@ -343,7 +343,7 @@ namespace Eve.Uebertragung.Extra14
 					//Protocol entry
 					if (transmission.ProtocolEntry == null)
 					{
-						transmission.ProtocolEntry = transmission.CreateProtocolEntry("Send", transmission.GetSendMessageType(), (Annahmestelle)null, ackRequest.Mandant);
+						transmission.ProtocolEntry = transmission.CreateProtocolEntry("Send", transmission.GetFixedSendMessageType(), (Annahmestelle)null, ackRequest.Mandant);
 						transmission.ProtocolEntry.DestinationEmail = "Kom-Server";
 					}
 

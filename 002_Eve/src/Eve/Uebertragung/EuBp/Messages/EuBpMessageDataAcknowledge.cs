@@ -77,7 +77,7 @@ namespace Eve.Uebertragung.EuBp.Messages
                         TimeStamp = DateTime.Now,
                         TimeStampSpecified = true,
                         Procedure = ExtraStandard.EuBP.ExtraTransportProcedure.EuBP,
-                        DataType = ExtraDataType.ConfirmationOfReceipt,
+                        DataType = ExtraStandard.ExtraDataType.ConfirmationOfReceipt,
                         Scenario = ExtraScenario.RequestWithAcknowledgement
                     }
                 },
@@ -108,7 +108,7 @@ namespace Eve.Uebertragung.EuBp.Messages
                 PropertySet = new PropertySetType
                 {
                     name = ExtraPropertySetName.ResponseID,
-                    type = XSDPrefixedTypeCodes1.STRING,
+                    type = XSDPrefixedTypeCodes1.xs_String,
                     Value = (from x in (from x in ackRequests
                                         select x.TrackingId).Distinct()
                              select new ExtraStandard.Extra13.ValueType

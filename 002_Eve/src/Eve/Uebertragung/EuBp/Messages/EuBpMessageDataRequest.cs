@@ -34,7 +34,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 		{
 			return new TransportRequestType
 			{
-				version = SupportedVersionsType.Item30,
+				version = SupportedVersionsType.Item13,
 				profile = EuBpConstants.Profile,
 
 				TransportHeader = new TransportRequestHeaderType
@@ -136,7 +136,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 					arguments.Add(new DataRequestArgumentType
 								  {
 									  property = ExtraPropertyName.ResponseID,
-									  type     = XSDPrefixedTypeCodes1.XsdInteger,
+									  type     = XSDPrefixedTypeCodes1.xs_Integer,
 									  @event   = EventNamesType.GreaterThan,
 									  ItemsElementName = new[]
 													   {
@@ -162,7 +162,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 					arguments.Add(new DataRequestArgumentType
 								  {
 									  property = ExtraPropertyName.ResponseID,
-									  type     = XSDPrefixedTypeCodes1.XsdInteger,
+									  type     = XSDPrefixedTypeCodes1.xs_Integer,
 									  @event   = EventNamesType.GreaterThan,
 									  ItemsElementName = new[]
 													   {
@@ -179,7 +179,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 								 );
 				}
 
-				var            request = new DataRequestType { version = DataRequestTypeVersion.Item20, Query = arguments.ToArray(), };
+				var            request = new DataRequestType { version = DataRequestTypeVersion.Item2, Query = arguments.ToArray(), };
 				DataRequestType query   = request;
 
 				results.Add(query);

@@ -210,7 +210,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 
 			var transport = new TransportRequestType
 							{
-								version = SupportedVersionsType.Item30,
+								version = SupportedVersionsType.Item13,
 								profile = EuBpConstants.Profile,
 
 								TransportHeader = new TransportRequestHeaderType
