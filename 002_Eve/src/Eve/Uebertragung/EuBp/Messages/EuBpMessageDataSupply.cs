@@ -5,10 +5,8 @@ using System.Xml;
 using System.Xml.Serialization;
 
 using Quanedex.Common;
-using Quanedex.Common.DInterfaces;
 using Quanedex.Common.OSTC;
 using Quanedex.Entities;
-using Eve.Connect.Mapi;
 using Eve.Crypt;
 using Eve.MeldeDaten.EuBp;
 using Eve.Uebertragung.Extra13;
@@ -212,7 +210,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 
 			var transport = new TransportRequestType
 							{
-								version = SupportedVersionsType.Item30,
+								version = SupportedVersionsType.Item13,
 								profile = EuBpConstants.Profile,
 
 								TransportHeader = new TransportRequestHeaderType
