@@ -9,14 +9,24 @@ internal static class ImportFiles
     public static string Line(string ke, string vernr, string rest, string sender = "66667777", string receiver = "12345678") =>
         ke + "DEUEV" + sender.PadRight(15) + receiver.PadRight(15) + vernr + "20240315120000000000" + "00" + rest;
 
-    public static byte[] Message(params string[] records)
+    public static byte[] Message(params string[] records) => MessageFrom("66667777", records);
+
+    public static byte[] MessageFrom(string sender, params string[] records)
     {
         var lines = new string[records.Length + 2];
-        lines[0] = Line("VOSZ", "01", "0000042" + "Rentenversicherung".PadRight(30));
+        lines[0] = Line("VOSZ", "01", "0000042" + "Rentenversicherung".PadRight(30), sender);
         records.CopyTo(lines, 1);
         lines[lines.Length - 1] = Line("NCSZ", "01", "0000042" + records.Length.ToString("D9"));
         return Encoding.ASCII.GetBytes(string.Join("\r\n", lines) + "\r\n");
     }
+
+    /// <summary>A message file the employer 12345678 sent to 66667777, with file number 42.</summary>
+    public static byte[] Sent() => Encoding.ASCII.GetBytes(
+        Line("VOSZ", "01", "0000042" + "Muster GmbH".PadRight(30), "12345678", "66667777") + "\r\n"
+        + Line("NCSZ", "01", "0000042" + "000000000", "12345678", "66667777") + "\r\n");
+
+    public static string Dsme04(string vsnr, string fehler) =>
+        Line("DSME", "04", vsnr + "10" + "".PadRight(20) + "NNN" + "DBFE" + fehler.PadRight(60));
 
     public static string Dsvv(string vsnr) => Line("DSVV", "01", vsnr);
 

@@ -125,20 +125,24 @@ public class ImportDatabaseTests : IDisposable
     }
 
     [Fact]
-    public void UnsupportedReply_IsKeptAsPending_ForTheMandant()
+    public void EelReply_IsKeptAsPending_ThenTakenOverIntoTheProtocol()
     {
         InTransaction(s => s.Save(new Mandant { Id = 3 }));
-        var file = MessageInfo.Create(Message(Dsvv("65170839J003")), "EEEL0000042", EveMeldeDatenVerfahrensKuerzel.EEL);
+        var file = MessageInfo.Create(Message(Dsme04("65170839J003", "DSME001 Fehler")), "EEEL0000042", EveMeldeDatenVerfahrensKuerzel.EEL);
 
         var result = InTransaction(s => new global::Eve.Uebertragung.EvePendingResponseHandler(s, EveMeldeDatenVerfahrensKuerzel.EEL)
             .Process(file, s.Get<Mandant>(3), Array.Empty<EveDatenSendung>()));
+        InTransaction(s => Assert.Single(s.Query<EvePending>().ToList()).Verfahren);
+        var taken = InTransaction(s => new global::Eve.MeldeDaten.Import.ImportEel(s, s.Get<Mandant>(3)).Import());
 
         Assert.True(result.Erfolg);
+        Assert.Equal(1, taken);
         InTransaction(s =>
         {
-            var pending = Assert.Single(s.Query<EvePending>().ToList());
-            Assert.Equal("EEL", pending.Verfahren);
-            Assert.Equal(file.Data, pending.Daten);
+            Assert.Empty(s.Query<EvePending>().ToList());
+            var protocol = Assert.Single(s.Query<EveMessageProtocol>().ToList());
+            Assert.Equal("EEEL0000042", protocol.FileName);
+            Assert.True(protocol.IsError);
             return 0;
         });
     }
@@ -170,6 +174,35 @@ public class ImportDatabaseTests : IDisposable
         InTransaction(s =>
         {
             Assert.Equal(new[] { 1, 2 }, s.Query<FirmaRueckmeldung>().Select(x => x.Firma.Id).ToList().OrderBy(x => x));
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void DeuevReply_WithErrors_MarksTheTransmissionItAnswers()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 5 };
+            s.Save(mandant);
+            var meldeDaten = new EveMeldeDaten { Mandant = mandant, Daten = Sent(), DateiName = "EDEUEV0000042", EmpfaengerBN = "66667777", ErstellDatum = DateTime.Now };
+            s.Save(meldeDaten);
+            s.Save(new EveDatenSendung { MeldeDaten = meldeDaten, VersandStatus = EveVersandStatus.Versendet });
+            return 0;
+        });
+        var reply = MessageInfo.Create(Message(Dsme04("65170839J003", "DSME001 Fehler")), "EDEUEV0000043", EveMeldeDatenVerfahrensKuerzel.DEUEV);
+        var other = MessageInfo.Create(MessageFrom("99999999", Dsme04("65170839J003", "")), "EDEUEV0000044", EveMeldeDatenVerfahrensKuerzel.DEUEV);
+
+        var results = InTransaction(s => new global::Eve.Uebertragung.MessageResponseHandler(s, Array.Empty<System.Security.Cryptography.X509Certificates.X509Certificate2>())
+            .Process(s.Get<Mandant>(5), new[] { reply, other }).QueryProcessingResults.ToList());
+
+        Assert.Single(Assert.Single(results).Transfers);
+        InTransaction(s =>
+        {
+            var sendung = s.Query<EveDatenSendung>().Single();
+            Assert.Equal(EveVersandStatus.ResponseWithWarnings, sendung.VersandStatus);
+            Assert.True(sendung.ProtocolEntry.IsError);
+            Assert.Equal("DSME001 Fehler", sendung.ProtocolEntry.Response);
             return 0;
         });
     }
