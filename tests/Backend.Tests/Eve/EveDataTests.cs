@@ -61,6 +61,33 @@ public class EveDataTests
     }
 
     [Fact]
+    public void EuBpReply_IsReadWithItsKind_Errors_AndCorrections()
+    {
+        string EuBp(string ke, string vf, string rest) =>
+            ke + vf.PadRight(5) + "66667777".PadRight(15) + "12345678".PadRight(15) + "01" + "20240315120000000000" + "00" + rest;
+        var text = string.Join("\r\n",
+            EuBp("VOSZ", "EUBPS", "0000007" + "DRV".PadRight(30) + "DBFE" + "NCSZH10 ok".PadRight(60)),
+            EuBp("DSST", "EUBPS", "4711".PadRight(20) + "S02" + "Prüfung abgeschlossen".PadRight(200)),
+            EuBp("DSKR", "EUBPS", "11111111".PadRight(15) + "P-17".PadRight(20) + "12150380M001"),
+            EuBp("DSUM", "EUBPS", "815".PadRight(20)),
+            EuBp("DSGM", "EUBPS", "1111" + "87654321".PadRight(15) + "000000123.45" + "".PadRight(12) + "20230101" + "20231231" + "DBFE" + "DSGM001 Zeitraum".PadRight(60)),
+            EuBp("NCSZ", "EUBPS", "0000007" + "000000005"));
+
+        var file = Assert.IsType<global::Eve.MeldeDaten.EuBp.EuBpPayloadInfo>(EveFileInfo.FromBytes(Encoding.GetEncoding(28591).GetBytes(text), "EEAL0000007"));
+
+        Assert.Equal(global::Eve.MeldeDaten.EuBp.EuBpPayloadType.Statusmeldung, file.EuBpType);
+        Assert.Equal("4711", file.Statusmeldung.AktenzeichenAbsender);
+        Assert.Equal("DSGM001 Zeitraum", Assert.Single(file.Fehler).FE);
+        var korrektur = Assert.Single(file.Korrekturen);
+        Assert.Equal("P-17", korrektur.Korrektur.Personalnummer);
+        Assert.Equal("815", Assert.Single(korrektur.Ursprungsmeldung.Ursprungsmeldungen).DatensatzId);
+        var rueck = Assert.Single(korrektur.Korrektur.Rueckmeldungen);
+        Assert.Equal(123.45m, rueck.EntgeltdifferenzGsv);
+        Assert.Null(rueck.EntgeltdifferenzRentenberechnung);
+        Assert.Equal(new DateTime(2023, 12, 31), rueck.ZeitraumEnde);
+    }
+
+    [Fact]
     public void MessageFile_WithUnknownRecord_IsRefused()
     {
         Assert.Throws<FormatException>(() => Message.Read(Line("XXXX", "01", "")));

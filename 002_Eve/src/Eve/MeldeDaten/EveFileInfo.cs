@@ -47,14 +47,20 @@ namespace Eve.MeldeDaten
 
         /// <summary>
         /// Reads a file. The procedure comes from the file name; DEÜV files (starting with their lead
-        /// record VOSZ) become a <see cref="MessageInfo"/>, anything else an <see cref="ArbitraryFileInfo"/>.
+        /// record VOSZ) become a <see cref="MessageInfo"/>, or a <see cref="EuBp.EuBpPayloadInfo"/> when
+        /// the lead record names a euBP procedure; anything else becomes an <see cref="ArbitraryFileInfo"/>.
         /// </summary>
         public static EveFileInfo FromBytes(byte[] data, string name)
         {
             var fileName = CreateName(name, EveMeldeDatenVerfahrensKuerzel.Unbekannt);
             var text = EveConvert.GetStringFromByteArray(data);
             if (text.StartsWith("VOSZ", StringComparison.Ordinal))
+            {
+                var message = Message.Read(text);
+                if (EuBp.EuBpPayloadInfo.GetPayloadType(message.Vorlaufsaetze[0].VF) != null)
+                    return new EuBp.EuBpPayloadInfo(message, fileName, data, fileName.MethodEnum);
                 return MessageInfo.Create(data, name, fileName.MethodEnum);
+            }
 
             var payloadType = text.TrimStart().StartsWith("<", StringComparison.Ordinal)
                 ? FilePayloadType.XmlBased

@@ -55,6 +55,11 @@ namespace Eve.MeldeDaten
         public List<DEUEV_DSVV02> DEUEV_DSVVV02 { get; } = new List<DEUEV_DSVV02>();
         public List<DSSD01> DSSD01 { get; } = new List<DSSD01>();
         public List<DSSD02> DSSD02 { get; } = new List<DSSD02>();
+        public List<DSBD> DSBD { get; } = new List<DSBD>();
+        public List<DSST> DSST { get; } = new List<DSST>();
+        public List<DSKR> DSKR { get; } = new List<DSKR>();
+        public List<DSUM> DSUM { get; } = new List<DSUM>();
+        public List<DSGM> DSGM { get; } = new List<DSGM>();
 
         /// <summary>The DBBM blocks of all DSME records.</summary>
         public List<DBBM> DBBM { get; } = new List<DBBM>();
@@ -165,6 +170,8 @@ namespace Eve.MeldeDaten
             var target = underlying ?? type;
             if (target == typeof(int))
                 return int.Parse(value.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture);
+            if (target == typeof(decimal))
+                return decimal.Parse(value.Trim(), NumberStyles.Number, CultureInfo.InvariantCulture);
             if (target == typeof(LocalDate))
                 return LocalDatePattern.CreateWithInvariantCulture(format ?? "yyyyMMdd").Parse(value.Trim()).Value;
             if (target == typeof(DateTime))
