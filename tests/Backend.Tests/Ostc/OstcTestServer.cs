@@ -32,6 +32,12 @@ internal sealed class OstcTestServer : IDisposable
     /// <param name="holding">whether the stand-in holds first applications "in Bearbeitung"</param>
     public OstcTestServer(bool holding = false)
     {
+        PointAt(holding);
+    }
+
+    /// <summary>Points the settings in use at the stand-in.</summary>
+    public static void PointAt(bool holding)
+    {
         OstcConfig.ProductionUri = OstcConfig.TestUri = (holding ? Holding : Issuing).Value.Prefix;
     }
 

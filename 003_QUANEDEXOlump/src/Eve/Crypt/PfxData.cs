@@ -17,7 +17,12 @@ namespace Eve.Crypt
         public static IEnumerable<RSACryptoServiceProvider> CreateRsaParams(byte[] pemKey, SecureString password)
         {
             foreach (var key in ReadPrivateKeys(pemKey, password))
-                yield return (RSACryptoServiceProvider)DotNetUtilities.ToRSA((RsaPrivateCrtKeyParameters)key);
+            {
+                // A provider without a named key container: the key is not persisted.
+                var rsa = new RSACryptoServiceProvider();
+                rsa.ImportParameters(DotNetUtilities.ToRSAParameters((RsaPrivateCrtKeyParameters)key));
+                yield return rsa;
+            }
         }
 
         internal static IEnumerable<AsymmetricKeyParameter> ReadPrivateKeys(byte[] pemKey, SecureString password)
