@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Eve.EveServices;
 using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -7,6 +8,9 @@ using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.Global;
+using Quanedex.Oluemp.KomServer;
+using Quanedex.Oluemp.KomServer.Extra14.Gkv;
 
 namespace Backend;
 
@@ -105,6 +109,10 @@ public static class Program
             .AddDatabase();
         services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
         services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
+        services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
+        services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
+        services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
+        services.AddSingleton<GkvKomServer>();
         DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 

@@ -388,8 +388,6 @@ namespace ExtraServer
 				if (entry[3] == "1" || long.Parse(entry[0]) < filter.MinResponseId)
 					continue;
 
-				var cms = new EnvelopedCms(new ContentInfo(File.ReadAllBytes(file)));
-				cms.Encrypt(new CmsRecipient(cert));
 				result.Add(new Reply
 				{
 					ResponseId = entry[0],
@@ -397,7 +395,8 @@ namespace ExtraServer
 					Procedure = parts[0],
 					Name = Path.GetFileName(file),
 					Created = File.GetLastWriteTime(file),
-					Data = cms.Encode(),
+					// Standard CMS (the content itself is encrypted, not wrapped in an OCTET STRING as EnvelopedCms does under Mono).
+					Data = Eve.Crypt.CryptSv.EncryptMessage(File.ReadAllBytes(file), cert, null),
 				});
 			}
 			WriteServed(served);

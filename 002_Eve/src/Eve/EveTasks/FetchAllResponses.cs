@@ -8,7 +8,6 @@ using Quanedex.Entities;
 using Quanedex.LicenseInformation;
 using Quanedex.Oluemp.KomServer;
 using Quanedex.Oluemp.KomServer.Extra14.Gkv;
-using Quanedex.Oluemp.KomServer.Extra14.Svern;
 using Eve.DB;
 using Eve.MeldeDaten;
 using Eve.Uebertragung.Filters;
@@ -61,7 +60,7 @@ namespace Eve.EveTasks
 				{
 					using (var session = EveMain.SessionFactory.OpenSession())
 					{
-						var recipients = session.Query<Annahmestelle>().Where(x => x.EmailVersand.Contains("evpt@itsg.de"));
+						var recipients = session.Query<Annahmestelle>().Where(x => x.Email.Contains("evpt@itsg.de"));
 
 
 						foreach (var recipient in recipients)

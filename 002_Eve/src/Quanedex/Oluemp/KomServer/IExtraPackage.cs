@@ -1,3 +1,6 @@
+using System.Collections.Generic;
+using ExtraStandard;
+
 namespace Quanedex.Oluemp.KomServer
 {
     /// <summary>A reply package fetched from the GKV communication server.</summary>
@@ -11,5 +14,11 @@ namespace Quanedex.Oluemp.KomServer
 
         /// <summary>The name of the reply's data (its file name).</summary>
         string DataName { get; }
+
+        /// <summary>The flags the server gave for this reply.</summary>
+        IReadOnlyCollection<ExtraFlag> Flags { get; }
+
+        /// <summary>The reply's data as text, decrypted; null when the package carries none.</summary>
+        string GetResponseData();
     }
 }
