@@ -11,6 +11,7 @@ using Quanedex.Common.Logging;
 using Quanedex.Global;
 using Quanedex.Oluemp.KomServer;
 using Quanedex.Oluemp.KomServer.Extra14.Gkv;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace Backend;
 
@@ -93,7 +94,8 @@ public static class Program
     /// Sets up what the program's classes expect before any job runs: the defaults of the settings
     /// for the environment from the command line (/environment:Test), and the configuration: the
     /// global and the user's settings store over these defaults, overlaid by the file config.json;
-    /// NHibernate's logging through NLog, and the services (the database) in DSystem.ServiceProvider.
+    /// NHibernate's logging through NLog, and the services (the database, the certificate services) in
+    /// DSystem.ServiceProvider.
     /// </summary>
     public static void SetUp(string[] args, string configFile)
     {
@@ -106,7 +108,8 @@ public static class Program
 
         NHibernateLogger.SetLoggersFactory(new NLogFactory());
         var services = new ServiceCollection()
-            .AddDatabase();
+            .AddDatabase()
+            .AddSocialInsuranceCertificates();
         services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
         services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
         services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();

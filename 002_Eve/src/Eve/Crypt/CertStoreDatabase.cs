@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using NHibernate;
 using NHibernate.Linq;
@@ -15,7 +16,7 @@ namespace Eve.Crypt
     /// The certificates of the senders (table EVECERTSTORE): a PKCS#12 container per entry, its
     /// password kept encrypted for the current user.
     /// </summary>
-    public static class CertStoreDatabase
+    public static partial class CertStoreDatabase
     {
         private static readonly byte[] PasswordEntropy = Encoding.UTF8.GetBytes("EveCertStore");
 
@@ -54,6 +55,16 @@ namespace Eve.Crypt
             return LoadCerts(session, absender, type)
                 .Select(x => x.CertStoreEntry)
                 .FirstOrDefault(x => x.Status == status);
+        }
+
+        /// <summary>As <see cref="LoadCert(ISession, AbsenderOnlineversand, CertStoreEntryType, EveCertStoreStatus)"/>, in a session of its own.</summary>
+        [Obsolete("Use the overload with a session.")]
+        public static EveCertStore LoadCert(AbsenderOnlineversand absender, CertStoreEntryType type, EveCertStoreStatus status)
+        {
+            using (var session = Quanedex.Common.DbUtil.DatabaseHelper.SessionFactory.OpenSession())
+            {
+                return LoadCert(session, absender, type, status);
+            }
         }
 
         public static string EncryptPassword(SecureString password)
