@@ -20,8 +20,8 @@ internal static class ImportFiles
 
     public static string Dsvv(string vsnr) => Line("DSVV", "01", vsnr);
 
-    public static string Dsra01(string vsnr, string personalnummer, string bbnrAg, string nachname, string vorname) =>
-        Line("DSRA", "01", vsnr + personalnummer.PadRight(20) + bbnrAg.PadRight(15) + "".PadRight(20) + "J"
+    public static string Dsra01(string vsnr, string personalnummer, string bbnrAg, string nachname, string vorname, string dsid = "") =>
+        Line("DSRA", "01", vsnr + personalnummer.PadRight(20) + bbnrAg.PadRight(15) + dsid.PadRight(20) + "J"
                            + "DBNA" + nachname.PadRight(30) + vorname.PadRight(30));
 
     /// <summary>A UV master-data reply (DSSD01) with one hazard tariff entry (DBGT).</summary>

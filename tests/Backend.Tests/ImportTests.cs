@@ -142,4 +142,35 @@ public class ImportDatabaseTests : IDisposable
             return 0;
         });
     }
+
+    [Fact]
+    public void AagReply_IsAssignedThroughTheCompanyMessage_OrTheEmployerNumber()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 4 };
+            s.Save(mandant);
+            var a = new Firma { Id = 1, Mandant = mandant, Betriebsnummer = "11111111" };
+            s.Save(a);
+            s.Save(new Firma { Id = 2, Mandant = mandant, Betriebsnummer = "22222222" });
+            s.Save(new FirmaMeldungGKV { Id = "M-1", Firma = a });
+            return 0;
+        });
+        var file = MessageInfo.Create(Message(Dsra01("65170839J003", "P-1", "99999999", "Muster", "Max", "M-1"),
+            Dsra01("65170839J003", "P-2", "22222222", "Muster", "Erika", "")), "EAAG0000042", EveMeldeDatenVerfahrensKuerzel.AAG);
+
+        var result = InTransaction(s => new global::Eve.MeldeDaten.Import.ImportAag201601(s, s.Get<Mandant>(4))
+            .Import(file, s.Query<Firma>().ToList()));
+        var unassigned = InTransaction(s => new global::Eve.MeldeDaten.Import.ImportAag201601(s, s.Get<Mandant>(4))
+            .Import(MessageInfo.Create(Message(Dsra01("65170839J003", "P-3", "33333333", "Muster", "Max", "")), "EAAG0000043", EveMeldeDatenVerfahrensKuerzel.AAG), s.Query<Firma>().ToList()));
+
+        Assert.Equal(global::Eve.MeldeDaten.Import.ImportStatus.Ok, result.Status);
+        Assert.Equal("M-1", Assert.Single(result.MessageElements).Id);
+        Assert.Equal(global::Eve.MeldeDaten.Import.ImportStatus.Error, unassigned.Status);
+        InTransaction(s =>
+        {
+            Assert.Equal(new[] { 1, 2 }, s.Query<FirmaRueckmeldung>().Select(x => x.Firma.Id).ToList().OrderBy(x => x));
+            return 0;
+        });
+    }
 }

@@ -1544,7 +1544,7 @@ namespace Eve
 
             var handler = new EvePendingResponseHandler(session, EveMeldeDatenVerfahrensKuerzel.EEL);
 
-            var result = handler.Process(messageInfo, mandant);
+            var result = handler.Process(messageInfo, mandant, Array.Empty<EveDatenSendung>());
             if (result.Fehlermeldungen != null)
             {
                 foreach (var error in result.Fehlermeldungen)
