@@ -9,6 +9,7 @@ using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
 using Eve.MeldeDaten;
+using Eve.Uebertragung;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -101,6 +102,25 @@ public class FetchAllResponsesTests
         Assert.Equal(UVMessageStatus.StammdatenVorhanden, mitglied.Status);
         Assert.Equal("0401", Assert.Single(Assert.Single(mitglied.Ruckmeldungen).Gefahrentarifstellen).Nummer.Trim());
         Assert.Empty(komServer.QueryAsync(absender, new GkvQueryItem(EveMeldeDatenVerfahrensKuerzel.GkvUvsVanilla, null), certificates, false, CancellationToken.None).Result.Packages);
+    }
+
+    [Fact]
+    public void GkvKomServer_ServerErrors_ComeBackAsErrorFlagsOnQueryAndAsProtocolErrorOnAcknowledge()
+    {
+        var (uri, _) = Server.Value;
+        using var settings = new Backend.Tests.Settings.SettingsFolders();
+        settings.SetUp();
+        DConfiguration.SetAppValue("Oluemp/Extra", "UriQueryResponse", uri.ToString());
+        DConfiguration.SetAppValue("Oluemp/Extra", "UriAcknowledge", uri.ToString());
+        var unregistered = new AbsenderOnlineversand { Betriebsnummer = "00000000", Name1 = "Unbekannt" };
+        var komServer = new GkvKomServer();
+
+        var response = komServer.QueryAsync(unregistered, new GkvQueryItem(EveMeldeDatenVerfahrensKuerzel.GkvUvuVanilla, null), null, false, CancellationToken.None).Result;
+
+        Assert.Empty(response.Packages);
+        Assert.Equal("E010", Assert.Single(response.Flags, x => x.Weight == ExtraStandard.ExtraFlagWeight.Error).Code);
+        var ex = Assert.Throws<AggregateException>(() => komServer.AcknowledgeAsync(unregistered, new[] { "1" }, CancellationToken.None).Wait());
+        Assert.Equal("E010", Assert.Single(Assert.IsType<ExtraProtocolException>(ex.InnerException).Flags).Code);
     }
 
     private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
