@@ -39,8 +39,13 @@ internal static class ImportFiles
         Line("DSSD", "01", vorgangsId.PadRight(20) + jahr.ToString("D4") + mitgliedsnummer.PadRight(20) + lfdNr.PadLeft(3) + "Lohnsumme".PadRight(20)
                            + "20240101" + "20241231" + "DBGT" + "0815".PadRight(10) + "Buero".PadRight(50) + "87654321".PadRight(15) + "20240101" + "        ");
 
-    public static byte[] RvBea(string verfahrensmerkmal, string datum) => Encoding.UTF8.GetBytes(
+    /// <summary>An rvBEA reply from 66667777 to 12345678 with file sequence number 42 and the given content blocks.</summary>
+    public static byte[] RvBea(string verfahrensmerkmal, string datum, string fachdaten = "") => Encoding.UTF8.GetBytes(
         "<Rueckmeldung xmlns=\"urn:test:rvbea\"><Kommunikationsdaten><Name_Dateiersteller>DRV</Name_Dateiersteller></Kommunikationsdaten>" +
         $"<Vorlaufsatz><Verfahrensmerkmal>{verfahrensmerkmal}</Verfahrensmerkmal><Absendernummer>66667777</Absendernummer>" +
-        $"<Empfaengernummer>12345678</Empfaengernummer><Datum_Erstellung>{datum}</Datum_Erstellung><Dateifolgenummer>000042</Dateifolgenummer></Vorlaufsatz></Rueckmeldung>");
+        $"<Empfaengernummer>12345678</Empfaengernummer><Datum_Erstellung>{datum}</Datum_Erstellung><Dateifolgenummer>000042</Dateifolgenummer></Vorlaufsatz>{fachdaten}</Rueckmeldung>");
+
+    public static string A1Bewilligung(int a1Id, string pdf) =>
+        $"<A1_Bewilligung><Angaben_Arbeitgeber><Datensatz_ID_Ursprungsmeldung>{a1Id}</Datensatz_ID_Ursprungsmeldung></Angaben_Arbeitgeber>" +
+        $"<Bescheinigung_PDF_V2>{System.Convert.ToBase64String(Encoding.ASCII.GetBytes(pdf))}</Bescheinigung_PDF_V2><Hinweistext>Gilt 2024</Hinweistext></A1_Bewilligung>";
 }

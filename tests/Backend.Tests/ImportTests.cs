@@ -206,4 +206,68 @@ public class ImportDatabaseTests : IDisposable
             return 0;
         });
     }
+
+    [Fact]
+    public void A1Reply_ApprovesTheApplication_AndAnswersItsTransmission()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 6 };
+            s.Save(mandant);
+            s.Save(new MeldungA1 { Id = 17 });
+            var meldeDaten = new EveMeldeDaten { Mandant = mandant, DateiName = "EA1S0000042", DateiNummer = "000042", EmpfaengerBN = "66667777",
+                VerfahrensKuerzel = EveMeldeDatenVerfahrensKuerzel.BEA_A1_Obj1, ErstellDatum = DateTime.Now };
+            s.Save(meldeDaten);
+            s.Save(new EveDatenSendung { MeldeDaten = meldeDaten, VersandStatus = EveVersandStatus.InBearbeitung });
+            return 0;
+        });
+        MessageFileName.TryParse("EA1S0000042.xml", out var name);
+        var reply = new XmlPayloadInfo(name, RvBea("A1S", "2024-03-15T12:00:00", A1Bewilligung(17, "%PDF-A1") + "<Verarbeitungsergebnis/>"), EveMeldeDatenVerfahrensKuerzel.A1S);
+
+        var result = InTransaction(s => new global::Eve.Uebertragung.A1ResponseHandler(s).ProcessA1Response(reply, s.Get<Mandant>(6)));
+
+        Assert.True(result.Erfolg);
+        InTransaction(s =>
+        {
+            var a1 = s.Get<MeldungA1>(17);
+            Assert.Equal(1, a1.Status);
+            Assert.Equal("%PDF-A1", Encoding.ASCII.GetString(a1.Data));
+            Assert.Equal(EveVersandStatus.Response, s.Query<EveDatenSendung>().Single().VersandStatus);
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void EauReply_FileError_IsWrittenToTheTransmissionItAnswers_AndARequestContainerIsRefused()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 7 };
+            s.Save(mandant);
+            var meldeDaten = new EveMeldeDaten { Mandant = mandant, DateiName = "EEAU0000042", DateiNummer = "000042",
+                VerfahrensKuerzel = EveMeldeDatenVerfahrensKuerzel.Eau, ErstellDatum = new DateTime(2024, 3, 1) };
+            s.Save(meldeDaten);
+            s.Save(new EveDatenSendung { MeldeDaten = meldeDaten, VersandStatus = EveVersandStatus.InBearbeitung });
+            return 0;
+        });
+        MessageFileName.TryParse("EEAR0000050.xml", out var name);
+        string Eau(string root) => $"<{root} version=\"2025.1\"><Absendernummer>11111111</Absendernummer><Empfaengernummer>12345678</Empfaengernummer>" +
+                                   "<Datum_Erstellung>2024-03-15</Datum_Erstellung><Dateifehler><Dateifolgenummer_Original>000042</Dateifolgenummer_Original>" +
+                                   $"<Fehlernummer>E01</Fehlernummer><Fehlertext>Datei leer</Fehlertext></Dateifehler></{root}>";
+
+        var result = InTransaction(s => new global::Eve.Uebertragung.EauResponseHandler(s)
+            .ProcessEau(new XmlPayloadInfo(name, Encoding.UTF8.GetBytes(Eau("SVTOAG_V")), EveMeldeDatenVerfahrensKuerzel.EAR), s.Get<Mandant>(7)));
+        var request = InTransaction(s => new global::Eve.Uebertragung.EauResponseHandler(s)
+            .ProcessEau(new XmlPayloadInfo(name, Encoding.UTF8.GetBytes(Eau("AGTOS_V")), EveMeldeDatenVerfahrensKuerzel.EAR), s.Get<Mandant>(7)));
+
+        Assert.True(result.Erfolg);
+        Assert.False(request.Erfolg);
+        InTransaction(s =>
+        {
+            var sendung = s.Query<EveDatenSendung>().Single();
+            Assert.Equal(EveVersandStatus.Verarbeitet, sendung.VersandStatus);
+            Assert.Equal("Dateifehler E01: Datei leer", sendung.ProtocolEntry.Response);
+            return 0;
+        });
+    }
 }

@@ -31,7 +31,7 @@ namespace Eve.Uebertragung
                 !VersionHandlerFactories.TryGetValue(info.Jahresversion, out Func<ISession, Mandant, PayloadInfo, EauVersionHandler> handlerFactory))
                 return ResponseHandlerBase.Result.Error("Der Typ der Rückmeldung kann von dieser Programmversion nicht verarbeitet werden.");
 
-            if (info.ContainerType != ContainerType.AGTOS_V)
+            if (info.ContainerType == ContainerType.AGTOS_V)
                 return ResponseHandlerBase.Result.Error("Erhalt von unerwartetem AGTOSV-Datensatz.");
 
             // A new handler is built for every file, bound to this session, tenant and payload

@@ -388,7 +388,7 @@ namespace Eve.Uebertragung
                 QueryBlobId = query,
                 IsAckRequired = true,
                 Acknowledgements = new HashSet<EveServerAcknowledgement>(EveServerCommunicationComparer<EveServerAcknowledgement>.Default),
-                Success = hasError,
+                Success = !hasError,
                 ErrorMessage = errorMessageBuilder.ToString(),
                 Mandant = _mandant,
                 MessageType = EveMeldeDatenVerfahrensKuerzel.EuBP,

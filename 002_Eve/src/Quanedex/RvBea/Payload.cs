@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml;
@@ -24,6 +25,8 @@ namespace Quanedex.RvBea
             info = new PayloadInfo(verfahrensmerkmal);
             return true;
         }
+
+        public static IRvBeaFactory GetFactory(PayloadInfo info) => info.GetFactory();
     }
 
     public class PayloadInfo
@@ -43,12 +46,14 @@ namespace Quanedex.RvBea
         IRvBea FromXml(byte[] data);
     }
 
-    /// <summary>An rvBEA file: its lead record and the data of its sender.</summary>
+    /// <summary>An rvBEA file: its lead record, the data of its sender and its content blocks (Fachdaten).</summary>
     public interface IRvBea
     {
         Vorlaufsatz Vorlaufsatz { get; }
 
         Kommunikationsdaten Kommunikationsdaten { get; }
+
+        IList<object> Fachdaten { get; }
     }
 
     public class Vorlaufsatz
@@ -84,6 +89,8 @@ namespace Quanedex.RvBea
                 },
                 Kommunikationsdaten = kommunikation == null ? null
                     : new Kommunikationsdaten { Name_Dateiersteller = XmlPayload.Value(kommunikation, "Name_Dateiersteller") },
+                Fachdaten = document.Root.Elements().Where(x => x.Name.LocalName != "Vorlaufsatz" && x.Name.LocalName != "Kommunikationsdaten")
+                    .Select(Fachdaten.Read).ToList(),
             };
         }
 
@@ -91,6 +98,7 @@ namespace Quanedex.RvBea
         {
             public Vorlaufsatz Vorlaufsatz { get; set; }
             public Kommunikationsdaten Kommunikationsdaten { get; set; }
+            public IList<object> Fachdaten { get; set; }
         }
     }
 
