@@ -203,7 +203,7 @@ namespace Eve.DB
 
             var datenSendung = new EveDatenSendung
             {
-                Verfahren = EveUebertragungsVerfahren.Internet,
+                Verfahren = EveUebertragungsVerfahren.EveUvProtokollElster,
                 VersandStatus = EveVersandStatus.Neu,
                 MeldeDaten = meldeDaten,
                 OperationId = operationId,
@@ -220,7 +220,7 @@ namespace Eve.DB
             {
                 Elster.ElsterDocumentValidation validation = verfahrensKuerzel switch
                 {
-                    EveMeldeDatenVerfahrensKuerzel.LStA => new Elster.ElsterAnmeldungValidation(),
+                    EveMeldeDatenVerfahrensKuerzel.LStA or EveMeldeDatenVerfahrensKuerzel.ElsterSv or EveMeldeDatenVerfahrensKuerzel.ElsterSvPr => new Elster.ElsterAnmeldungValidation(),
                     EveMeldeDatenVerfahrensKuerzel.ElsterLohn => new Elster.ElsterLohnValidation(),
                     _ => throw new NotSupportedException("Es werden nur die Verfahren LStA und ElsterLohn unterstützt")
                 };
