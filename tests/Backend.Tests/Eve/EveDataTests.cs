@@ -15,7 +15,11 @@ using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.X509;
+using Microsoft.Extensions.DependencyInjection;
+using Quanedex.Common;
+using Quanedex.Common.Database;
 using Quanedex.Entities;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 using Xunit;
 
 namespace Backend.Tests.Eve;
@@ -54,6 +58,33 @@ public class EveDataTests
             foreach (var record in info.Message.Datensaetze)
                 writer.Write(record);
         Assert.Equal(DskkMessage, text.ToString());
+    }
+
+    [Fact]
+    public void EuBpReply_IsReadWithItsKind_Errors_AndCorrections()
+    {
+        string EuBp(string ke, string vf, string rest) =>
+            ke + vf.PadRight(5) + "66667777".PadRight(15) + "12345678".PadRight(15) + "01" + "20240315120000000000" + "00" + rest;
+        var text = string.Join("\r\n",
+            EuBp("VOSZ", "EUBPS", "0000007" + "DRV".PadRight(30) + "DBFE" + "NCSZH10 ok".PadRight(60)),
+            EuBp("DSST", "EUBPS", "4711".PadRight(20) + "S02" + "Prüfung abgeschlossen".PadRight(200)),
+            EuBp("DSKR", "EUBPS", "11111111".PadRight(15) + "P-17".PadRight(20) + "12150380M001"),
+            EuBp("DSUM", "EUBPS", "815".PadRight(20)),
+            EuBp("DSGM", "EUBPS", "1111" + "87654321".PadRight(15) + "000000123.45" + "".PadRight(12) + "20230101" + "20231231" + "DBFE" + "DSGM001 Zeitraum".PadRight(60)),
+            EuBp("NCSZ", "EUBPS", "0000007" + "000000005"));
+
+        var file = Assert.IsType<global::Eve.MeldeDaten.EuBp.EuBpPayloadInfo>(EveFileInfo.FromBytes(Encoding.GetEncoding(28591).GetBytes(text), "EEAL0000007"));
+
+        Assert.Equal(global::Eve.MeldeDaten.EuBp.EuBpPayloadType.Statusmeldung, file.EuBpType);
+        Assert.Equal("4711", file.Statusmeldung.AktenzeichenAbsender);
+        Assert.Equal("DSGM001 Zeitraum", Assert.Single(file.Fehler).FE);
+        var korrektur = Assert.Single(file.Korrekturen);
+        Assert.Equal("P-17", korrektur.Korrektur.Personalnummer);
+        Assert.Equal("815", Assert.Single(korrektur.Ursprungsmeldung.Ursprungsmeldungen).DatensatzId);
+        var rueck = Assert.Single(korrektur.Korrektur.Rueckmeldungen);
+        Assert.Equal(123.45m, rueck.EntgeltdifferenzGsv);
+        Assert.Null(rueck.EntgeltdifferenzRentenberechnung);
+        Assert.Equal(new DateTime(2023, 12, 31), rueck.ZeitraumEnde);
     }
 
     [Fact]
@@ -198,5 +229,36 @@ public class EveDataTests
         using var session = db.Database.SessionFactory.OpenSession();
         foreach (var entity in db.Database.SessionFactory.GetAllClassMetadata().Keys)
             session.CreateCriteria(entity).SetMaxResults(1).List();
+    }
+
+    [Fact]
+    public void J2_SendersSetUp_IsComplete_WithCompanyNumberAndSettings_AndCurrentReceiverCertificates()
+    {
+        using var db = new TestDatabase();
+        DSystem.ServiceProvider = new ServiceCollection()
+            .AddSingleton<IDatabase>(db.Database)
+            .AddSingleton<IReceiverCertificatesStore>(new DefaultReceiverCertificatesStore(db.Database))
+            .BuildServiceProvider();
+        try
+        {
+            using var session = db.Database.SessionFactory.OpenSession();
+            var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = "12345678" };
+
+            Assert.False(new EveInfo(session, absender).IsConfigurationComplete);
+            Assert.True(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+
+            session.Save(new EveSettings());
+            var (certificate, _) = CreateCertificate("CN=AOK Test,OU=98765432,C=DE");
+            session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") });
+            session.Flush();
+
+            Assert.True(new EveInfo(session, absender).IsConfigurationComplete);
+            Assert.False(new EveInfo(session, new AbsenderOnlineversand { Betriebsnummer = " " }).IsConfigurationComplete);
+            Assert.False(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+        }
+        finally
+        {
+            DSystem.ServiceProvider = null;
+        }
     }
 }
