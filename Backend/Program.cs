@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NHibernate;
@@ -105,6 +106,8 @@ public static class Program
         var services = new ServiceCollection()
             .AddDatabase()
             .AddSocialInsuranceCertificates();
+        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
         DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 
