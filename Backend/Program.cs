@@ -1,11 +1,17 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.Common.OSTC;
+using Quanedex.Common.OSTC.V2_5;
+using Quanedex.Communication;
 using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace Backend;
@@ -81,6 +87,53 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("certstatus"))
+        {
+            var sender = DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>().Load();
+            var active = DSystem.ServiceProvider.GetRequiredService<ISenderCertificates>().ActiveCertificate;
+            Console.WriteLine($"Sender={sender.Sender?.Betriebsnummer} IsInitialized={sender.IsInitialized}");
+            Console.WriteLine(active == null ? "ActiveCertificate=(none)" : $"ActiveCertificate={active.Subject} valid until {active.NotAfter:yyyy-MM-dd}");
+            foreach (var request in DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests())
+                Console.WriteLine($"PendingRequest={request.RawOrderId} Hash={request.RequestId}");
+            return 0;
+        }
+        if (cmd.ParamExists("certfetch"))
+        {
+            // As the certificate page fetches the certificate of the newest pending application.
+            var sender = DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>().Load().Sender;
+            var store = DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestStore>();
+            var client = new OSTCClient(new DefaultOstcCertStore(DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>(),
+                    DSystem.ServiceProvider.GetRequiredService<ISenderCertificateStore>(), DSystem.ServiceProvider.GetRequiredService<IReceiverCertificates>()),
+                DConfiguration.SysOstcTest ? ServerType.Test : ServerType.Production, Eve.OstcConfig.CredentialsV2_5, OSTCClientInfo.Default) { Proxy = ProxyConfiguration.CreateProxy() };
+            foreach (var request in DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests().OrderByDescending(x => x.Id))
+            {
+                var received = client.DownloadCertificate(request.GetRequestInfo(sender)).GetAwaiter().GetResult();
+                var chain = new X509Certificate2Collection();
+                chain.Import(received.CertificateChain);
+                store.Complete(request, new X509Certificate2(received.Certificate), chain);
+                Console.WriteLine($"Certificate for {request.RawOrderId} stored as the active certificate");
+                return 0;
+            }
+            Console.WriteLine("No pending application");
+            return 0;
+        }
+        if (cmd.ParamExists("receivercerts"))
+        {
+            // As the certificate page refreshes the receiving offices' certificates when none is valid.
+            var store = DSystem.ServiceProvider.GetRequiredService<IReceiverCertificatesStore>();
+            var now = DateTime.UtcNow;
+            if (store.CheckStatus(now) != ReceiverCertificateStatus.Okay)
+            {
+                var certificates = DSystem.ServiceProvider.GetRequiredService<IReceiverCertificateDownloader>()
+                    .DownloadReceiverCertificatesAsync(CertificateStoreConstants.SignatureLatest, CancellationToken.None).GetAwaiter().GetResult();
+                store.Set(certificates);
+                store.SetLastUpdate(now);
+                Console.WriteLine($"{certificates.Count} receiving office certificates fetched");
+            }
+            Console.WriteLine($"Status={store.CheckStatus(now)}");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -120,6 +173,9 @@ public static class Program
                         + "                            updates other than <version> are missing; then the sessions still open");
         Console.WriteLine("  /newid:<table>            take the next ID of a table whose IDs the program assigns");
         Console.WriteLine("  /sql:<statement>          run a statement on the database and print the first value it returns");
+        Console.WriteLine("  /certstatus               print the current Mandant's sender, its active certificate and pending applications");
+        Console.WriteLine("  /certfetch                fetch the certificate of the newest pending application from the trust centre");
+        Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }

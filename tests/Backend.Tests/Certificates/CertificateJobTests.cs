@@ -92,6 +92,7 @@ public class CertificateJobTests
         Assert.True(context.Get<ISenderCertificates>().HasActiveCertificate);
         Assert.True(context.Get<ISenderCertificates>().ActiveCertificate.HasPrivateKey);
         Assert.Empty(context.Get<ISenderCertificateRequestManager>().GetPendingRequests());
+        Assert.Matches("ActiveCertificate=.*OU=BN12345678.* valid until", CertificateTestContext.Start("/certstatus"));
     }
 
     [Fact]
@@ -202,19 +203,19 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public async Task K15_ReceiverCertificates_AreRefreshedWhenNoneIsValid()
+    public void K15_ReceiverCertificates_AreRefreshedWhenNoneIsValid()
     {
         using var context = new CertificateTestContext();
         var store = context.Get<IReceiverCertificatesStore>();
         var now = DateTime.UtcNow;
         Assert.Equal(ReceiverCertificateStatus.MissingValidReceiverOfficeCertificate, store.CheckStatus(now));
 
-        var certs = await context.Get<IReceiverCertificateDownloader>().DownloadReceiverCertificatesAsync(CertificateStoreConstants.SignatureLatest, CancellationToken.None);
-        store.Set(certs);
-        store.SetLastUpdate(now);
+        var output = CertificateTestContext.Start("/receivercerts");
 
-        Assert.Equal(2, certs.Count);
+        Assert.Contains("2 receiving office certificates fetched", output);
+        Assert.Contains("Status=Okay", output);
         Assert.Equal(ReceiverCertificateStatus.Okay, store.CheckStatus(now));
+        Assert.DoesNotContain("fetched", CertificateTestContext.Start("/receivercerts"));
         Assert.Equal(ReceiverCertificateStatus.MissingValidReceiverOfficeCertificate, store.CheckStatus(now.AddYears(2)));
         using var session = context.OpenSession();
         Assert.Contains(session.Query<EveAnnahmeAgv>().ToList(), x => x.GetCert().Subject.Contains("OU=BN19878051"));

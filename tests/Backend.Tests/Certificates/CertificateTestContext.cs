@@ -3,6 +3,7 @@ using System.IO;
 using System.Security;
 using System.Text;
 using Backend.Tests.Database;
+using Xunit;
 using Backend.Tests.Ostc;
 using Eve.Crypt;
 using Microsoft.Extensions.DependencyInjection;
@@ -44,7 +45,7 @@ internal sealed class CertificateTestContext : IDisposable
             session.Save(new Mandant { Id = 1, Name = "Firma", Absender = Sender });
             transaction.Commit();
         }
-        DOffice.SetCompanyId(1, false);
+        DOffice.SetCompanyId(1, true);
         Services = new ServiceCollection()
             .AddSingleton<IDatabase>(_db.Database)
             .AddSocialInsuranceCertificates()
@@ -109,6 +110,23 @@ internal sealed class CertificateTestContext : IDisposable
             PrivateKey = Encoding.ASCII.GetBytes(pem.ToString()),
             Password = CertStoreDatabase.EncryptPassword(Password(password))
         };
+    }
+
+    /// <summary>Runs the start with a command; returns what it printed.</summary>
+    public static string Start(params string[] args)
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            Assert.Equal(0, Program.Main(args));
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
     }
 
     public void Dispose() => _db.Dispose();
