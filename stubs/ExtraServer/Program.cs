@@ -40,19 +40,49 @@ namespace ExtraServer
 				return 1;
 			}
 
-			var server = new Server(args[1]);
-			var listener = new HttpListener();
-			listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-			listener.Start();
-			Console.WriteLine($"eXTra server stand-in listening on 127.0.0.1:{port}");
-			while (true)
+			using (var host = new ExtraServerHost(port, args[1]))
 			{
-				var context = listener.GetContext();
+				host.Start();
+				Console.WriteLine($"eXTra server stand-in listening on 127.0.0.1:{port}");
+				System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+			}
+			return 0;
+		}
+	}
+
+	/// <summary>The server on 127.0.0.1:port, answering each request in turn on a background thread.</summary>
+	public sealed class ExtraServerHost : IDisposable
+	{
+		private readonly HttpListener _listener = new HttpListener();
+		private readonly Server _server;
+
+		public ExtraServerHost(int port, string folder)
+		{
+			_server = new Server(folder);
+			_listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+		}
+
+		public void Start()
+		{
+			_listener.Start();
+			new System.Threading.Thread(Serve) { IsBackground = true }.Start();
+		}
+
+		private void Serve()
+		{
+			while (_listener.IsListening)
+			{
+				HttpListenerContext context;
+				try { context = _listener.GetContext(); }
+				catch (HttpListenerException) { return; }
+				catch (ObjectDisposedException) { return; }
+
 				byte[] answer;
 				using (var ms = new MemoryStream())
 				{
 					context.Request.InputStream.CopyTo(ms);
-					answer = server.Handle(ms.ToArray());
+					lock (_server)
+						answer = _server.Handle(ms.ToArray());
 				}
 				context.Response.ContentType = "text/xml; charset=utf-8";
 				context.Response.ContentLength64 = answer.Length;
@@ -60,6 +90,8 @@ namespace ExtraServer
 				context.Response.Close();
 			}
 		}
+
+		public void Dispose() => _listener.Close();
 	}
 
 	internal class RequestException : Exception
