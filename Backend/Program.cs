@@ -1,5 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
+using Eve;
+using Eve.Elster;
 using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -82,6 +86,24 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("elstervalidate"))
+        {
+            var document = XDocument.Load(cmd.GetParamString("elstervalidate"));
+            ElsterDocumentValidation validation = cmd.GetParamString("verfahren") == "ElsterLohn" ? new ElsterLohnValidation() : new ElsterAnmeldungValidation();
+            try
+            {
+                validation.Validate(document);
+                Console.WriteLine("No rule errors");
+                return 0;
+            }
+            catch (Exception e) when (e is EveException or AggregateException)
+            {
+                foreach (var error in e is AggregateException all ? all.InnerExceptions.ToArray() : new[] { e })
+                    Console.WriteLine(error.Message);
+                return 2;
+            }
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -123,6 +145,8 @@ public static class Program
                         + "                            updates other than <version> are missing; then the sessions still open");
         Console.WriteLine("  /newid:<table>            take the next ID of a table whose IDs the program assigns");
         Console.WriteLine("  /sql:<statement>          run a statement on the database and print the first value it returns");
+        Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
+                        + "                            and print its rule errors and hints");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }
