@@ -99,23 +99,39 @@ public static class Program
         }
         if (cmd.ParamExists("certfetch"))
         {
-            // As the certificate page fetches the certificate of the newest pending application.
-            var sender = DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>().Load().Sender;
-            var store = DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestStore>();
-            var client = new OSTCClient(new DefaultOstcCertStore(DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>(),
-                    DSystem.ServiceProvider.GetRequiredService<ISenderCertificateStore>(), DSystem.ServiceProvider.GetRequiredService<IReceiverCertificates>()),
+            // As the certificate page fetches an issued certificate: newest order first; the first
+            // certificate received completes its application and the other pending ones are cancelled.
+            var services = DSystem.ServiceProvider;
+            var sender = services.GetRequiredService<ISenderInformationAccessor>().Load().Sender;
+            var store = services.GetRequiredService<ISenderCertificateRequestStore>();
+            var client = new OSTCClient(new DefaultOstcCertStore(services.GetRequiredService<ISenderInformationAccessor>(),
+                    services.GetRequiredService<ISenderCertificateStore>(), services.GetRequiredService<IReceiverCertificates>()),
                 DConfiguration.SysOstcTest ? ServerType.Test : ServerType.Production, Eve.OstcConfig.CredentialsV2_5, OSTCClientInfo.Default) { Proxy = ProxyConfiguration.CreateProxy() };
-            foreach (var request in DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests().OrderByDescending(x => x.Id))
+            var requests = services.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests()
+                .Select(x => (request: x, index: int.TryParse(x.RawOrderId.Substring(2), out var index) ? index : -1))
+                .Where(x => x.index >= 0).OrderByDescending(x => x.index).Select(x => x.request).ToList();
+            foreach (var request in requests)
             {
-                var received = client.DownloadCertificate(request.GetRequestInfo(sender)).GetAwaiter().GetResult();
+                OSTCReceivedCertificate received;
+                try
+                {
+                    received = client.DownloadCertificate(request.GetRequestInfo(sender)).GetAwaiter().GetResult();
+                }
+                catch (OSTCException e)
+                {
+                    Console.WriteLine($"{request.RawOrderId}: {e.Message}");
+                    continue;
+                }
                 var chain = new X509Certificate2Collection();
                 chain.Import(received.CertificateChain);
                 store.Complete(request, new X509Certificate2(received.Certificate), chain);
-                Console.WriteLine($"Certificate for {request.RawOrderId} stored as the active certificate");
+                foreach (var pending in store.Load().Where(x => x.Status == SenderCertificateRequestStatus.Pending && x.Id != request.Id).ToList())
+                    store.Cancel(pending);
+                Console.WriteLine($"{request.RawOrderId}: certificate stored as the active certificate");
                 return 0;
             }
-            Console.WriteLine("No pending application");
-            return 0;
+            Console.WriteLine(requests.Count == 0 ? "No pending application with an order number" : "No certificate received");
+            return 1;
         }
         if (cmd.ParamExists("receivercerts"))
         {
@@ -174,7 +190,7 @@ public static class Program
         Console.WriteLine("  /newid:<table>            take the next ID of a table whose IDs the program assigns");
         Console.WriteLine("  /sql:<statement>          run a statement on the database and print the first value it returns");
         Console.WriteLine("  /certstatus               print the current Mandant's sender, its active certificate and pending applications");
-        Console.WriteLine("  /certfetch                fetch the certificate of the newest pending application from the trust centre");
+        Console.WriteLine("  /certfetch                fetch the issued certificate of a pending application from the trust centre");
         Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");

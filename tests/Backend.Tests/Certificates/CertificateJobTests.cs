@@ -1,5 +1,5 @@
 using System;
-using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -39,28 +39,6 @@ public class CertificateJobTests
         return context.Get<ISenderCertificateRequestStore>().AddPending(application);
     }
 
-    /// <summary>K13 as ReceiveOstcV25ResponsesAsync runs it: newest order first, the first issued certificate completes its request.</summary>
-    private static async Task<bool> ReceiveAsync(CertificateTestContext context)
-    {
-        var sender = context.Get<ISenderInformationAccessor>().Load().Sender;
-        var store = context.Get<ISenderCertificateRequestStore>();
-        var requests = context.Get<ISenderCertificateRequestManager>().GetPendingRequests()
-            .Select(x => (x, index: int.TryParse(x.RawOrderId.Substring(2), NumberStyles.Integer, CultureInfo.InvariantCulture, out var i) ? i : -1))
-            .Where(x => x.index >= 0).OrderByDescending(x => x.index).Select(x => x.x).ToList();
-        var client = NewClient(context);
-        foreach (var request in requests)
-        {
-            var received = await client.DownloadCertificate(request.GetRequestInfo(sender));
-            var chain = new X509Certificate2Collection();
-            chain.Import(received.CertificateChain);
-            store.Complete(request, new X509Certificate2(received.Certificate), chain);
-            foreach (var pending in store.Load().Where(x => x.Status == SenderCertificateRequestStatus.Pending && x.Id != request.Id).ToList())
-                store.Cancel(pending);
-            return true;
-        }
-        return false;
-    }
-
     [Fact]
     public void K8_K4_ImportedP12_IsTheActiveCertificate_AndItsStatusIsRead()
     {
@@ -92,7 +70,7 @@ public class CertificateJobTests
         Assert.True(context.Get<ISenderCertificates>().HasActiveCertificate);
         Assert.True(context.Get<ISenderCertificates>().ActiveCertificate.HasPrivateKey);
         Assert.Empty(context.Get<ISenderCertificateRequestManager>().GetPendingRequests());
-        Assert.Matches("ActiveCertificate=.*OU=BN12345678.* valid until", CertificateTestContext.Start("/certstatus"));
+        Assert.Matches("ActiveCertificate=.*OU=BN12345678.* valid until", CertificateTestContext.Start("/certstatus", 0));
     }
 
     [Fact]
@@ -153,7 +131,7 @@ public class CertificateJobTests
         await NewClient(context).OrderApplication(application);
         Assert.Equal(newer.RawOrderId, application.OrderId);
 
-        Assert.True(await ReceiveAsync(context));
+        Assert.Contains(newer.RawOrderId + ": certificate stored as the active certificate", CertificateTestContext.Start("/certfetch", 0));
 
         var requests = context.Get<ISenderCertificateRequestStore>().Load().ToList();
         Assert.Equal(SenderCertificateRequestStatus.Completed, requests.Single(x => x.Id == newer.Id).Status);
@@ -161,7 +139,7 @@ public class CertificateJobTests
         var active = context.Get<ISenderCertificates>().ActiveCertificate;
         Assert.True(active.HasPrivateKey);
         Assert.Contains("OU=BN" + CertificateTestContext.Betriebsnummer, active.Subject);
-        Assert.False(await ReceiveAsync(context));
+        Assert.Contains("No pending application", CertificateTestContext.Start("/certfetch", 1));
     }
 
     [Fact]
@@ -170,10 +148,30 @@ public class CertificateJobTests
         using var context = new CertificateTestContext(holding: true);
         await OrderAsync(context, "geheim");
 
-        var ex = await Assert.ThrowsAsync<OSTCException>(() => ReceiveAsync(context));
-        Assert.True(ex.IstZertifikatInBearbeitung);
+        Assert.Contains("in Bearbeitung", CertificateTestContext.Start("/certfetch", 1));
         Assert.Single(context.Get<ISenderCertificateRequestManager>().GetPendingRequests());
         Assert.False(context.Get<ISenderCertificates>().HasActiveCertificate);
+    }
+
+    [Fact]
+    public async Task K9_SavedApplication_IsImportedAgain_AsTheOnePendingRequest()
+    {
+        using var context = new CertificateTestContext();
+        var request = await OrderAsync(context, "geheim");
+        var store = context.Get<ISenderCertificateRequestStore>();
+
+        // ImportCertificateRequestFile with the backup that ordering left behind.
+        var file = Path.Combine(DefaultSenderCertificateRequestManager.DefaultBackupPath, CertificateTestContext.Betriebsnummer + "_" + request.RawOrderId, "Antrag.json");
+        var known = store.Load();
+        var entry = store.AddPending(DefaultSenderCertificateRequestManager.LoadBackup(file).Application);
+        foreach (var pending in known.Where(x => x.Status == SenderCertificateRequestStatus.Pending).Where(x => x.RequestId == entry.RequestId).ToList())
+            store.Cancel(pending);
+
+        var imported = Assert.Single(context.Get<ISenderCertificateRequestManager>().GetPendingRequests());
+        Assert.Equal(entry.Id, imported.Id);
+        Assert.Equal(request.RequestId, imported.RequestId);
+        Assert.Equal(request.RawOrderId, imported.RawOrderId);
+        Assert.Contains("certificate stored", CertificateTestContext.Start("/certfetch", 0));
     }
 
     [Fact]
@@ -210,12 +208,12 @@ public class CertificateJobTests
         var now = DateTime.UtcNow;
         Assert.Equal(ReceiverCertificateStatus.MissingValidReceiverOfficeCertificate, store.CheckStatus(now));
 
-        var output = CertificateTestContext.Start("/receivercerts");
+        var output = CertificateTestContext.Start("/receivercerts", 0);
 
         Assert.Contains("2 receiving office certificates fetched", output);
         Assert.Contains("Status=Okay", output);
         Assert.Equal(ReceiverCertificateStatus.Okay, store.CheckStatus(now));
-        Assert.DoesNotContain("fetched", CertificateTestContext.Start("/receivercerts"));
+        Assert.DoesNotContain("fetched", CertificateTestContext.Start("/receivercerts", 0));
         Assert.Equal(ReceiverCertificateStatus.MissingValidReceiverOfficeCertificate, store.CheckStatus(now.AddYears(2)));
         using var session = context.OpenSession();
         Assert.Contains(session.Query<EveAnnahmeAgv>().ToList(), x => x.GetCert().Subject.Contains("OU=BN19878051"));

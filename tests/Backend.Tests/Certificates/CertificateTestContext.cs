@@ -112,15 +112,15 @@ internal sealed class CertificateTestContext : IDisposable
         };
     }
 
-    /// <summary>Runs the start with a command; returns what it printed.</summary>
-    public static string Start(params string[] args)
+    /// <summary>Runs the start with a command, expecting its exit code; returns what it printed.</summary>
+    public static string Start(string command, int exitCode)
     {
         var output = new StringWriter();
         var console = Console.Out;
         Console.SetOut(output);
         try
         {
-            Assert.Equal(0, Program.Main(args));
+            Assert.Equal(exitCode, Program.Main(new[] { command }));
         }
         finally
         {
