@@ -3,12 +3,17 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
+using Eve.EveServices;
+using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.Global;
+using Quanedex.Oluemp.KomServer;
+using Quanedex.Oluemp.KomServer.Extra14.Gkv;
 using Quanedex.Common.OSTC;
 using Quanedex.Common.OSTC.V2_5;
 using Quanedex.Communication;
@@ -174,6 +179,12 @@ public static class Program
         var services = new ServiceCollection()
             .AddDatabase()
             .AddSocialInsuranceCertificates();
+        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
+        services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
+        services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
+        services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
+        services.AddSingleton<GkvKomServer>();
         DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 
