@@ -270,4 +270,31 @@ public class ImportDatabaseTests : IDisposable
             return 0;
         });
     }
+
+    [Fact]
+    public void RvBeaRequest_ForParentalData_BecomesACompanyRequest_AndAnUnknownKindAnError()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 8 };
+            s.Save(mandant);
+            s.Save(new Firma { Id = 3, Mandant = mandant, Betriebsnummer = "11111111" });
+            return 0;
+        });
+        MessageFileName.TryParse("EBEA_rvBEA0000042.xml", out var name);
+        string Anforderung(string grund) => $"<Anforderung><Steuerungsdaten><Bbnrvu>11111111</Bbnrvu><Anfgr>{grund}</Anfgr></Steuerungsdaten></Anforderung>";
+        var reply = new XmlPayloadInfo(name, RvBea("Rvbea", "2024-03-15", Anforderung("GML57") + Anforderung("XYZ")), EveMeldeDatenVerfahrensKuerzel.BEA_rvBEA);
+
+        var result = InTransaction(s => new global::Eve.Uebertragung.ARVResponseHandler(s).ProcessARV(reply, s.Get<Mandant>(8)));
+
+        Assert.Contains("(XYZ)", Assert.Single(result.Fehlermeldungen));
+        InTransaction(s =>
+        {
+            var request = Assert.Single(s.Query<FirmaRueckmeldung>().ToList());
+            Assert.Equal(FirmaRueckmeldungTyp.ElterngeldAnfrage, request.Type);
+            Assert.Contains("<Anfgr>GML57</Anfgr>", request.Data);
+            Assert.Contains("<Absendernummer>66667777</Absendernummer>", request.Data);
+            return 0;
+        });
+    }
 }

@@ -122,7 +122,7 @@ namespace Eve.Uebertragung
                 case null: break;
                 default:
                     PayloadInfo info = default;
-                    if (Payload.TryGetInfo(file.Data, ref info))
+                    if (Payload.TryGetInfo(file.Data, out info))
                     {
                         switch (info.Verfahren)
                         {

@@ -19,10 +19,11 @@ namespace Quanedex.RvBea
             var document = XmlPayload.TryLoad(data);
             var verfahrensmerkmal = document?.Descendants().FirstOrDefault(x => x.Name.LocalName == "Vorlaufsatz")
                 ?.Elements().FirstOrDefault(x => x.Name.LocalName == "Verfahrensmerkmal")?.Value.Trim();
-            if (string.IsNullOrEmpty(verfahrensmerkmal))
+            if (string.IsNullOrEmpty(verfahrensmerkmal) || !Enum.TryParse(verfahrensmerkmal, true, out Verfahren verfahren)
+                || !Enum.IsDefined(typeof(Verfahren), verfahren))
                 return false;
 
-            info = new PayloadInfo(verfahrensmerkmal);
+            info = new PayloadInfo(verfahrensmerkmal, verfahren);
             return true;
         }
 
@@ -31,19 +32,39 @@ namespace Quanedex.RvBea
 
     public class PayloadInfo
     {
-        internal PayloadInfo(string verfahrensmerkmal)
+        internal PayloadInfo(string verfahrensmerkmal, Verfahren verfahren)
         {
             Verfahrensmerkmal = verfahrensmerkmal;
+            Verfahren = verfahren;
         }
 
         public string Verfahrensmerkmal { get; }
 
+        public Verfahren Verfahren { get; }
+
         public IRvBeaFactory GetFactory() => new RvBeaFactory();
+    }
+
+    /// <summary>The rvBEA procedures, as their procedure marker (Verfahrensmerkmal) names them.</summary>
+    public enum Verfahren
+    {
+        Rvbea,
+        Devlv1,
+        Arv,
+        Asvfa,
+        A1S,
+        ArvDe,
+        RvaDe,
+        Szvdtaev1,
+        Szvdtaev2,
     }
 
     public interface IRvBeaFactory
     {
         IRvBea FromXml(byte[] data);
+
+        /// <summary>A new, empty rvBEA file.</summary>
+        IRvBea CreateNew();
     }
 
     /// <summary>An rvBEA file: its lead record, the data of its sender and its content blocks (Fachdaten).</summary>
@@ -54,6 +75,9 @@ namespace Quanedex.RvBea
         Kommunikationsdaten Kommunikationsdaten { get; }
 
         IList<object> Fachdaten { get; }
+
+        /// <summary>The file as XML: lead record, sender data and the content blocks.</summary>
+        string ToXmlString(bool indent);
     }
 
     public class Vorlaufsatz
@@ -94,11 +118,30 @@ namespace Quanedex.RvBea
             };
         }
 
+        public IRvBea CreateNew() => new RvBea { Vorlaufsatz = new Vorlaufsatz(), Fachdaten = new List<object>() };
+
         private class RvBea : IRvBea
         {
             public Vorlaufsatz Vorlaufsatz { get; set; }
             public Kommunikationsdaten Kommunikationsdaten { get; set; }
             public IList<object> Fachdaten { get; set; }
+
+            public string ToXmlString(bool indent)
+            {
+                var root = new XElement("RvBea");
+                if (Kommunikationsdaten != null)
+                    root.Add(new XElement("Kommunikationsdaten", new XElement("Name_Dateiersteller", Kommunikationsdaten.Name_Dateiersteller)));
+                root.Add(new XElement("Vorlaufsatz",
+                    new XElement("Verfahrensmerkmal", Vorlaufsatz.Verfahrensmerkmal),
+                    new XElement("Absendernummer", Vorlaufsatz.Absendernummer),
+                    new XElement("Empfaengernummer", Vorlaufsatz.Empfaengernummer),
+                    new XElement("Datum_Erstellung", XmlConvert.ToString(Vorlaufsatz.Datum_Erstellung, XmlDateTimeSerializationMode.Unspecified)),
+                    new XElement("Dateifolgenummer", Vorlaufsatz.Dateifolgenummer)));
+                foreach (var block in Fachdaten)
+                    root.Add(block is XElement element ? element : ((Fachdaten.Block)block).Element);
+
+                return root.ToString(indent ? SaveOptions.None : SaveOptions.DisableFormatting);
+            }
         }
     }
 
