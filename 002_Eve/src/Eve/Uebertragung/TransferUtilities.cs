@@ -121,8 +121,7 @@ namespace Eve.Uebertragung
                 // Unknown instead of reaching the payload probe, which reads file.Data.
                 case null: break;
                 default:
-                    PayloadInfo info = default;
-                    if (Payload.TryGetInfo(file.Data, ref info))
+                    if (Payload.TryGetInfo(file.Data, out var info))
                     {
                         switch (info.Verfahren)
                         {

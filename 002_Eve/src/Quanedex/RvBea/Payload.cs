@@ -38,7 +38,25 @@ namespace Quanedex.RvBea
 
         public string Verfahrensmerkmal { get; }
 
+        /// <summary>The procedure the marker names; Unbekannt for any other marker.</summary>
+        public Verfahren Verfahren => Enum.TryParse(Verfahrensmerkmal, true, out Verfahren verfahren) ? verfahren : Verfahren.Unbekannt;
+
         public IRvBeaFactory GetFactory() => new RvBeaFactory();
+    }
+
+    /// <summary>The rvBEA procedures by their procedure marker.</summary>
+    public enum Verfahren
+    {
+        Unbekannt = 0,
+        Rvbea,
+        Devlv1,
+        Arv,
+        Asvfa,
+        A1S,
+        ArvDe,
+        RvaDe,
+        Szvdtaev1,
+        Szvdtaev2,
     }
 
     public interface IRvBeaFactory
