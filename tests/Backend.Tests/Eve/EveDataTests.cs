@@ -219,6 +219,12 @@ public class EveDataTests
             var file = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName);
             Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
             Assert.Null(global::Eve.DB.DbOperation.GetDatenSendungById(session, id + 1000));
+
+            var details = new global::Eve.Uebertragung.ExtraSvMeldung.SvDetails(sendung);
+            Assert.Equal(2, details.AnzahlDatensaetze);
+            Assert.Equal("12345678", details.AbsenderBetriebsnummer);
+            Assert.False(details.ExtraMoeglich);
+            Assert.Contains("Empfänger: 98765432 AOK Test", details.ToString());
         }
     }
 
