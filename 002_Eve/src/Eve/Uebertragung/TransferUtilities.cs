@@ -121,7 +121,8 @@ namespace Eve.Uebertragung
                 // Unknown instead of reaching the payload probe, which reads file.Data.
                 case null: break;
                 default:
-                    if (Payload.TryGetInfo(file.Data, out var info))
+                    PayloadInfo info = default;
+                    if (Payload.TryGetInfo(file.Data, out info))
                     {
                         switch (info.Verfahren)
                         {
