@@ -48,7 +48,8 @@ namespace Eve.MeldeDaten
         /// <summary>
         /// Reads a file. The procedure comes from the file name; DEÜV files (starting with their lead
         /// record VOSZ) become a <see cref="MessageInfo"/>, or a <see cref="EuBp.EuBpPayloadInfo"/> when
-        /// the lead record names a euBP procedure; anything else becomes an <see cref="ArbitraryFileInfo"/>.
+        /// the lead record names a euBP procedure; XML of an rvBEA or eAU procedure becomes an
+        /// <see cref="XmlPayloadInfo"/>; anything else becomes an <see cref="ArbitraryFileInfo"/>.
         /// </summary>
         public static EveFileInfo FromBytes(byte[] data, string name)
         {
@@ -62,10 +63,11 @@ namespace Eve.MeldeDaten
                 return MessageInfo.Create(data, name, fileName.MethodEnum);
             }
 
-            var payloadType = text.TrimStart().StartsWith("<", StringComparison.Ordinal)
-                ? FilePayloadType.XmlBased
-                : FilePayloadType.DataOther;
-            return new ArbitraryFileInfo(payloadType, fileName, data, fileName.MethodEnum);
+            var isXml = text.TrimStart().StartsWith("<", StringComparison.Ordinal);
+            if (isXml && (fileName.MethodEnum.IsRvBea() || fileName.MethodEnum.IsEau()))
+                return new XmlPayloadInfo(fileName, data, fileName.MethodEnum);
+
+            return new ArbitraryFileInfo(isXml ? FilePayloadType.XmlBased : FilePayloadType.DataOther, fileName, data, fileName.MethodEnum);
         }
 
         internal static MessageFileName CreateName(string name, EveMeldeDatenVerfahrensKuerzel verfahren)
