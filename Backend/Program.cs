@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using Quanedex.Entities;
+using Eve.DB;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
@@ -175,6 +177,36 @@ public static class Program
             }
         }
 
+        if (cmd.ParamExists("send"))
+        {
+            var id = int.Parse(cmd.GetParamString("send"));
+            var result = EveMain.Instance.EveSvSend(id);
+            Console.WriteLine($"Transmission {id}: {result}");
+            return result == EveMain.EveSvSendReturnCode.Ok || result == EveMain.EveSvSendReturnCode.None ? 0 : 1;
+        }
+        if (cmd.ParamExists("receipts"))
+        {
+            var mandantId = int.Parse(cmd.GetParamString("receipts"));
+            EveMain.Instance.EveSvSendQuittungen(mandantId);
+            Console.WriteLine($"Open receipts of Mandant {mandantId} sent");
+            return 0;
+        }
+        if (cmd.ParamExists("fetch"))
+        {
+            var parts = cmd.GetParamString("fetch").Split(',');
+            using var action = new DbAction(true);
+            var mandant = action.Session.Load<Mandant>(int.Parse(parts[0]));
+            var results = EveMain.Instance.EveSvReceiveKomServerResponses(action.Session, mandant,
+                (EveUebertragungsVerfahren)Enum.Parse(typeof(EveUebertragungsVerfahren), parts[1], true),
+                (EveMeldeDatenVerfahrensKuerzel)Enum.Parse(typeof(EveMeldeDatenVerfahrensKuerzel), parts[2], true),
+                parts.Length > 3 ? parts[3] : null);
+            action.Transaction?.Commit();
+            foreach (var result in results)
+                Console.WriteLine($"Reply {result.ResponseId}: {result.Transfers.Count} transmission(s) {string.Join("; ", result.Flags.Select(x => $"{x.Code} {x.Text}"))}");
+            Console.WriteLine($"{results.Count} reply(ies) fetched and acknowledged");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -225,6 +257,10 @@ public static class Program
         Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
                         + "                            and print its rule errors and hints");
+        Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
+        Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
+        Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
+                        + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }

@@ -23,6 +23,14 @@ namespace Eve.Exception
         {
         }
     }
+
+    /// <summary>An ELSTER transmission that cannot be processed as asked.</summary>
+    public class ElsterException : EveException
+    {
+        public ElsterException(string message) : base(message)
+        {
+        }
+    }
 }
 
 namespace Eve.Exception.Elena

@@ -1,0 +1,238 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Backend.Tests.Database;
+using Eve;
+using Eve.Crypt;
+using Eve.DB;
+using Eve.Exception.Elena;
+using Eve.MeldeDaten;
+using ExtraServer;
+using NHibernate.Linq;
+using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Crypto;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Operators;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+using Quanedex.Common;
+using Quanedex.Entities;
+using Xunit;
+using static Backend.Tests.ImportFiles;
+
+namespace Backend.Tests.Uebertragung;
+
+/// <summary>
+/// A test database with the sender 12345678 (its certificate in the certificate store), its Mandant 1,
+/// the receiving office 98765432 with its certificate, and the eXTra server stand-in on a free loopback
+/// port that the settings of the transfer methods point at.
+/// </summary>
+internal sealed class ExtraTestEnvironment : IDisposable
+{
+    public const string Sender = "12345678";
+    public const string Receiver = "98765432";
+
+    private readonly ExtraServerHost _host;
+
+    public ExtraTestEnvironment(bool registerSender = true)
+    {
+        Db = new TestDatabase();
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        ServerFolder = Path.Combine(Path.GetTempPath(), "extra-server-" + Guid.NewGuid().ToString("N"));
+        _host = new ExtraServerHost(port, ServerFolder);
+        _host.Start();
+        foreach (var appId in new[] { "Oluemp/Extra", "Oluemp/Extra/Dsrv", "Oluemp/Extra/euBP" })
+            foreach (var step in new[] { "SendMessage", "QueryResponse", "Acknowledge" })
+                DConfiguration.SetAppValue(appId, "Uri" + step, $"http://127.0.0.1:{port}/{appId}/{step}");
+
+        var (senderCertificate, pkcs12) = CreateCertificate($"CN=Muster GmbH,OU={Sender},C=DE");
+        var (receiverCertificate, _) = CreateCertificate($"CN=AOK Test,OU={Receiver},C=DE");
+        using (var session = Db.Database.SessionFactory.OpenSession())
+        using (var tx = session.BeginTransaction())
+        {
+            var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = Sender, Name1 = "Muster GmbH", Email = "versand@muster.example" };
+            session.Save(absender);
+            session.Save(new Mandant { Id = 1, Name = "Muster", Absender = absender });
+            var pwd = new System.Security.SecureString();
+            foreach (var c in "geheim") pwd.AppendChar(c);
+            session.Save(new EveCertStore
+            {
+                Absender = absender, CertStoreType = CertStoreDatabase.ToString(CertStoreEntryType.Certificate),
+                Status = EveCertStoreStatus.Active, CertStoreBlob = pkcs12, CertStorePwd = CertStoreDatabase.EncryptPassword(pwd),
+            });
+            session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(receiverCertificate.RawData).Replace("-", "") });
+            session.Save(new Annahmestelle { Betriebsnummer = Receiver, Name1 = "AOK Test" });
+            tx.Commit();
+        }
+
+        if (registerSender)
+        {
+            Directory.CreateDirectory(Path.Combine(ServerFolder, "senders", Sender));
+            File.WriteAllBytes(Path.Combine(ServerFolder, "senders", Sender, "sender.cer"), senderCertificate.RawData);
+        }
+    }
+
+    public TestDatabase Db { get; }
+
+    public string ServerFolder { get; }
+
+    /// <summary>A DEÜV message of the sender to the receiving office, ready to be sent.</summary>
+    public int AddTransmission(int fileNumber)
+    {
+        var data = Encoding.ASCII.GetBytes(string.Join("\r\n",
+            Line("VOSZ", "01", fileNumber.ToString("D7") + "Muster GmbH".PadRight(30), Sender, Receiver),
+            Line("NCSZ", "01", fileNumber.ToString("D7") + "000000000", Sender, Receiver)) + "\r\n");
+        using var session = Db.Database.SessionFactory.OpenSession();
+        using var tx = session.BeginTransaction();
+        var info = MessageInfo.Create(data, $"EDEUEV{fileNumber:D7}", EveMeldeDatenVerfahrensKuerzel.DEUEV);
+        var id = session.WriteDatenSendung(UebertragungsVerfahren.Kks, EveVersandStatus.ZumVersandBereit, info, session.Get<Mandant>(1), Guid.NewGuid(), 0).EveDatenSendungId;
+        tx.Commit();
+        return id;
+    }
+
+    /// <summary>A reply waiting on the server for the sender.</summary>
+    public void AddReply(string procedure, string name, byte[] data)
+    {
+        var folder = Path.Combine(ServerFolder, "senders", Sender, "replies", procedure);
+        Directory.CreateDirectory(folder);
+        File.WriteAllBytes(Path.Combine(folder, name), data);
+    }
+
+    public string[] Received() => Directory.GetFiles(Path.Combine(ServerFolder, "received")).OrderBy(x => x).Select(File.ReadAllText).ToArray();
+
+    public T Load<T>(Func<NHibernate.ISession, T> query)
+    {
+        using var session = Db.Database.SessionFactory.OpenSession();
+        return query(session);
+    }
+
+    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
+    {
+        var generator = new RsaKeyPairGenerator();
+        generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
+        var keys = generator.GenerateKeyPair();
+        var certGenerator = new X509V3CertificateGenerator();
+        certGenerator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
+        certGenerator.SetSubjectDN(new X509Name(subject));
+        certGenerator.SetIssuerDN(new X509Name(subject));
+        certGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
+        certGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
+        certGenerator.SetPublicKey(keys.Public);
+        var certificate = certGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
+        var store = new Pkcs12StoreBuilder().Build();
+        store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
+        var pkcs12 = new MemoryStream();
+        store.Save(pkcs12, "geheim".ToCharArray(), new SecureRandom());
+        return (new X509Certificate2(certificate.GetEncoded()), pkcs12.ToArray());
+    }
+
+    public void Dispose()
+    {
+        _host.Dispose();
+        Db.Dispose();
+        Directory.Delete(ServerFolder, true);
+    }
+}
+
+public class UebertragungTests
+{
+    private static int Run(params string[] args) => Program.Main(args);
+
+    [Fact]
+    public void GkvSend_OfTwoFiles_GoesToTheCommunicationServerAndIsRecorded()
+    {
+        using var env = new ExtraTestEnvironment();
+        var first = env.AddTransmission(42);
+        var second = env.AddTransmission(43);
+
+        Assert.Equal(0, Run("/send:" + first));
+        Assert.Equal(0, Run("/send:" + second));
+
+        var received = env.Received();
+        Assert.Equal(2, received.Length);
+        Assert.Contains("EDEUEV0000042", received[0]);
+        Assert.Contains("EDEUEV0000043", received[1]);
+        env.Load(session =>
+        {
+            foreach (var id in new[] { first, second })
+            {
+                var sendung = DbOperation.GetDatenSendungById(session, id);
+                Assert.Equal(EveVersandStatus.Final1, sendung.VersandStatus);
+                Assert.Equal(EveUebertragungsVerfahren.EveUvSvAntrag, sendung.Verfahren);
+                Assert.True(Assert.Single(sendung.Uebertragungen).Erfolg);
+                Assert.Equal("Kom-Server", sendung.ProtocolEntry.DestinationEmail);
+            }
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void Send_TheServerRefusesWithAnExtraError_LeavesTheTransmissionToBeSent()
+    {
+        using var env = new ExtraTestEnvironment(registerSender: false);
+        var id = env.AddTransmission(42);
+
+        var ex = Assert.Throws<ElenaSendException>(() => Run("/send:" + id));
+
+        Assert.Contains("E010", ex.Hinweis);
+        env.Load(session =>
+        {
+            var sendung = DbOperation.GetDatenSendungById(session, id);
+            Assert.Equal(EveVersandStatus.ZumVersandBereit, sendung.VersandStatus);
+            Assert.Empty(sendung.Uebertragungen);
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void Fetch_ImportsAReplyAndAcknowledgesIt()
+    {
+        using var env = new ExtraTestEnvironment();
+        env.AddReply("VSANRS", "EDEUEV0000042", Message(Dsvv("65170839J003")));
+
+        Assert.Equal(0, Run("/fetch:1,Gkv,VSANRS"));
+
+        Assert.Equal("65170839J003", env.Load(session => session.Query<EveSvnr>().Single().Versicherungsnummer));
+        var feedback = env.Load(session => session.Query<EveServerFeedback>().Single());
+        Assert.False(feedback.IsAckRequired);
+        Assert.Contains("ConfirmationOfReceipt", env.Received().Last());
+
+        Assert.Equal(0, Run("/fetch:1,Gkv,VSANRS"));
+        Assert.Equal(1, env.Load(session => session.Query<EveSvnr>().Count()));
+    }
+
+    [Fact]
+    public void ReProvision_IsRefusedWhereTheCommunicationServerTakesTheMessage()
+    {
+        using var env = new ExtraTestEnvironment();
+        var id = env.AddTransmission(42);
+
+        var info = env.Load(session => EveMain.Instance.UeberpruefeErneuteBereitstellung(DbOperation.GetDatenSendungById(session, id)));
+        Assert.False(info.Erlaubt);
+        Assert.Contains("GKV-Kommunikations-Server", info.Grund);
+
+        DConfiguration.OluempActivateGkvKomServer = false;
+        info = env.Load(session => EveMain.Instance.UeberpruefeErneuteBereitstellung(DbOperation.GetDatenSendungById(session, id)));
+        Assert.True(info.Erlaubt);
+    }
+
+    [Theory]
+    [InlineData(EveMeldeDatenVerfahrensKuerzel.GkvMediDaten, EveVersandStatus.InArbeit, true)]
+    [InlineData(EveMeldeDatenVerfahrensKuerzel.DasteuerDatensatz, EveVersandStatus.InArbeit, false)]
+    [InlineData(EveMeldeDatenVerfahrensKuerzel.DasteuerDatensatz, EveVersandStatus.Versendet, true)]
+    [InlineData(EveMeldeDatenVerfahrensKuerzel.LvConduitRue, EveVersandStatus.Versendet, false)]
+    public void ReProvision_ByProcedure(EveMeldeDatenVerfahrensKuerzel kuerzel, EveVersandStatus status, bool allowed)
+    {
+        var sendung = new EveDatenSendung { VersandStatus = status, MeldeDaten = new EveMeldeDaten { VerfahrensKuerzel = kuerzel } };
+        Assert.Equal(allowed, EveMain.Instance.UeberpruefeErneuteBereitstellung(sendung).Erlaubt);
+    }
+}
