@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NHibernate;
@@ -102,6 +103,8 @@ public static class Program
         NHibernateLogger.SetLoggersFactory(new NLogFactory());
         var services = new ServiceCollection()
             .AddDatabase();
+        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
         DSystem.ServiceProvider = services.BuildServiceProvider();
     }
 
