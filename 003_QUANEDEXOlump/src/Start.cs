@@ -8,6 +8,7 @@ using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace QUANEDEX.Olump
 {
@@ -40,7 +41,8 @@ namespace QUANEDEX.Olump
 
             NHibernateLogger.SetLoggersFactory(new NLogFactory());
             var services = new ServiceCollection()
-                .AddDatabase();
+                .AddDatabase()
+                .AddSocialInsuranceCertificates();
             services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
             services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
             DSystem.ServiceProvider = services.BuildServiceProvider();
