@@ -276,10 +276,10 @@ namespace QUANEDEX.Olump.ConfigPage
                     CertStatusInfo.Text =@"Zertifizierungsantwort ausstehend";
                     try
                     {
-                        // The hash is read from the active entry's P10 so the user can compare it
-                        // with the trust centre. Any failure here only hides the hint, and the
+                        // The hash is read from the pending application's P10 so the user can compare
+                        // it with the trust centre. Any failure here only hides the hint, and the
                         // status text is still shown.
-                        var ownPublicKeyHash = OSTCUtils.GetSha256HashCodeFromP10(certStore.CertStoreP10);
+                        var ownPublicKeyHash = OSTCUtils.GetSha256HashCodeFromP10(certStoreCsrInfoActive.CertStoreP10);
                         if (!string.IsNullOrEmpty(ownPublicKeyHash))
                         {
                             CertAdditionalStatusInfo.Text = "Ihr aktueller Hashwert (falls Sie aufgefordert werden, diesen zu vergleichen):" + "\n" + ownPublicKeyHash;

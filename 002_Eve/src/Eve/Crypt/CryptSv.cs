@@ -44,7 +44,10 @@ namespace Eve.Crypt
             return DotNetUtilities.GetRsaKeyPair(certificate.GetRSAPrivateKey().ExportParameters(true)).Private;
         }
     }
+}
 
+namespace Eve
+{
     /// <summary>Converts between .NET and BouncyCastle keys and certificates.</summary>
     public static class BouncyCastleUtilities
     {
