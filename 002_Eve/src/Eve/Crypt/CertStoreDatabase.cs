@@ -29,9 +29,6 @@ namespace Eve.Crypt
             }
 
             public EveCertStore CertStoreEntry { get; }
-
-            /// <summary>True when older duplicates of the entry were set to expired.</summary>
-            public bool WasFixed { get; set; }
         }
 
         /// <summary>The stored name of an entry type.</summary>
