@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Windows;
+using Eve.EveServices;
 using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -8,6 +9,9 @@ using NHibernate;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
 using Quanedex.Common.Logging;
+using Quanedex.Global;
+using Quanedex.Oluemp.KomServer;
+using Quanedex.Oluemp.KomServer.Extra14.Gkv;
 using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace QUANEDEX.Olump
@@ -45,6 +49,10 @@ namespace QUANEDEX.Olump
                 .AddSocialInsuranceCertificates();
             services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
             services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
+            services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
+            services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
+            services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
+            services.AddSingleton<GkvKomServer>();
             DSystem.ServiceProvider = services.BuildServiceProvider();
         }
     }
