@@ -177,6 +177,15 @@ public static class Program
             }
         }
 
+        if (cmd.ParamExists("details"))
+        {
+            var id = int.Parse(cmd.GetParamString("details"));
+            Console.WriteLine(EveMain.Instance.EveGetSvDetails(id));
+            var info = EveMain.Instance.GetMessageInfo(id);
+            if (info != null)
+                Console.WriteLine($"Records: {string.Join(" ", info.Message.Datensaetze.Select(x => x.KE))}");
+            return 0;
+        }
         if (cmd.ParamExists("send"))
         {
             var id = int.Parse(cmd.GetParamString("send"));
@@ -257,6 +266,7 @@ public static class Program
         Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
                         + "                            and print its rule errors and hints");
+        Console.WriteLine("  /details:<id>             print a transmission's details and the records of its message file");
         Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
         Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
         Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"

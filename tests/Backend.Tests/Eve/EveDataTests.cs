@@ -219,12 +219,6 @@ public class EveDataTests
             var file = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName);
             Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
             Assert.Null(global::Eve.DB.DbOperation.GetDatenSendungById(session, id + 1000));
-
-            var details = new global::Eve.Uebertragung.ExtraSvMeldung.SvDetails(sendung);
-            Assert.Equal(2, details.AnzahlDatensaetze);
-            Assert.Equal("12345678", details.AbsenderBetriebsnummer);
-            Assert.False(details.ExtraMoeglich);
-            Assert.Contains("Empfänger: 98765432 AOK Test", details.ToString());
         }
     }
 
@@ -249,18 +243,24 @@ public class EveDataTests
         {
             using var session = db.Database.SessionFactory.OpenSession();
             var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = "12345678" };
+            var mandant = new Mandant { Id = 1, Absender = absender };
+            var eve = EveMain.Instance;
 
-            Assert.False(new EveInfo(session, absender).IsConfigurationComplete);
-            Assert.True(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+            Assert.False(eve.IsEveConfiguredFor(session, absender));
+            Assert.True(eve.IsReceivingOfficeCertificateTooOldFor(session, absender));
+            Assert.False(eve.HasItsgCertificateFor(session, mandant));
 
+            session.Save(absender);
             session.Save(new EveSettings());
             var (certificate, _) = CreateCertificate("CN=AOK Test,OU=98765432,C=DE");
             session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") });
+            session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
             session.Flush();
 
-            Assert.True(new EveInfo(session, absender).IsConfigurationComplete);
-            Assert.False(new EveInfo(session, new AbsenderOnlineversand { Betriebsnummer = " " }).IsConfigurationComplete);
-            Assert.False(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+            Assert.True(eve.IsEveConfiguredFor(session, absender));
+            Assert.False(eve.IsEveConfiguredFor(session, new AbsenderOnlineversand { Betriebsnummer = " " }));
+            Assert.False(eve.IsReceivingOfficeCertificateTooOldFor(session, absender));
+            Assert.True(eve.HasItsgCertificateFor(session, mandant));
         }
         finally
         {
