@@ -37,6 +37,8 @@ internal sealed class ExtraTestEnvironment : IDisposable
 {
     public const string Sender = "12345678";
     public const string Receiver = "98765432";
+    public const string Drv = "66667777";
+    public const string Audited = "11223344";
 
     private readonly ExtraServerHost _host;
 
@@ -56,6 +58,9 @@ internal sealed class ExtraTestEnvironment : IDisposable
 
         var (senderCertificate, pkcs12) = CreateCertificate($"CN=Muster GmbH,OU={Sender},C=DE");
         var (receiverCertificate, _) = CreateCertificate($"CN=AOK Test,OU={Receiver},C=DE");
+        var (drvCertificate, drvPkcs12) = CreateCertificate($"CN=DRV,OU={Drv},C=DE", "");
+        Directory.CreateDirectory(ServerFolder);
+        File.WriteAllBytes(Path.Combine(ServerFolder, "server.pfx"), drvPkcs12);
         using (var session = Db.Database.SessionFactory.OpenSession())
         using (var tx = session.BeginTransaction())
         {
@@ -70,6 +75,8 @@ internal sealed class ExtraTestEnvironment : IDisposable
                 Status = EveCertStoreStatus.Active, CertStoreBlob = pkcs12, CertStorePwd = CertStoreDatabase.EncryptPassword(pwd),
             });
             session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(receiverCertificate.RawData).Replace("-", "") });
+            session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(drvCertificate.RawData).Replace("-", "") });
+            session.Save(new Firma { Id = 1, Betriebsnummer = Audited, Name1 = "Muster Filiale" });
             session.Save(new Annahmestelle { Betriebsnummer = Receiver, Name1 = "AOK Test" });
             tx.Commit();
         }
@@ -85,16 +92,31 @@ internal sealed class ExtraTestEnvironment : IDisposable
 
     public string ServerFolder { get; }
 
-    /// <summary>A DEÜV message of the sender to the receiving office, ready to be sent.</summary>
-    public int AddTransmission(int fileNumber)
+    /// <summary>A DEÜV message of the sender (with the records given) to a receiving office, ready to be sent.</summary>
+    public int AddTransmission(int fileNumber, string receiver = Receiver, params string[] records)
     {
+        var lines = new[] { Line("VOSZ", "01", fileNumber.ToString("D7") + "Muster GmbH".PadRight(30), Sender, receiver) }
+            .Concat(records)
+            .Concat(new[] { Line("NCSZ", "01", fileNumber.ToString("D7") + records.Length.ToString("D9"), Sender, receiver) });
+        return Write(UebertragungsVerfahren.Kks, Encoding.ASCII.GetBytes(string.Join("\r\n", lines) + "\r\n"), $"EDEUEV{fileNumber:D7}");
+    }
+
+    /// <summary>The payroll data of the audited company for the euBP server, ready to be sent.</summary>
+    public int AddEuBpTransmission()
+    {
+        string EuBp(string ke, string rest) => ke + "EUBP " + Sender.PadRight(15) + Drv.PadRight(15) + "01" + "20240315120000000000" + "00" + rest;
         var data = Encoding.ASCII.GetBytes(string.Join("\r\n",
-            Line("VOSZ", "01", fileNumber.ToString("D7") + "Muster GmbH".PadRight(30), Sender, Receiver),
-            Line("NCSZ", "01", fileNumber.ToString("D7") + "000000000", Sender, Receiver)) + "\r\n");
+            EuBp("VOSZ", "0000042" + "Muster GmbH".PadRight(30)),
+            EuBp("DSBD", Audited.PadRight(15) + "AZ-42".PadRight(20)),
+            EuBp("NCSZ", "0000042" + "000000001")) + "\r\n");
+        return Write(UebertragungsVerfahren.ExtraEuBp, data, "EEUBP0000042");
+    }
+
+    private int Write(UebertragungsVerfahren verfahren, byte[] data, string name)
+    {
         using var session = Db.Database.SessionFactory.OpenSession();
         using var tx = session.BeginTransaction();
-        var info = MessageInfo.Create(data, $"EDEUEV{fileNumber:D7}", EveMeldeDatenVerfahrensKuerzel.DEUEV);
-        var id = session.WriteDatenSendung(UebertragungsVerfahren.Kks, EveVersandStatus.ZumVersandBereit, info, session.Get<Mandant>(1), Guid.NewGuid(), 0).EveDatenSendungId;
+        var id = session.WriteDatenSendung(verfahren, EveVersandStatus.ZumVersandBereit, EveFileInfo.FromBytes(data, name), session.Get<Mandant>(1), Guid.NewGuid(), 0).EveDatenSendungId;
         tx.Commit();
         return id;
     }
@@ -107,7 +129,11 @@ internal sealed class ExtraTestEnvironment : IDisposable
         File.WriteAllBytes(Path.Combine(folder, name), data);
     }
 
-    public string[] Received() => Directory.GetFiles(Path.Combine(ServerFolder, "received")).OrderBy(x => x).Select(File.ReadAllText).ToArray();
+    public string[] Received()
+    {
+        var folder = Path.Combine(ServerFolder, "received");
+        return Directory.Exists(folder) ? Directory.GetFiles(folder).OrderBy(x => x).Select(File.ReadAllText).ToArray() : new string[0];
+    }
 
     public T Load<T>(Func<NHibernate.ISession, T> query)
     {
@@ -115,11 +141,18 @@ internal sealed class ExtraTestEnvironment : IDisposable
         return query(session);
     }
 
-    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
+    /// <summary>The keys of the sender, the receiving office and the DSRV, made once per test run as that takes time.</summary>
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, AsymmetricCipherKeyPair> Keys =
+        new System.Collections.Concurrent.ConcurrentDictionary<string, AsymmetricCipherKeyPair>();
+
+    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject, string password = "geheim")
     {
-        var generator = new RsaKeyPairGenerator();
-        generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        var keys = generator.GenerateKeyPair();
+        var keys = Keys.GetOrAdd(subject, _ =>
+        {
+            var generator = new RsaKeyPairGenerator();
+            generator.Init(new KeyGenerationParameters(new SecureRandom(), 1024));
+            return generator.GenerateKeyPair();
+        });
         var certGenerator = new X509V3CertificateGenerator();
         certGenerator.SetSerialNumber(BigInteger.ValueOf(DateTime.Now.Ticks));
         certGenerator.SetSubjectDN(new X509Name(subject));
@@ -131,7 +164,7 @@ internal sealed class ExtraTestEnvironment : IDisposable
         var store = new Pkcs12StoreBuilder().Build();
         store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
         var pkcs12 = new MemoryStream();
-        store.Save(pkcs12, "geheim".ToCharArray(), new SecureRandom());
+        store.Save(pkcs12, password.ToCharArray(), new SecureRandom());
         return (new X509Certificate2(certificate.GetEncoded()), pkcs12.ToArray());
     }
 
@@ -173,6 +206,59 @@ public class UebertragungTests
             }
             return 0;
         });
+    }
+
+    [Fact]
+    public void DsrvSend_OfAMessageWithPensionInsuranceRecords_GoesToTheDsrv()
+    {
+        using var env = new ExtraTestEnvironment();
+        var id = env.AddTransmission(42, ExtraTestEnvironment.Drv,
+            Line("DSME", "04", "65170839J003" + "20" + "".PadRight(20) + "NNN", ExtraTestEnvironment.Sender, ExtraTestEnvironment.Drv));
+
+        Assert.Equal(0, Run("/send:" + id));
+
+        Assert.Contains(ExtraTestEnvironment.Drv, Assert.Single(env.Received()));
+        env.Load(session =>
+        {
+            var sendung = DbOperation.GetDatenSendungById(session, id);
+            Assert.Equal(EveUebertragungsVerfahren.EveUvSvMeldung, sendung.Verfahren);
+            Assert.Equal(EveVersandStatus.InBearbeitung, sendung.VersandStatus);
+            Assert.Equal("DSRV-Server", sendung.ProtocolEntry.DestinationEmail);
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void EuBpSend_DeliversThePayrollDataEncryptedToTheEuBpServer()
+    {
+        using var env = new ExtraTestEnvironment();
+        var id = env.AddEuBpTransmission();
+
+        Assert.Equal(0, Run("/send:" + id));
+
+        var request = Assert.Single(env.Received());
+        Assert.Contains("TransformedData", request);
+        Assert.DoesNotContain(ExtraTestEnvironment.Audited, request);
+        env.Load(session =>
+        {
+            var sendung = DbOperation.GetDatenSendungById(session, id);
+            Assert.Equal(EveVersandStatus.Sended, sendung.VersandStatus);
+            Assert.True(Assert.Single(sendung.Uebertragungen).Erfolg);
+            return 0;
+        });
+    }
+
+    [Fact]
+    public void Send_OfAProcedureTheFilterSwitchesOff_SendsNothing()
+    {
+        using var env = new ExtraTestEnvironment();
+        var id = env.AddTransmission(42);
+        DConfiguration.SetValue("/Oluemp/ProcedureFilters/Send", "Exclude", "DEUEV");
+
+        Assert.Equal(0, Run("/send:" + id));
+
+        Assert.Empty(env.Received());
+        Assert.Equal(EveVersandStatus.ZumVersandBereit, env.Load(session => DbOperation.GetDatenSendungById(session, id).VersandStatus));
     }
 
     [Fact]
