@@ -207,6 +207,28 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("import-replies") || cmd.ParamExists("takeover"))
+        {
+            // The exchange folder as EveMain reads it; what left it was imported, what landed in
+            // Importfehler failed.
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "QUANEDEX Office", "Datenaustausch");
+            string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray() : new string[0];
+            var before = Files(folder);
+            var failedBefore = Files(Path.Combine(folder, "Importfehler"));
+            var count = 0;
+            if (cmd.ParamExists("takeover"))
+                count = EveMain.Instance.LoadMeldeDaten();
+            else
+                EveMain.Instance.LoadImportDateien();
+            var failed = Files(Path.Combine(folder, "Importfehler")).Except(failedBefore).ToArray();
+            var stayed = Files(folder);
+            Console.WriteLine("Imported: " + string.Join(" ", before.Where(x => !stayed.Contains(x) && !failed.Any(f => f.EndsWith("-" + x)))));
+            Console.WriteLine("Failed: " + string.Join(" ", failed));
+            if (cmd.ParamExists("takeover"))
+                Console.WriteLine($"Taken over from EVEIMPORT: {count}");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -261,6 +283,9 @@ public static class Program
         Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
         Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
                         + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
+        Console.WriteLine("  /import-replies            import the reply files of the exchange folder (~/QUANEDEX Office/Datenaustausch);\n"
+                        + "                            failed ones go to its folder Importfehler");
+        Console.WriteLine("  /takeover                 import the reply files, then take over the prepared messages of EVEIMPORT");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }
