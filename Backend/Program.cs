@@ -177,6 +177,15 @@ public static class Program
             }
         }
 
+        if (cmd.ParamExists("details"))
+        {
+            var id = int.Parse(cmd.GetParamString("details"));
+            Console.WriteLine(EveMain.Instance.EveGetSvDetails(id));
+            var info = EveMain.Instance.GetMessageInfo(id);
+            if (info != null)
+                Console.WriteLine($"Records: {string.Join(" ", info.Message.Datensaetze.Select(x => x.KE))}");
+            return 0;
+        }
         if (cmd.ParamExists("send"))
         {
             var id = int.Parse(cmd.GetParamString("send"));
@@ -204,6 +213,28 @@ public static class Program
             foreach (var result in results)
                 Console.WriteLine($"Reply {result.ResponseId}: {result.Transfers.Count} transmission(s) {string.Join("; ", result.Flags.Select(x => $"{x.Code} {x.Text}"))}");
             Console.WriteLine($"{results.Count} reply(ies) fetched and acknowledged");
+            return 0;
+        }
+
+        if (cmd.ParamExists("import-replies") || cmd.ParamExists("takeover"))
+        {
+            // The exchange folder as EveMain reads it; what left it was imported, what landed in
+            // Importfehler failed.
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "QUANEDEX Office", "Datenaustausch");
+            string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray() : new string[0];
+            var before = Files(folder);
+            var failedBefore = Files(Path.Combine(folder, "Importfehler"));
+            var count = 0;
+            if (cmd.ParamExists("takeover"))
+                count = EveMain.Instance.LoadMeldeDaten();
+            else
+                EveMain.Instance.LoadImportDateien();
+            var failed = Files(Path.Combine(folder, "Importfehler")).Except(failedBefore).ToArray();
+            var stayed = Files(folder);
+            Console.WriteLine("Imported: " + string.Join(" ", before.Where(x => !stayed.Contains(x) && !failed.Any(f => f.EndsWith("-" + x)))));
+            Console.WriteLine("Failed: " + string.Join(" ", failed));
+            if (cmd.ParamExists("takeover"))
+                Console.WriteLine($"Taken over from EVEIMPORT: {count}");
             return 0;
         }
 
@@ -257,10 +288,14 @@ public static class Program
         Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
                         + "                            and print its rule errors and hints");
+        Console.WriteLine("  /details:<id>             print a transmission's details and the records of its message file");
         Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
         Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
         Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
                         + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
+        Console.WriteLine("  /import-replies            import the reply files of the exchange folder (~/QUANEDEX Office/Datenaustausch);\n"
+                        + "                            failed ones go to its folder Importfehler");
+        Console.WriteLine("  /takeover                 import the reply files, then take over the prepared messages of EVEIMPORT");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }
