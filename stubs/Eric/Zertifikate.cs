@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Org.BouncyCastle.Asn1;
+using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -46,6 +47,8 @@ namespace Quanedex.Elster.Eric
             if (!File.Exists(file))
                 throw new FileNotFoundException("Der Zertifikatsspeicher wurde nicht gefunden.", file);
 
+            // The file must be a PKCS#12 store; the PIN is checked on each use.
+            Pfx.GetInstance(Asn1Object.FromByteArray(File.ReadAllBytes(file)));
             return new EricZertifikat(file);
         }
 

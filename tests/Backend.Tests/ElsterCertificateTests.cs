@@ -3,21 +3,28 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security;
+using System.Text;
+using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
+using Eve.Exception;
 using Quanedex.Elster.Eric;
 using Quanedex.Entities;
+using Quanedex.Entities.Settings;
 using Xunit;
 
 namespace Backend.Tests;
 
 public class ElsterCertificateTests
 {
-    private static AbsenderOnlineversand Absender() => new AbsenderOnlineversand
+    internal static AbsenderOnlineversand Absender() => new AbsenderOnlineversand
     {
-        Betriebsnummer = "12345678", IstFrau = true, Ansprechpartner = "Muster", Name1 = "Muster GmbH",
+        Id = 1, Betriebsnummer = "12345678", IstFrau = true, Ansprechpartner = "Muster", Name1 = "Muster GmbH",
         Strasse = "Weg 1", PLZ = "12345", Ort = "Ort", Email = "lohn@muster.example",
     };
+
+    private static EveSettings Settings(ElsterAuthenticationMode mode, string driver = null) =>
+        new EveSettings { Elster = new ElsterSettings { Mode = mode, SignatureCertificate = new ElsterSignatureCertificate { Driver = driver } } };
 
     private static string TempRoot => Path.Combine(Path.GetTempPath(), "QUANEDEX Office");
 
@@ -28,7 +35,7 @@ public class ElsterCertificateTests
     {
         var before = TempFolders();
         string folder;
-        using (var info = new EveCertificateInfo(Absender()))
+        using (var info = EveMain.Instance.CreateElsterTransferCertificate(null, Settings(ElsterAuthenticationMode.EveSystem), Absender()))
         {
             Assert.True(info.IsTemporary);
             folder = TempFolders().Except(before).Single();
@@ -42,29 +49,48 @@ public class ElsterCertificateTests
     }
 
     [Fact]
-    public void EveLocalCertificateOpensTheStoredPfxWithItsPassword()
+    public void EveLocalFallsBackFromAnUnreadableStoredCertificateToTheNextActiveOne()
     {
-        var entry = StoredEntry("Geheim123");
-        using var info = new EveCertificateInfo(entry);
-        Assert.False(info.IsTemporary);
-        Assert.Equal(2048, info.GetCertificateProperties().Verschluesselungszertifikateigenschaften.PublicKeyBitLength);
+        using var db = new TestDatabase();
+        using var session = db.Database.SessionFactory.OpenSession();
+        var absender = Absender();
+        session.Save(absender);
+        session.Save(StoredEntry(absender, "Geheim123"));
+        var broken = StoredEntry(absender, "Geheim123");
+        broken.CertStoreBlob = Encoding.ASCII.GetBytes("kein PKCS#12");
+        session.Save(broken);
+        session.Flush();
+
+        var before = TempFolders();
+        using (var info = EveMain.Instance.CreateElsterTransferCertificate(session, Settings(ElsterAuthenticationMode.EveLocal), absender))
+        {
+            Assert.False(info.IsTemporary);
+            Assert.Equal(2048, info.GetCertificateProperties().Verschluesselungszertifikateigenschaften.PublicKeyBitLength);
+            Assert.Single(TempFolders().Except(before));
+        }
+
+        Assert.Empty(TempFolders().Except(before));
     }
 
     [Fact]
-    public void UnreadableStoredCertificateLeavesNoTempFolder()
+    public void ModesWithoutAUsableCertificateFail()
     {
-        var entry = StoredEntry("Geheim123");
-        entry.CertStoreBlob = null;
-        var before = TempFolders();
-        Assert.ThrowsAny<Exception>(() => new EveCertificateInfo(entry));
-        Assert.Empty(TempFolders().Except(before));
+        using var db = new TestDatabase();
+        using var session = db.Database.SessionFactory.OpenSession();
+        var absender = Absender();
+        session.Save(absender);
+        session.Flush();
+
+        Assert.Throws<CryptException>(() => EveMain.Instance.CreateElsterTransferCertificate(session, Settings(ElsterAuthenticationMode.EveLocal), absender));
+        Assert.Throws<CryptException>(() => EveMain.Instance.CreateElsterTransferCertificate(session, Settings(ElsterAuthenticationMode.SmartCard), absender));
+        Assert.Throws<CryptException>(() => EveMain.Instance.CreateElsterTransferCertificate(session, Settings(ElsterAuthenticationMode.SmartCard, "fehlt.dll"), absender));
     }
 
     /// <summary>
     /// An ELSTER certificate entry as the certificate page stores it: the PKCS#12 file and its
     /// encrypted password.
     /// </summary>
-    internal static EveCertStore StoredEntry(string password)
+    private static EveCertStore StoredEntry(AbsenderOnlineversand absender, string password)
     {
         var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         try
@@ -75,6 +101,8 @@ public class ElsterCertificateTests
                 secure.AppendChar(c);
             return new EveCertStore
             {
+                Absender = absender,
+                CertStoreType = CertStoreDatabase.ToString(CertStoreEntryType.Elster),
                 Status = EveCertStoreStatus.Active,
                 CertStoreBlob = File.ReadAllBytes(Directory.GetFiles(folder, "*.p12").Single()),
                 CertStorePwd = CertStoreDatabase.EncryptPassword(secure),

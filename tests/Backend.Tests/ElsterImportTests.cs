@@ -2,8 +2,12 @@ using System;
 using System.Linq;
 using System.Text;
 using Backend.Tests.Database;
+using Eve;
 using Eve.DB;
+using Eve.Exception.Elena;
+using NHibernate.Linq;
 using Quanedex.Entities;
+using Quanedex.Entities.Settings;
 using Xunit;
 
 namespace Backend.Tests;
@@ -56,5 +60,54 @@ public class ElsterImportTests
         Assert.Equal(EveVersandStatus.DatenError, sendung.VersandStatus);
         Assert.True(sendung.MeldeDaten.TestMerker);
         Assert.Contains("Steuernummer", sendung.DatenFehler.Single().FehlerText);
+    }
+
+    [Fact]
+    public void ElsterRowsFromEveImportAreTakenOverAndSent()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var db = new TestDatabase();
+            using (var session = db.Database.SessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                var absender = ElsterCertificateTests.Absender();
+                session.Save(absender);
+                var mandant = new Mandant { Id = 1, Name = "Muster", Absender = absender };
+                session.Save(mandant);
+                session.Save(new EveSettings { Elster = new ElsterSettings { Mode = ElsterAuthenticationMode.EveSystem } });
+                foreach (var (name, xml) in new[] { ("LA000017.xml", ElsterValidationTests.LStA()), ("LA000018.xml", ElsterValidationTests.LStA(steuernummer: "1")) })
+                    session.Save(new EveImport { Mandant = mandant, Status = EveImportStatus.Created, Method = EveMeldeDatenVerfahrensKuerzel.ElsterSv, Data = Encoding.UTF8.GetBytes(xml), FileName = name, Created = DateTime.Now });
+                tx.Commit();
+            }
+
+            Assert.Equal(2, EveMain.Instance.LoadMeldeDaten());
+
+            int Id(string name) => Load(db, s => s.Query<EveDatenSendung>().Single(x => x.MeldeDaten.DateiName == name).EveDatenSendungId);
+            Assert.Equal(0, Program.Main(new[] { "/send:" + Id("LA000017.xml") }));
+            var refused = Assert.Throws<ElenaSendException>(() => Program.Main(new[] { "/send:" + Id("LA000018.xml") }));
+            Assert.Contains("Steuernummer", refused.Hinweis);
+
+            Load(db, s =>
+            {
+                Assert.All(s.Query<EveImport>().ToList(), x => Assert.Equal(EveImportStatus.Done, x.Status));
+                var sent = DbOperation.GetDatenSendungById(s, Id("LA000017.xml"));
+                Assert.Equal(EveVersandStatus.Versendet, sent.VersandStatus);
+                Assert.Equal(EveVersandStatus.Fehlgeschlagen, DbOperation.GetDatenSendungById(s, Id("LA000018.xml")).VersandStatus);
+                return 0;
+            });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    private static T Load<T>(TestDatabase db, Func<NHibernate.ISession, T> query)
+    {
+        using var session = db.Database.SessionFactory.OpenSession();
+        return query(session);
     }
 }
