@@ -42,7 +42,7 @@ namespace Quanedex.Common
         private static int _channelLockCount = 0;
         private static string _channelLockAllowedCategory;
         private static LegacyCommunicator _communicator;
-        private static bool _shutdown = true;
+        internal static bool _shutdown = true;
         private static bool _syncPending = false;
 
         /// <summary>

@@ -1,6 +1,5 @@
 using System;
 using System.Windows.Forms;
-using Quanedex.LegacyCommunication;
 using Quanedex.LegacyConfiguration;
 using Quanedex.LegacyConfiguration.LegacyInformation;
 

@@ -25,6 +25,7 @@ namespace Quanedex.ApplicationManagement.Connector
     public sealed class VerctlConnector : IDisposable
     {
         private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(30);
+        private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } };
 
         private readonly Process _process;
         private readonly NamedPipeServerStream _pipe;
@@ -143,8 +144,9 @@ namespace Quanedex.ApplicationManagement.Connector
                     }
                 }
             }
-            catch (Exception) when (!_pipe.IsConnected)
+            catch (Exception)
             {
+                // A broken pipe or an unreadable message ends the session like a closed pipe.
             }
 
             // The program management has gone: every open request fails.
@@ -160,7 +162,7 @@ namespace Quanedex.ApplicationManagement.Connector
         {
             int id = Interlocked.Increment(ref _nextId);
             _pending[id] = handler;
-            string line = JsonSerializer.Serialize(new { Id = id, Type = type, Body = body });
+            string line = JsonSerializer.Serialize(new { Id = id, Type = type, Body = body }, JsonOptions);
             lock (_writeLock)
             {
                 _writer.WriteLine(line);
@@ -176,7 +178,7 @@ namespace Quanedex.ApplicationManagement.Connector
                 if (message.TryGetProperty("Error", out var error))
                     result.TrySetException(ToException(error));
                 else
-                    result.TrySetResult(message.GetProperty("Result").Deserialize<T>()!);
+                    result.TrySetResult(message.GetProperty("Result").Deserialize<T>(JsonOptions)!);
             });
             return result.Task;
         }
@@ -197,6 +199,8 @@ namespace Quanedex.ApplicationManagement.Connector
         public void Dispose()
         {
             // Closing the pipe ends the program management's session.
+            if (_pipe.IsConnected)
+                _pipe.Disconnect();
             _pipe.Dispose();
             try
             {
@@ -239,11 +243,11 @@ namespace Quanedex.ApplicationManagement.Connector
             {
                 if (message.TryGetProperty("Status", out var status))
                 {
-                    Status = status.Deserialize<Ipc.TaskStatus>();
+                    Status = status.Deserialize<Ipc.TaskStatus>(JsonOptions);
                 }
                 else if (message.TryGetProperty("Error", out var error))
                 {
-                    Error = error.Deserialize<ErrorType>(new JsonSerializerOptions { Converters = { new System.Text.Json.Serialization.JsonStringEnumConverter() } });
+                    Error = error.Deserialize<ErrorType>(JsonOptions);
                     Completed = true;
                     _done.TrySetException(ToException(error));
                 }

@@ -17,8 +17,9 @@ namespace Quanedex.Global.TaskScheduler
     }
 
     /// <summary>
-    /// Runs jobs in the background, each in its own service scope. A job waits while a job that it
-    /// depends on (by id) is queued or running; a failing job is logged and counts as done.
+    /// Runs jobs in the background, each in its own service scope, created when the job is added. A
+    /// job waits while a job that it depends on (by id) is queued or running; a failing job is logged
+    /// and counts as done.
     /// Disposing waits for the queued and running jobs.
     /// </summary>
     public sealed class BackgroundTaskScheduler : IDisposable
@@ -37,9 +38,11 @@ namespace Quanedex.Global.TaskScheduler
         public void AddJob<TJob>(string id, object? argument, string[] dependsOn)
             where TJob : IBackgroundJob
         {
+            var scope = _services.CreateScope();
+            var instance = ActivatorUtilities.CreateInstance<TJob>(scope.ServiceProvider);
             lock (_sync)
             {
-                _jobs.Add(new Job(id, typeof(TJob), argument, dependsOn ?? Array.Empty<string>()));
+                _jobs.Add(new Job(id, scope, instance, argument, dependsOn ?? Array.Empty<string>()));
                 StartReadyJobs();
             }
         }
@@ -59,10 +62,9 @@ namespace Quanedex.Global.TaskScheduler
         {
             try
             {
-                using (var scope = _services.CreateScope())
+                using (job.Scope)
                 {
-                    var instance = (IBackgroundJob)ActivatorUtilities.CreateInstance(scope.ServiceProvider, job.Type);
-                    await instance.ExecuteAsync(job.Argument, CancellationToken.None).ConfigureAwait(false);
+                    await job.Instance.ExecuteAsync(job.Argument, CancellationToken.None).ConfigureAwait(false);
                 }
             }
             catch (Exception ex)
@@ -93,17 +95,20 @@ namespace Quanedex.Global.TaskScheduler
 
         private sealed class Job
         {
-            public Job(string id, Type type, object? argument, string[] dependsOn)
+            public Job(string id, IServiceScope scope, IBackgroundJob instance, object? argument, string[] dependsOn)
             {
                 Id = id;
-                Type = type;
+                Scope = scope;
+                Instance = instance;
                 Argument = argument;
                 DependsOn = dependsOn;
             }
 
             public string Id { get; }
 
-            public Type Type { get; }
+            public IServiceScope Scope { get; }
+
+            public IBackgroundJob Instance { get; }
 
             public object? Argument { get; }
 
