@@ -37,7 +37,10 @@ namespace Quanedex.Next.LegacyCommunication
 
     public sealed class LegacyCommunicationPipe : IDisposable
     {
-        public const string PipeName = "quanedex-next-legacy";
+        /// <summary>
+        /// The pipe the new program serves: QUANEDEX_DUE_PIPE when the new program passes one.
+        /// </summary>
+        public static string PipeName => Environment.GetEnvironmentVariable("QUANEDEX_DUE_PIPE") ?? "quanedex-next-legacy";
 
         private LegacyCommunicationPipe(NamedPipeClientStream stream) => Stream = stream;
 

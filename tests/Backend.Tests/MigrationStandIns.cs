@@ -16,7 +16,10 @@ namespace Backend.Tests;
 internal sealed class MigrationStandIns : IDisposable
 {
     private static readonly string Bin = Path.GetDirectoryName(typeof(MigrationStandIns).Assembly.Location)!;
+    private readonly object? _pathSearcher = PathSearcherField.GetValue(null);
     private Process? _next;
+
+    private static FieldInfo PathSearcherField => typeof(DOffice).GetField("_pathSearcher", BindingFlags.NonPublic | BindingFlags.Static)!;
 
     public MigrationStandIns()
     {
@@ -25,7 +28,9 @@ internal sealed class MigrationStandIns : IDisposable
         VerctlData = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quanedex", "ApplicationManagement");
         Environment.SetEnvironmentVariable("DLVERCTL_VERCTLPATH", Path.Combine(Bin, "quanedex-verctl.exe"));
         // The program's search paths start at the folder of the program that was started.
-        typeof(DOffice).GetField("_pathSearcher", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, new PathSearcher(startDir: Bin));
+        PathSearcherField.SetValue(null, new PathSearcher(startDir: Bin));
+        // Each run has its own pipe to the new program.
+        Environment.SetEnvironmentVariable("QUANEDEX_DUE_PIPE", "quanedex-test-" + Guid.NewGuid().ToString("N"));
     }
 
     public string Root { get; }
@@ -83,6 +88,8 @@ internal sealed class MigrationStandIns : IDisposable
         }
 
         Environment.SetEnvironmentVariable("DLVERCTL_VERCTLPATH", null);
+        Environment.SetEnvironmentVariable("QUANEDEX_DUE_PIPE", null);
+        PathSearcherField.SetValue(null, _pathSearcher);
         Directory.Delete(Root, true);
     }
 }
