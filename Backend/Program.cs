@@ -3,6 +3,15 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
+using Quanedex.Entities;
+using Eve.DB;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using Eve.EveServices;
+using System.Xml.Linq;
+using Eve;
+using Eve.Elster;
+using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -17,6 +26,13 @@ using Quanedex.Common.StartSupport;
 using Quanedex.Global.TaskScheduler;
 using Quanedex.LicenseInformation;
 using Quanedex.Next.LegacyCommunication.Models;
+using Quanedex.Global;
+using Quanedex.Oluemp.KomServer;
+using Quanedex.Oluemp.KomServer.Extra14.Gkv;
+using Quanedex.Common.OSTC;
+using Quanedex.Common.OSTC.V2_5;
+using Quanedex.Communication;
+using Quanedex.SocialInsurance.SocialInsuranceCertificates;
 
 namespace Backend;
 
@@ -167,6 +183,116 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("certstatus"))
+        {
+            var sender = DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>().Load();
+            var active = DSystem.ServiceProvider.GetRequiredService<ISenderCertificates>().ActiveCertificate;
+            Console.WriteLine($"Sender={sender.Sender?.Betriebsnummer} IsInitialized={sender.IsInitialized}");
+            Console.WriteLine(active == null ? "ActiveCertificate=(none)" : $"ActiveCertificate={active.Subject} valid until {active.NotAfter:yyyy-MM-dd}");
+            foreach (var request in DSystem.ServiceProvider.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests())
+                Console.WriteLine($"PendingRequest={request.RawOrderId} Hash={request.RequestId}");
+            return 0;
+        }
+        if (cmd.ParamExists("certfetch"))
+        {
+            // As the certificate page fetches an issued certificate: newest order first; the first
+            // certificate received completes its application and the other pending ones are cancelled.
+            var services = DSystem.ServiceProvider;
+            var sender = services.GetRequiredService<ISenderInformationAccessor>().Load().Sender;
+            var store = services.GetRequiredService<ISenderCertificateRequestStore>();
+            var client = new OSTCClient(new DefaultOstcCertStore(services.GetRequiredService<ISenderInformationAccessor>(),
+                    services.GetRequiredService<ISenderCertificateStore>(), services.GetRequiredService<IReceiverCertificates>()),
+                DConfiguration.SysOstcTest ? ServerType.Test : ServerType.Production, Eve.OstcConfig.CredentialsV2_5, OSTCClientInfo.Default) { Proxy = ProxyConfiguration.CreateProxy() };
+            var requests = services.GetRequiredService<ISenderCertificateRequestManager>().GetPendingRequests()
+                .Select(x => (request: x, index: int.TryParse(x.RawOrderId.Substring(2), out var index) ? index : -1))
+                .Where(x => x.index >= 0).OrderByDescending(x => x.index).Select(x => x.request).ToList();
+            foreach (var request in requests)
+            {
+                OSTCReceivedCertificate received;
+                try
+                {
+                    received = client.DownloadCertificate(request.GetRequestInfo(sender)).GetAwaiter().GetResult();
+                }
+                catch (OSTCException e)
+                {
+                    Console.WriteLine($"{request.RawOrderId}: {e.Message}");
+                    continue;
+                }
+                var chain = new X509Certificate2Collection();
+                chain.Import(received.CertificateChain);
+                store.Complete(request, new X509Certificate2(received.Certificate), chain);
+                foreach (var pending in store.Load().Where(x => x.Status == SenderCertificateRequestStatus.Pending && x.Id != request.Id).ToList())
+                    store.Cancel(pending);
+                Console.WriteLine($"{request.RawOrderId}: certificate stored as the active certificate");
+                return 0;
+            }
+            Console.WriteLine(requests.Count == 0 ? "No pending application with an order number" : "No certificate received");
+            return 1;
+        }
+        if (cmd.ParamExists("receivercerts"))
+        {
+            // As the certificate page refreshes the receiving offices' certificates when none is valid.
+            var store = DSystem.ServiceProvider.GetRequiredService<IReceiverCertificatesStore>();
+            var now = DateTime.UtcNow;
+            if (store.CheckStatus(now) != ReceiverCertificateStatus.Okay)
+            {
+                var certificates = DSystem.ServiceProvider.GetRequiredService<IReceiverCertificateDownloader>()
+                    .DownloadReceiverCertificatesAsync(CertificateStoreConstants.SignatureLatest, CancellationToken.None).GetAwaiter().GetResult();
+                store.Set(certificates);
+                store.SetLastUpdate(now);
+                Console.WriteLine($"{certificates.Count} receiving office certificates fetched");
+            }
+            Console.WriteLine($"Status={store.CheckStatus(now)}");
+            return 0;
+        }
+        if (cmd.ParamExists("elstervalidate"))
+        {
+            var document = XDocument.Load(cmd.GetParamString("elstervalidate"));
+            ElsterDocumentValidation validation = cmd.GetParamString("verfahren") == "ElsterLohn" ? new ElsterLohnValidation() : new ElsterAnmeldungValidation();
+            try
+            {
+                validation.Validate(document);
+                Console.WriteLine("No rule errors");
+                return 0;
+            }
+            catch (Exception e) when (e is EveException or AggregateException)
+            {
+                foreach (var error in e is AggregateException all ? all.InnerExceptions.ToArray() : new[] { e })
+                    Console.WriteLine(error.Message);
+                return 2;
+            }
+        }
+
+        if (cmd.ParamExists("send"))
+        {
+            var id = int.Parse(cmd.GetParamString("send"));
+            var result = EveMain.Instance.EveSvSend(id);
+            Console.WriteLine($"Transmission {id}: {result}");
+            return result == EveMain.EveSvSendReturnCode.Ok || result == EveMain.EveSvSendReturnCode.None ? 0 : 1;
+        }
+        if (cmd.ParamExists("receipts"))
+        {
+            var mandantId = int.Parse(cmd.GetParamString("receipts"));
+            EveMain.Instance.EveSvSendQuittungen(mandantId);
+            Console.WriteLine($"Open receipts of Mandant {mandantId} sent");
+            return 0;
+        }
+        if (cmd.ParamExists("fetch"))
+        {
+            var parts = cmd.GetParamString("fetch").Split(',');
+            using var action = new DbAction(true);
+            var mandant = action.Session.Load<Mandant>(int.Parse(parts[0]));
+            var results = EveMain.Instance.EveSvReceiveKomServerResponses(action.Session, mandant,
+                (EveUebertragungsVerfahren)Enum.Parse(typeof(EveUebertragungsVerfahren), parts[1], true),
+                (EveMeldeDatenVerfahrensKuerzel)Enum.Parse(typeof(EveMeldeDatenVerfahrensKuerzel), parts[2], true),
+                parts.Length > 3 ? parts[3] : null);
+            action.Transaction?.Commit();
+            foreach (var result in results)
+                Console.WriteLine($"Reply {result.ResponseId}: {result.Transfers.Count} transmission(s) {string.Join("; ", result.Flags.Select(x => $"{x.Code} {x.Text}"))}");
+            Console.WriteLine($"{results.Count} reply(ies) fetched and acknowledged");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -175,7 +301,8 @@ public static class Program
     /// Sets up what the program's classes expect before any job runs: the defaults of the settings
     /// for the environment from the command line (/environment:Test), and the configuration: the
     /// global and the user's settings store over these defaults, overlaid by the file config.json;
-    /// NHibernate's logging through NLog, and the services (the database) in DSystem.ServiceProvider.
+    /// NHibernate's logging through NLog, and the services (the database, the certificate services) in
+    /// DSystem.ServiceProvider.
     /// </summary>
     public static void SetUp(string[] args, string configFile)
     {
@@ -192,18 +319,26 @@ public static class Program
 
     /// <summary>
     /// The services the program's classes take from DSystem.ServiceProvider: the database and the
-    /// sessions, the clock, the licence query, the licence store and the background jobs.
+    /// sessions, the certificate services, the transfer filters, the clock, the licence query, the
+    /// licence store and the background jobs.
     /// Disposing the provider waits for the background jobs.
     /// </summary>
     public static ServiceProvider SetUpServices()
     {
-        var provider = new ServiceCollection()
+        var services = new ServiceCollection()
             .AddDatabase()
-            .AddSingleton<IClock>(SystemClock.Instance)
+            .AddSocialInsuranceCertificates();
+        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
+        services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
+        services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
+        services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
+        services.AddSingleton<GkvKomServer>();
+        services.AddSingleton<IClock>(SystemClock.Instance)
             .AddSingleton<ILicenseQueryFactory, LicenseQueryFactory>()
             .AddSingleton<ILicenseDataStore, DefaultLicenseDataStore>()
-            .AddSingleton<BackgroundTaskScheduler>()
-            .BuildServiceProvider();
+            .AddSingleton<BackgroundTaskScheduler>();
+        var provider = services.BuildServiceProvider();
         DSystem.ServiceProvider = provider;
         return provider;
     }
@@ -264,6 +399,15 @@ public static class Program
         Console.WriteLine("  /demo                     show the demo notice of the configurator");
         Console.WriteLine("  /register                 run the configurator's registration (config.exe /k)");
         Console.WriteLine("  /license                  the licence file and the counters of unlicensed use");
+        Console.WriteLine("  /certstatus               print the current Mandant's sender, its active certificate and pending applications");
+        Console.WriteLine("  /certfetch                fetch the issued certificate of a pending application from the trust centre");
+        Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
+        Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
+                        + "                            and print its rule errors and hints");
+        Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
+        Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
+        Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
+                        + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }

@@ -10,31 +10,19 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BeanIO;
-using Quanedex.Common.Communication;
 using static Quanedex.Common.DbUtil;
-using Quanedex.Common.Elster;
-using Quanedex.Common.IO;
 using Quanedex.Common.Logging;
-using Quanedex.Common.Osg;
 using Quanedex.Common.Storage;
 using Quanedex.Entities;
 using Quanedex.Entities.Settings;
-using Quanedex.Entities.Tools;
 using ExtraStandard;
-using Quanedex.Global.Abstractions.Authentication;
 using Deuev.Pocos;
-using Deuev.Pocos.AAG;
 using Eve.Crypt;
 using Eve.Exception;
 using Eve.Exception.Elena;
-using Eve.Helper;
 using Eve.MeldeDaten;
-using Eve.Pocos.Sv;
-using Eve.Properties;
-using Eve.Resources;
 using Eve.Uebertragung;
 using Eve.Uebertragung.DaBPV;
-using Eve.Uebertragung.Extra11;
 using Eve.Uebertragung.Extra14;
 using Eve.Uebertragung.Extra15;
 using Eve.Uebertragung.ExtraSvMeldung;
@@ -42,7 +30,6 @@ using Eve.Uebertragung.Filters;
 using Eve.Uebertragung.Gkv;
 using Eve.Uebertragung.Dsrv;
 using Eve.Uebertragung.Migration;
-using Eve.Validierung;
 using NHibernate;
 using NHibernate.Linq;
 using NLog;
@@ -53,7 +40,6 @@ using Eve.MeldeDaten.Import;
 using Eve.Uebertragung.Extra13;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Win32;
-using EasySec.CertService;
 using System.Threading;
 using Org.BouncyCastle.Pkcs;
 using Org.BouncyCastle.Security;
@@ -1219,7 +1205,7 @@ namespace Eve
                                         var uebertragungsVerfahren = GetUebertragungsVerfahren(infoXml, null);
 
                                         DbOperation.WriteDatenSendung(action.Session, uebertragungsVerfahren, EveVersandStatus.Prepared, infoXml,
-                                            import.Mandant, GetOperationId());
+                                            import.Mandant, GetOperationId(), 0);
                                         break;
                                 }
 
@@ -1556,7 +1542,7 @@ namespace Eve
 
             var handler = new EvePendingResponseHandler(session, EveMeldeDatenVerfahrensKuerzel.EEL);
 
-            var result = handler.Process(messageInfo, mandant);
+            var result = handler.Process(messageInfo, mandant, Array.Empty<EveDatenSendung>());
             if (result.Fehlermeldungen != null)
             {
                 foreach (var error in result.Fehlermeldungen)
@@ -1614,7 +1600,7 @@ namespace Eve
             // still leaves them in the session for the caller's commit.
             session.Flush();
 
-            if (result.Status != AakImportResultStatus.Ok)
+            if (result.Status != ImportStatus.Ok)
                 return false;
 
             return true;
@@ -1632,7 +1618,7 @@ namespace Eve
             var result = importer.Import(messageInfo, firmen);
             session.Flush();
 
-            if (result.Status != AakImportResultStatus.Ok)
+            if (result.Status != ImportStatus.Ok)
                 return false;
 
             return true;
@@ -1650,7 +1636,7 @@ namespace Eve
             if (string.IsNullOrWhiteSpace(absender.Betriebsnummer))
                 return false;
 
-            var certEntry = CertStoreDatabase.LoadCert(absender, CertStoreEntryType.Itsg, EveCertStoreStatus.Active);
+            var certEntry = CertStoreDatabase.LoadCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active);
             return certEntry != null && certEntry.Status == EveCertStoreStatus.Active;
         }
 
@@ -1659,7 +1645,7 @@ namespace Eve
             if (string.IsNullOrWhiteSpace(absender.Betriebsnummer))
                 return false;
 
-            var certEntry = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Itsg, EveCertStoreStatus.Active);
+            var certEntry = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active);
             return certEntry != null && certEntry.Status == EveCertStoreStatus.Active;
         }
 

@@ -1,5 +1,6 @@
 using Quanedex.Entities;
 
+using Eve.MeldeDaten;
 using NHibernate;
 using NHibernate.Linq;
 
@@ -27,14 +28,14 @@ namespace Eve.DB
             try {
                 duplSvnrDatensatzVsnr = session.Query<EveSvnr>()
                                                 .Where(svnrEntry => svnrEntry.Versicherungsnummer == svnr.Versicherungsnummer)
-                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == EveDatenHerkunft.Fitas)
+                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == DatenHerkunft.Fitas)
                                                 .Where(svnrEntry => svnrEntry.DatenHerkunft == svnr.DatenHerkunft)
                                                 .Where(svnrEntry => svnrEntry.DatenSendung == svnr.DatenSendung)
                                                 .FirstOrDefault();
                 if (duplSvnrDatensatzVsnr == null) {
                     duplSvnrDatensatzDV = session.Query<EveSvnr>()
                                                 .Where(svnrEntry => svnrEntry.Versicherungsnummer == svnr.Versicherungsnummer)
-                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == EveDatenHerkunft.Unkorrekt)
+                                                .Where(svnrEntry => svnrEntry.DatenHerkunft == DatenHerkunft.Unkorrekt)
                                                 .Where(svnrEntry => svnrEntry.DatenHerkunft == svnr.DatenHerkunft)
                                                 .Where(svnrEntry => svnrEntry.Dateiname == svnr.Dateiname)
                                                 .FirstOrDefault();
@@ -91,7 +92,7 @@ namespace Eve.DB
 
             EveDatenSendung datenSendung = new EveDatenSendung
             {
-                Verfahren = verfahren,
+                Verfahren = verfahren.ToEveUebertragungsVerfahren(),
                 VersandStatus = status,
                 MeldeDaten = meldeDaten,
                 OperationId = operationId,
@@ -202,7 +203,7 @@ namespace Eve.DB
 
             var datenSendung = new EveDatenSendung
             {
-                Verfahren = EveUebertragungsVerfahren.Internet,
+                Verfahren = EveUebertragungsVerfahren.EveUvProtokollElster,
                 VersandStatus = EveVersandStatus.Neu,
                 MeldeDaten = meldeDaten,
                 OperationId = operationId,
@@ -219,7 +220,7 @@ namespace Eve.DB
             {
                 Elster.ElsterDocumentValidation validation = verfahrensKuerzel switch
                 {
-                    EveMeldeDatenVerfahrensKuerzel.LStA => new Elster.ElsterAnmeldungValidation(),
+                    EveMeldeDatenVerfahrensKuerzel.LStA or EveMeldeDatenVerfahrensKuerzel.ElsterSv or EveMeldeDatenVerfahrensKuerzel.ElsterSvPr => new Elster.ElsterAnmeldungValidation(),
                     EveMeldeDatenVerfahrensKuerzel.ElsterLohn => new Elster.ElsterLohnValidation(),
                     _ => throw new NotSupportedException("Es werden nur die Verfahren LStA und ElsterLohn unterstützt")
                 };

@@ -7,6 +7,7 @@ using Quanedex.RvBea;
 using Deuev.Pocos;
 using ExtraStandard;
 using ExtraStandard.EuBP;
+using ExtraDataType = ExtraStandard.EuBP.ExtraDataType;
 using ExtraStandard.Extra13;
 using Eve.MeldeDaten;
 using Eve.MeldeDaten.Abtractions;
@@ -121,7 +122,7 @@ namespace Eve.Uebertragung
                 case null: break;
                 default:
                     PayloadInfo info = default;
-                    if (Payload.TryGetInfo(file.Data, ref info))
+                    if (Payload.TryGetInfo(file.Data, out info))
                     {
                         switch (info.Verfahren)
                         {

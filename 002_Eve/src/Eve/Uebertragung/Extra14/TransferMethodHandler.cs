@@ -75,7 +75,7 @@ namespace Eve.Uebertragung.Extra14
 		{
 			var result = base.Transfer(absender, url, request, simulation);
 
-			if (ExtraUtilities.TryDeserializeError(result, out ExtraErrorType error))
+			if (ExtraStandard.Extra14.ExtraUtilities.TryDeserializeError(result, out ExtraErrorType error))
 			{
 				throw new ExtraProtocolException(error.GetFlags().Select(x=>x.AsExtraFlag()).ToList());
 			}
@@ -101,7 +101,7 @@ namespace Eve.Uebertragung.Extra14
 				AddTransfer(ExtraSvMeldung.ExtraSvStep.QueryResponse, requestId, e.Transmission, requestData, responseData, e.IsSuccess, EveUebertragungsArt.Abholung, e.IsTransferStepFinished);
 			};
 
-			var result = responseHandler.Process(mandant, packages);
+			var result = responseHandler.Process(mandant, packages.Select(x => x.File));
 
 			// The handler may demand archiving, so the upload is forced even when transmission
 			// logging is off in configuration.
@@ -343,7 +343,7 @@ namespace Eve.Uebertragung.Extra14
 					//Protocol entry
 					if (transmission.ProtocolEntry == null)
 					{
-						transmission.ProtocolEntry = transmission.CreateProtocolEntry("Send", transmission.GetSendMessageType(), (Annahmestelle)null, ackRequest.Mandant);
+						transmission.ProtocolEntry = transmission.CreateProtocolEntry("Send", transmission.GetFixedSendMessageType(), (Annahmestelle)null, ackRequest.Mandant);
 						transmission.ProtocolEntry.DestinationEmail = "Kom-Server";
 					}
 

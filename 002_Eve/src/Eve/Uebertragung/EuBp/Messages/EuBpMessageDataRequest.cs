@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Quanedex.Entities;
-using Eve.MeldeDaten.EuBp.Tools;
 using Eve.Uebertragung.Extra13;
 using Eve.Uebertragung.ExtraSvMeldung;
 
@@ -35,7 +34,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 		{
 			return new TransportRequestType
 			{
-				version = SupportedVersionsType.Item30,
+				version = SupportedVersionsType.Item13,
 				profile = EuBpConstants.Profile,
 
 				TransportHeader = new TransportRequestHeaderType
@@ -137,7 +136,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 					arguments.Add(new DataRequestArgumentType
 								  {
 									  property = ExtraPropertyName.ResponseID,
-									  type     = XSDPrefixedTypeCodes1.XsdInteger,
+									  type     = XSDPrefixedTypeCodes1.xs_Integer,
 									  @event   = EventNamesType.GreaterThan,
 									  ItemsElementName = new[]
 													   {
@@ -163,7 +162,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 					arguments.Add(new DataRequestArgumentType
 								  {
 									  property = ExtraPropertyName.ResponseID,
-									  type     = XSDPrefixedTypeCodes1.XsdInteger,
+									  type     = XSDPrefixedTypeCodes1.xs_Integer,
 									  @event   = EventNamesType.GreaterThan,
 									  ItemsElementName = new[]
 													   {
@@ -180,7 +179,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 								 );
 				}
 
-				var            request = new DataRequestType { version = DataRequestTypeVersion.Item20, Query = arguments.ToArray(), };
+				var            request = new DataRequestType { version = DataRequestTypeVersion.Item2, Query = arguments.ToArray(), };
 				DataRequestType query   = request;
 
 				results.Add(query);
