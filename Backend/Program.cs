@@ -359,7 +359,7 @@ public static class Program
         var services = new ServiceCollection()
             .AddDatabase()
             .AddSocialInsuranceCertificates();
-        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+        services.AddSingleton<IConfiguration>(_ => LegacyInitialization.Configuration);
         services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
         services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
         services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();

@@ -6,19 +6,24 @@ using Eve.Uebertragung.Filters;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using NHibernate;
+using NodaTime;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
+using Quanedex.Common.License;
 using Quanedex.Common.Logging;
 using Quanedex.Global;
+using Quanedex.Global.TaskScheduler;
+using Quanedex.LicenseInformation;
 using Quanedex.Oluemp.KomServer;
 using Quanedex.Oluemp.KomServer.Extra14.Gkv;
 using Quanedex.SocialInsurance.SocialInsuranceCertificates;
+using QUANEDEX.Olump.ConfigPage;
 
 namespace QUANEDEX.Olump
 {
     /// <summary>
     /// The WPF program's start: sets up the settings, the logging and the services as the console
-    /// start does, then opens the main window.
+    /// start does, then opens the main window with the certificate page.
     /// </summary>
     public class Start : Application
     {
@@ -26,7 +31,7 @@ namespace QUANEDEX.Olump
         public static void Main(string[] args)
         {
             SetUp(args, Path.Combine(DSystem.AppDir, "config.json"));
-            new Start().Run(new AppWindow());
+            new Start().Run(CreateMainWindow());
         }
 
         /// <summary>
@@ -46,14 +51,32 @@ namespace QUANEDEX.Olump
             NHibernateLogger.SetLoggersFactory(new NLogFactory());
             var services = new ServiceCollection()
                 .AddDatabase()
-                .AddSocialInsuranceCertificates();
-            services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+                .AddSocialInsuranceCertificates()
+                .AddSingleton<IClock>(SystemClock.Instance)
+                .AddSingleton<ILicenseQueryFactory, LicenseQueryFactory>()
+                .AddSingleton<ILicenseDataStore, DefaultLicenseDataStore>()
+                .AddSingleton<BackgroundTaskScheduler>();
+            services.AddSingleton<IConfiguration>(_ => LegacyInitialization.Configuration);
             services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
             services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
             services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
             services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
             services.AddSingleton<GkvKomServer>();
             DSystem.ServiceProvider = services.BuildServiceProvider();
+        }
+
+        /// <summary>
+        /// The main window with the certificate page for the sender of the current Mandant.
+        /// </summary>
+        private static AppWindow CreateMainWindow()
+        {
+            var sender = DSystem.ServiceProvider.GetRequiredService<ISenderInformationAccessor>().Load().Sender;
+            var config = new ConfigData { Absender = sender, CurrentCompanyName = sender?.Name1 };
+            return new AppWindow
+            {
+                Title = Olump.Properties.Resources.AppTitle,
+                Content = new Krankenkassen(false) { DataContext = config }
+            };
         }
     }
 }
