@@ -155,6 +155,11 @@ public class EveDataTests
         Assert.Equal("0 Jahr(e), 2 Monat(e) 5 Tag(e)", CertInfo.GetPeriod(new DateTime(2023, 3, 15), new DateTime(2023, 1, 10)));
     }
 
+    private sealed class FirstTenant : Quanedex.Global.ITenantAccessor
+    {
+        public Mandant GetTenant(NHibernate.ISession session) => session.Get<Mandant>(1);
+    }
+
     [Fact]
     public void J18_SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
     {
@@ -173,13 +178,15 @@ public class EveDataTests
             Absender = absender, CertStoreType = CertStoreDatabase.ToString(CertStoreEntryType.Certificate),
             Status = EveCertStoreStatus.Active, CertStoreBlob = pkcs12, CertStorePwd = CertStoreDatabase.EncryptPassword(pwd),
         });
-        session.Flush();
+        tx.Commit();
 
-        var certificates = new OstcCertificates(new OstcCertStore(session, mandant));
+        var certificates = new global::Eve.EveServices.DefaultOstcCertificatesAccessor(db.Database.SessionFactory, new FirstTenant())
+            .GetOstcCertificates();
 
         Assert.Equal(certificate.Thumbprint, certificates.SenderCertificate.Thumbprint);
         var encrypted = CryptSv.EncryptMessage(Encoding.ASCII.GetBytes("VOSZ..."), certificate, null);
         Assert.Equal("VOSZ...", Encoding.ASCII.GetString(CryptSv.DecryptMessage(encrypted, certificates.DecryptionCertificates)));
+        using var tx2 = session.BeginTransaction();
         session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
         session.Flush();
         var loaded = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active, true);
