@@ -8,6 +8,7 @@ using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
 using Eve.Exception;
+using Org.BouncyCastle.X509;
 using Quanedex.Elster.Eric;
 using Quanedex.Entities;
 using Quanedex.Entities.Settings;
@@ -26,19 +27,36 @@ public class ElsterCertificateTests
     private static EveSettings Settings(ElsterAuthenticationMode mode, string driver = null) =>
         new EveSettings { Elster = new ElsterSettings { Mode = mode, SignatureCertificate = new ElsterSignatureCertificate { Driver = driver } } };
 
-    private static string TempRoot => Path.Combine(Path.GetTempPath(), "QUANEDEX Office");
-
-    private static string[] TempFolders() => Directory.Exists(TempRoot) ? Directory.GetDirectories(TempRoot) : Array.Empty<string>();
+    /// <summary>
+    /// The program's temporary certificate folders holding this file with matching content (other
+    /// runs on the machine may have folders there too).
+    /// </summary>
+    private static string[] TempFolders(string file, Func<byte[], bool> match)
+    {
+        var root = Path.Combine(Path.GetTempPath(), "QUANEDEX Office");
+        return (Directory.Exists(root) ? Directory.GetDirectories(root) : Array.Empty<string>()).Where(folder =>
+        {
+            try
+            {
+                return match(File.ReadAllBytes(Path.Combine(folder, file)));
+            }
+            catch (Exception)
+            {
+                // Not there, or a folder of another run half written or just removed.
+                return false;
+            }
+        }).ToArray();
+    }
 
     [Fact]
     public void EveSystemCertificateIsMadeFromTheSenderAndRemovedAfterUse()
     {
-        var before = TempFolders();
         string folder;
         using (var info = EveMain.Instance.CreateElsterTransferCertificate(null, Settings(ElsterAuthenticationMode.EveSystem), Absender()))
         {
             Assert.True(info.IsTemporary);
-            folder = TempFolders().Except(before).Single();
+            folder = TempFolders("eric_public.cer", cer => new X509CertificateParser().ReadCertificate(cer)
+                .CertificateStructure.SubjectPublicKeyInfo.GetDerEncoded().SequenceEqual(info.GetPublicKey())).Single();
             var props = info.GetCertificateProperties().Verschluesselungszertifikateigenschaften;
             Assert.True(DateTime.ParseExact(props.GueltigBis, "yyyyMMddHHmmssK", CultureInfo.InvariantCulture) > DateTime.Now);
             Assert.NotEmpty(info.GetPublicKey());
@@ -55,21 +73,22 @@ public class ElsterCertificateTests
         using var session = db.Database.SessionFactory.OpenSession();
         var absender = Absender();
         session.Save(absender);
-        session.Save(StoredEntry(absender, "Geheim123"));
+        var good = StoredEntry(absender, "Geheim123");
+        session.Save(good);
         var broken = StoredEntry(absender, "Geheim123");
-        broken.CertStoreBlob = Encoding.ASCII.GetBytes("kein PKCS#12");
+        broken.CertStoreBlob = Encoding.ASCII.GetBytes("kein PKCS#12 " + Guid.NewGuid());
         session.Save(broken);
         session.Flush();
 
-        var before = TempFolders();
         using (var info = EveMain.Instance.CreateElsterTransferCertificate(session, Settings(ElsterAuthenticationMode.EveLocal), absender))
         {
             Assert.False(info.IsTemporary);
             Assert.Equal(2048, info.GetCertificateProperties().Verschluesselungszertifikateigenschaften.PublicKeyBitLength);
-            Assert.Single(TempFolders().Except(before));
+            Assert.Single(TempFolders("eric.pfx", pfx => pfx.SequenceEqual(good.CertStoreBlob)));
+            Assert.Empty(TempFolders("eric.pfx", pfx => pfx.SequenceEqual(broken.CertStoreBlob)));
         }
 
-        Assert.Empty(TempFolders().Except(before));
+        Assert.Empty(TempFolders("eric.pfx", pfx => pfx.SequenceEqual(good.CertStoreBlob)));
     }
 
     [Fact]

@@ -11,6 +11,8 @@ using NLog;
 
 namespace Eve.Uebertragung.ElsterEric
 {
+	using Elster = Quanedex.Elster.Eric.Models.Datenabholung.V31.Elster;
+
 	/// <summary>
 	/// Converts tax data retrieval requests into XML documents and reads the retrieval replies with
 	/// one shared serializer.

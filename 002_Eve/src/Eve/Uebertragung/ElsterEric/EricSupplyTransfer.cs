@@ -72,13 +72,11 @@ namespace Eve.Uebertragung.ElsterEric
 				errors = ergebnis.GetErrorMessages();
 			}
 
-			var failures = new[] { errors.TransferHeaderStatus }.Concat(errors.NutzdatenHeaderFehler.Fehler)
-				.Where(x => x != null && x.Code != "0")
-				.ToList();
+			var failures = ElsterReturnCodeInfo.FromErrorMessages(errors).Where(x => x.IsError).ToList();
 			if (answer == null || failures.Count != 0)
 			{
 				_sendung.VersandStatus = EveVersandStatus.Fehlgeschlagen;
-				_sendung.StatusMessage = StringUtils.MaxLength(string.Join("\n", failures.Select(x => $"{x.Code}: {x.Meldung}")), 4000);
+				_sendung.StatusMessage = StringUtils.MaxLength(string.Join("\n", failures), 4000);
 				Logger.Error("ELSTER-Versand von {0} abgewiesen: {1}", _sendung.EveDatenSendungId, _sendung.StatusMessage);
 				return new UebertragungReturnInfo(UebertragungReturnCode.UebertragungsFehler, "Der ELSTER-Versand wurde abgewiesen.", _sendung.StatusMessage);
 			}
