@@ -10,11 +10,17 @@ using System.Xml.Linq;
 using Eve;
 using Eve.Elster;
 using Eve.Uebertragung.Filters;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
 using NHibernate;
+using NodaTime;
 using Quanedex.AppConfiguration;
 using Quanedex.Common;
+using Quanedex.Common.Dialogs.Migration;
+using Quanedex.Common.License;
 using Quanedex.Common.Logging;
 using Quanedex.Global;
 using Quanedex.Oluemp.KomServer;
@@ -23,6 +29,10 @@ using Quanedex.Common.OSTC;
 using Quanedex.Common.OSTC.V2_5;
 using Quanedex.Communication;
 using Quanedex.SocialInsurance.SocialInsuranceCertificates;
+using Quanedex.Common.StartSupport;
+using Quanedex.Global.TaskScheduler;
+using Quanedex.LicenseInformation;
+using Quanedex.Next.LegacyCommunication.Models;
 
 namespace Backend;
 
@@ -41,6 +51,7 @@ public static class Program
         }
 
         SetUp(args, Path.Combine(DSystem.AppDir, "config.json"));
+        RegistryFixes.Apply();
 
         if (cmd.ParamExists("import"))
         {
@@ -94,6 +105,81 @@ public static class Program
                 return 1;
             }
             Console.WriteLine(con.ExecuteQueryString(cmd.GetParamString("sql")));
+            return 0;
+        }
+        if (cmd.ParamExists("migration-status"))
+        {
+            InitializeMigrationStatus();
+            Console.WriteLine($"IsMigrated={DMigration.IsMigrated} CanMigrate={DMigration.CanMigrate} LicenseAllowsMigration={DMigration.LicenseAllowsMigration()}");
+            return 0;
+        }
+        if (cmd.ParamExists("migration-check"))
+        {
+            var status = DMigration.DetermineInstallationStatusAsync(CancellationToken.None).GetAwaiter().GetResult();
+            Console.WriteLine($"Client={status.WpfClientPath} ({status.WpfClientUpdateVersion}) Server={status.ServerPath} ({status.ServerUpdateVersion}) "
+                              + $"ApplicationManagement={status.ApplicationManagementPath} Agreements={status.RequiredLegalAgreements?.Count ?? 0}");
+            return 0;
+        }
+        if (cmd.ParamExists("migration-install"))
+        {
+            // Only offered when the database is not migrated yet and the licence allows it.
+            InitializeMigrationStatus();
+            if (!DMigration.CanMigrate)
+            {
+                Console.Error.WriteLine("Die Migration ist nicht möglich: bereits migriert oder von der Lizenz nicht erlaubt.");
+                return 1;
+            }
+            InstallWithProgress(DMigration.DetermineInstallationStatusAsync(CancellationToken.None).GetAwaiter().GetResult(), cmd.GetParamString("migration-install") == "server");
+            Console.WriteLine("Das neue Lohnabzug ist installiert.");
+            return 0;
+        }
+        if (cmd.ParamExists("migration-request") || cmd.ParamExists("migration-sync") || cmd.ParamExists("migration-finalize"))
+        {
+            InitializeMigrationStatus();
+            DMigration.InitializeCommunicator(NullLogger.Instance);
+            try
+            {
+                if (cmd.ParamExists("migration-request"))
+                    DMigration.SendRequest(new Request { OpenUi = new OpenUiRequest { Area = cmd.GetParamString("migration-request") } });
+                else if (cmd.ParamExists("migration-sync"))
+                {
+                    DMigration.TriggerSyncNow(cmd.GetParamString("migration-sync") == "shutdown");
+                    DSystem.ServiceProvider.GetRequiredService<BackgroundTaskScheduler>().Dispose(); // waits for the job
+                }
+                else
+                    DMigration.TerminateAfterSuccessfulMigrationFinalization().GetAwaiter().GetResult();
+            }
+            catch (Exception ex)
+            {
+                Console.Error.WriteLine(DMigration.GetCommunicationErrorText(ex));
+                return 1;
+            }
+            Console.WriteLine($"Done. IsMigrated={DMigration.IsMigrated}");
+            return 0;
+        }
+        if (cmd.ParamExists("backup"))
+        {
+            var backup = new Backup();
+            Console.WriteLine($"IsBackupRequired={backup.IsBackupRequired}");
+            if (backup.IsBackupRequired)
+                backup.Show();
+            return 0;
+        }
+        if (cmd.ParamExists("demo"))
+        {
+            new Demo(IntPtr.Zero).Show();
+            return 0;
+        }
+        if (cmd.ParamExists("register"))
+        {
+            int exitCode = Configurator.ShowRegistration();
+            Console.WriteLine($"Registrierung beendet mit {exitCode}");
+            return exitCode == (int)DialogResult.OK ? 0 : 1;
+        }
+        if (cmd.ParamExists("license"))
+        {
+            Console.WriteLine($"LicenseFile={DSystem.ServiceProvider.GetRequiredService<ILicenseDataStore>().FileExists()} "
+                              + $"UnlicensedSendCount={LicenseStatistics.UnlicensedSendCount} UnlicensedPaymentCount={LicenseStatistics.UnlicensedPaymentCount}");
             return 0;
         }
 
@@ -177,6 +263,15 @@ public static class Program
             }
         }
 
+        if (cmd.ParamExists("details"))
+        {
+            var id = int.Parse(cmd.GetParamString("details"));
+            Console.WriteLine(EveMain.Instance.EveGetSvDetails(id));
+            var info = EveMain.Instance.GetMessageInfo(id);
+            if (info != null)
+                Console.WriteLine($"Records: {string.Join(" ", info.Message.Datensaetze.Select(x => x.KE))}");
+            return 0;
+        }
         if (cmd.ParamExists("send"))
         {
             var id = int.Parse(cmd.GetParamString("send"));
@@ -207,6 +302,28 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("import-replies") || cmd.ParamExists("takeover"))
+        {
+            // The exchange folder as EveMain reads it; what left it was imported, what landed in
+            // Importfehler failed.
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "QUANEDEX Office", "Datenaustausch");
+            string[] Files(string dir) => Directory.Exists(dir) ? Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(x => x, StringComparer.Ordinal).ToArray() : new string[0];
+            var before = Files(folder);
+            var failedBefore = Files(Path.Combine(folder, "Importfehler"));
+            var count = 0;
+            if (cmd.ParamExists("takeover"))
+                count = EveMain.Instance.LoadMeldeDaten();
+            else
+                EveMain.Instance.LoadImportDateien();
+            var failed = Files(Path.Combine(folder, "Importfehler")).Except(failedBefore).ToArray();
+            var stayed = Files(folder);
+            Console.WriteLine("Imported: " + string.Join(" ", before.Where(x => !stayed.Contains(x) && !failed.Any(f => f.EndsWith("-" + x)))));
+            Console.WriteLine("Failed: " + string.Join(" ", failed));
+            if (cmd.ParamExists("takeover"))
+                Console.WriteLine($"Taken over from EVEIMPORT: {count}");
+            return 0;
+        }
+
         Console.Error.WriteLine("Unknown command. Use /help.");
         return 1;
     }
@@ -228,16 +345,66 @@ public static class Program
             .Build());
 
         NHibernateLogger.SetLoggersFactory(new NLogFactory());
+        SetUpServices();
+    }
+
+    /// <summary>
+    /// The services the program's classes take from DSystem.ServiceProvider: the database and the
+    /// sessions, the certificate services, the transfer's services, the clock, the licence query, the
+    /// licence store and the background jobs. Disposing the provider waits for the background jobs.
+    /// </summary>
+    public static ServiceProvider SetUpServices()
+    {
         var services = new ServiceCollection()
             .AddDatabase()
-            .AddSocialInsuranceCertificates();
-        services.AddSingleton<IConfiguration>(LegacyInitialization.Configuration);
+            .AddSocialInsuranceCertificates()
+            .AddSingleton<IClock>(SystemClock.Instance)
+            .AddSingleton<ILicenseQueryFactory, LicenseQueryFactory>()
+            .AddSingleton<ILicenseDataStore, DefaultLicenseDataStore>()
+            .AddSingleton<BackgroundTaskScheduler>();
+        services.AddSingleton<IConfiguration>(_ => LegacyInitialization.Configuration);
         services.AddSingleton<ITransferProcedureFilterFactory, DefaultTransferProcedureFilterFactory>();
         services.AddSingleton<ITenantAccessor, DefaultTenantAccessor>();
         services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
         services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
         services.AddSingleton<GkvKomServer>();
-        DSystem.ServiceProvider = services.BuildServiceProvider();
+        var provider = services.BuildServiceProvider();
+        DSystem.ServiceProvider = provider;
+        return provider;
+    }
+
+    private static void InitializeMigrationStatus()
+    {
+        using var session = DbUtil.DatabaseHelper.SessionFactory.OpenSession();
+        DMigration.InitializeMigrationStatus(session);
+    }
+
+    /// <summary>
+    /// Installs the new payroll program while the progress window shows the steps; its cancel
+    /// button cancels the installation. The window is kept alive on this thread while the
+    /// installation runs in the background and reports its latest step.
+    /// </summary>
+    public static void InstallWithProgress(DMigration.InstallationStatus status, bool alwaysInstallServer)
+    {
+        using var window = new MigrationProgress();
+        using var cancel = new CancellationTokenSource();
+        window.CancelAction = cancel.Cancel;
+        (int? Progress, string Text)? step = null;
+        var install = Task.Run(() => DMigration.InstallNewLohnabzugAsync(status, (progress, text) => { lock (window) step = (progress, text); }, alwaysInstallServer, cancel.Token));
+        window.Show();
+        while (!install.IsCompleted)
+        {
+            lock (window)
+            {
+                if (step is { } shown)
+                    window.SetProgress(shown.Progress, shown.Text);
+                step = null;
+            }
+            Application.DoEvents();
+            Thread.Sleep(50);
+        }
+        window.Close();
+        install.GetAwaiter().GetResult();
     }
 
     private static string Describe(this ISettingsDatabase database) => database.TryGetFileName(out var file) ? file : "(no file)";
@@ -257,10 +424,24 @@ public static class Program
         Console.WriteLine("  /receivercerts            fetch the receiving offices' certificates when none is valid; print their status");
         Console.WriteLine("  /elstervalidate:<file>    check an ELSTER document (LStA, or with /verfahren:ElsterLohn a wage-tax one)\n"
                         + "                            and print its rule errors and hints");
+        Console.WriteLine("  /details:<id>             print a transmission's details and the records of its message file");
         Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
         Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
         Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
                         + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
+        Console.WriteLine("  /migration-status         whether the database is migrated and may be migrated (licence)");
+        Console.WriteLine("  /migration-check          what the program management has installed and offers");
+        Console.WriteLine("  /migration-install[:server] install the new payroll program (only when the migration is allowed)");
+        Console.WriteLine("  /migration-request:<area> open an area of the new payroll program (e.g. oluemp)");
+        Console.WriteLine("  /migration-sync[:shutdown] have the new payroll program take over the data now");
+        Console.WriteLine("  /migration-finalize       record the migration (token from QUANEDEX_DUE_LEGACYDBID) and tell the new program");
+        Console.WriteLine("  /backup                   show the backup reminder when a backup is due");
+        Console.WriteLine("  /demo                     show the demo notice of the configurator");
+        Console.WriteLine("  /register                 run the configurator's registration (config.exe /k)");
+        Console.WriteLine("  /license                  the licence file and the counters of unlicensed use");
+        Console.WriteLine("  /import-replies            import the reply files of the exchange folder (~/QUANEDEX Office/Datenaustausch);\n"
+                        + "                            failed ones go to its folder Importfehler");
+        Console.WriteLine("  /takeover                 import the reply files, then take over the prepared messages of EVEIMPORT");
         Console.WriteLine("  /environment:<name>       with any command: Production, Test, itsgTestPortal or Development,\n"
                         + "                            unless config.json names an Environment");
     }

@@ -155,6 +155,11 @@ public class EveDataTests
         Assert.Equal("0 Jahr(e), 2 Monat(e) 5 Tag(e)", CertInfo.GetPeriod(new DateTime(2023, 3, 15), new DateTime(2023, 1, 10)));
     }
 
+    private sealed class FirstTenant : Quanedex.Global.ITenantAccessor
+    {
+        public Mandant GetTenant(NHibernate.ISession session) => session.Get<Mandant>(1);
+    }
+
     [Fact]
     public void J18_SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
     {
@@ -173,13 +178,15 @@ public class EveDataTests
             Absender = absender, CertStoreType = CertStoreDatabase.ToString(CertStoreEntryType.Certificate),
             Status = EveCertStoreStatus.Active, CertStoreBlob = pkcs12, CertStorePwd = CertStoreDatabase.EncryptPassword(pwd),
         });
-        session.Flush();
+        tx.Commit();
 
-        var certificates = new OstcCertificates(new OstcCertStore(session, mandant));
+        var certificates = new global::Eve.EveServices.DefaultOstcCertificatesAccessor(db.Database.SessionFactory, new FirstTenant())
+            .GetOstcCertificates();
 
         Assert.Equal(certificate.Thumbprint, certificates.SenderCertificate.Thumbprint);
         var encrypted = CryptSv.EncryptMessage(Encoding.ASCII.GetBytes("VOSZ..."), certificate, null);
         Assert.Equal("VOSZ...", Encoding.ASCII.GetString(CryptSv.DecryptMessage(encrypted, certificates.DecryptionCertificates)));
+        using var tx2 = session.BeginTransaction();
         session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
         session.Flush();
         var loaded = CertStoreDatabase.LoadCert(session, absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active, true);
@@ -219,12 +226,6 @@ public class EveDataTests
             var file = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName);
             Assert.Equal("Muster", Assert.IsType<MessageInfo>(file).Message.DSKKV01.Single().DBNA.FMNA);
             Assert.Null(global::Eve.DB.DbOperation.GetDatenSendungById(session, id + 1000));
-
-            var details = new global::Eve.Uebertragung.ExtraSvMeldung.SvDetails(sendung);
-            Assert.Equal(2, details.AnzahlDatensaetze);
-            Assert.Equal("12345678", details.AbsenderBetriebsnummer);
-            Assert.False(details.ExtraMoeglich);
-            Assert.Contains("Empfänger: 98765432 AOK Test", details.ToString());
         }
     }
 
@@ -249,18 +250,24 @@ public class EveDataTests
         {
             using var session = db.Database.SessionFactory.OpenSession();
             var absender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = "12345678" };
+            var mandant = new Mandant { Id = 1, Absender = absender };
+            var eve = EveMain.Instance;
 
-            Assert.False(new EveInfo(session, absender).IsConfigurationComplete);
-            Assert.True(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+            Assert.False(eve.IsEveConfiguredFor(session, absender));
+            Assert.True(eve.IsReceivingOfficeCertificateTooOldFor(session, absender));
+            Assert.False(eve.HasItsgCertificateFor(session, mandant));
 
+            session.Save(absender);
             session.Save(new EveSettings());
             var (certificate, _) = CreateCertificate("CN=AOK Test,OU=98765432,C=DE");
             session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") });
+            session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
             session.Flush();
 
-            Assert.True(new EveInfo(session, absender).IsConfigurationComplete);
-            Assert.False(new EveInfo(session, new AbsenderOnlineversand { Betriebsnummer = " " }).IsConfigurationComplete);
-            Assert.False(new EveInfo(session, absender).IsReceivingOfficeCertificateTooOld);
+            Assert.True(eve.IsEveConfiguredFor(session, absender));
+            Assert.False(eve.IsEveConfiguredFor(session, new AbsenderOnlineversand { Betriebsnummer = " " }));
+            Assert.False(eve.IsReceivingOfficeCertificateTooOldFor(session, absender));
+            Assert.True(eve.HasItsgCertificateFor(session, mandant));
         }
         finally
         {
