@@ -302,6 +302,16 @@ public static class Program
             return 0;
         }
 
+        if (cmd.ParamExists("fetchall"))
+        {
+            var task = DSystem.ServiceProvider.GetRequiredService<Eve.EveTasks.FetchAllResponses>();
+            task.FilterName = string.IsNullOrEmpty(cmd.GetParamString("fetchall")) ? null : cmd.GetParamString("fetchall");
+            Console.WriteLine(task.Title);
+            var result = Eve.EveTasks.EveTaskRunner.RunAsync(task, (text, percent) => Console.WriteLine($"{percent,3}% {text}"), CancellationToken.None).GetAwaiter().GetResult();
+            Console.WriteLine($"{result.ReceiveCount} reply(ies) received");
+            return 0;
+        }
+
         if (cmd.ParamExists("import-replies") || cmd.ParamExists("takeover"))
         {
             // The exchange folder as EveMain reads it; what left it was imported, what landed in
@@ -365,6 +375,7 @@ public static class Program
         services.AddSingleton<IOstcCertificatesAccessor, DefaultOstcCertificatesAccessor>();
         services.AddScoped(sp => sp.GetRequiredService<IOstcCertificatesAccessor>().GetOstcCertificates());
         services.AddSingleton<GkvKomServer>();
+        services.AddTransient<Eve.EveTasks.FetchAllResponses>();
         services.AddSingleton<IClock>(SystemClock.Instance)
             .AddSingleton<ILicenseQueryFactory, LicenseQueryFactory>()
             .AddSingleton<ILicenseDataStore, DefaultLicenseDataStore>()
@@ -438,6 +449,7 @@ public static class Program
         Console.WriteLine("  /details:<id>             print a transmission's details and the records of its message file");
         Console.WriteLine("  /send:<id>                send the prepared transmission with this id");
         Console.WriteLine("  /receipts:<mandantId>     send the open receipts of the replies fetched for a Mandant");
+        Console.WriteLine("  /fetchall[:filter]         fetch, take in and acknowledge the replies of all Mandanten once (procedure filter by name)");
         Console.WriteLine("  /fetch:<mandantId>,<transfer method>,<procedure>[,<receiver BN>]\n"
                         + "                            fetch, take in and acknowledge the replies (e.g. /fetch:1,Gkv,VSANRS)");
         Console.WriteLine("  /import-replies            import the reply files of the exchange folder (~/QUANEDEX Office/Datenaustausch);\n"

@@ -105,6 +105,44 @@ public class FetchAllResponsesTests
     }
 
     [Fact]
+    public void FetchAll_ImportsAndAcknowledgesForTheMandantWithCertificate_AndSkipsTheOneWithout()
+    {
+        using var env = new Backend.Tests.Uebertragung.ExtraTestEnvironment();
+        const string other = "87654321";
+        env.AddReply("GkvUvsVanilla", "EUVS0000001", System.Text.Encoding.ASCII.GetBytes(Dssd01("V-4711", "M-0815") + "\r\n"));
+        var (otherCertificate, _) = CreateCertificate($"CN=Andere,OU={other},C=DE");
+        var otherFolder = Path.Combine(env.ServerFolder, "senders", other);
+        Directory.CreateDirectory(Path.Combine(otherFolder, "replies", "GkvUvsVanilla"));
+        File.WriteAllBytes(Path.Combine(otherFolder, "sender.cer"), otherCertificate.RawData);
+        File.WriteAllText(Path.Combine(otherFolder, "replies", "GkvUvsVanilla", "EUVS0000002"), Dssd01("V-4712", "M-0816") + "\r\n");
+        using (var session = env.Db.Database.SessionFactory.OpenSession())
+        using (var tx = session.BeginTransaction())
+        {
+            var absender = new AbsenderOnlineversand { Id = 2, Betriebsnummer = other, Name1 = "Andere" };
+            session.Save(absender);
+            session.Save(new Mandant { Id = 2, Name = "Ohne Zertifikat", Absender = absender });
+            session.Save(new EveSettings());
+            session.Save(new BerufsgenossenschaftMitgliedsdaten { Id = 1, VorgangsIdVorlaeufig = "V-4711", Jahr = 2024, Status = UVMessageStatus.Requested });
+            session.Save(new BerufsgenossenschaftMitgliedsdaten { Id = 2, VorgangsIdVorlaeufig = "V-4712", Jahr = 2024, Status = UVMessageStatus.Requested });
+            tx.Commit();
+        }
+        DConfiguration.SetValue("/Oluemp/ProcedureFilters/Uv", "Include", "GkvUvsVanilla");
+        DConfiguration.SysCurrentCompanyId = 1;
+
+        Assert.Equal(0, Backend.Program.Main(new[] { "/fetchall:Uv" }));
+
+        env.Load(session =>
+        {
+            Assert.Equal("M-0815", session.Get<BerufsgenossenschaftMitgliedsdaten>(1).Mitgliedsnummer);
+            Assert.Equal(UVMessageStatus.Requested, session.Get<BerufsgenossenschaftMitgliedsdaten>(2).Status);
+            return 0;
+        });
+        var served = Assert.Single(File.ReadAllLines(Path.Combine(env.ServerFolder, "served.tsv"))).Split('\t');
+        Assert.Equal(Backend.Tests.Uebertragung.ExtraTestEnvironment.Sender, served[1]);
+        Assert.Equal("1", served[3]);
+    }
+
+    [Fact]
     public void GkvKomServer_ServerErrors_ComeBackAsErrorFlagsOnQueryAndAsProtocolErrorOnAcknowledge()
     {
         var (uri, _) = Server.Value;
