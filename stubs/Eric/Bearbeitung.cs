@@ -1,7 +1,9 @@
 // Stand-in for the processing steps of ERiC's managed wrapper (ELSTER, the tax administration's
 // library): a check of a document, and a send whose server answer is made here from the document
-// given (transfer ticket, return code 0 per block) when the check finds no rule error.
+// given (transfer ticket, return code 0 per block) when the check finds no rule error. The answers
+// sent are kept per sender (the certificate's subject) until a data fetch (Datenabholung) returns them once.
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -36,13 +38,32 @@ namespace Quanedex.Elster.Eric.Bearbeitung
             _cryptoParameter = cryptoParameter ?? throw new ArgumentNullException(nameof(cryptoParameter), "Für den authentifizierten Versand ist ein Zertifikat nötig.");
         }
 
+        private static readonly Dictionary<string, List<string>> Protokolle = new Dictionary<string, List<string>>();
+
         public ErgebnisVersand Ausfuehren()
         {
+            var ns = EricBearbeitung.Ns;
+            var absender = _cryptoParameter.Absender;
+            if (_bearbeitung.DatenartVersion == EricBearbeitung.Datenabholung)
+            {
+                if (_document.Root?.Name != ns + "Elster")
+                    return new ErgebnisVersand(_bearbeitung.Pruefe(_document), null);
+
+                List<string> offen;
+                lock (Protokolle)
+                {
+                    Protokolle.TryGetValue(absender, out offen);
+                    Protokolle.Remove(absender);
+                }
+
+                var abholung = new XElement(ns + "Elster", new XElement(ns + "DatenTeil", (offen ?? new List<string>()).Select(x => new XElement(ns + "Protokoll", x))));
+                return new ErgebnisVersand(new EricBearbeiteVorgang(new List<object> { new ErfolgTyp() }), new XDocument(abholung).ToString());
+            }
+
             var rueckgabe = _bearbeitung.Pruefe(_document);
             if (rueckgabe.Items.OfType<FehlerRegelpruefungTyp>().Any())
                 return new ErgebnisVersand(rueckgabe, null);
 
-            var ns = EricBearbeitung.Ns;
             XElement Rc(string text) => new XElement(ns + "RC", new XElement(ns + "Rueckgabe", new XElement(ns + "Code", "0"), new XElement(ns + "Text", text)));
 
             var header = new XElement(_document.Root.Element(ns + "TransferHeader"));
@@ -58,7 +79,15 @@ namespace Quanedex.Elster.Eric.Bearbeitung
                     return new XElement(ns + "Nutzdatenblock", nutzdatenHeader);
                 })));
 
-            return new ErgebnisVersand(rueckgabe, new XDocument(antwort).ToString());
+            var serverAntwort = new XDocument(antwort).ToString();
+            lock (Protokolle)
+            {
+                if (!Protokolle.TryGetValue(absender, out var liste))
+                    Protokolle[absender] = liste = new List<string>();
+                liste.Add(serverAntwort);
+            }
+
+            return new ErgebnisVersand(rueckgabe, serverAntwort);
         }
     }
 

@@ -33,11 +33,16 @@ namespace Quanedex.Elster.Eric
             var match = LStA.Match(datenartVersion ?? string.Empty);
             if (match.Success)
                 _jahr = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
-            else if (datenartVersion != "ElsterLohn")
+            else if (datenartVersion != "ElsterLohn" && datenartVersion != Datenabholung)
                 throw new NotSupportedException($"Unbekannte Datenart/Version '{datenartVersion}'.");
 
             DatenartVersion = datenartVersion;
         }
+
+        /// <summary>
+        /// The rule set of a data fetch: it returns the protocols of the sender not fetched yet.
+        /// </summary>
+        public const string Datenabholung = "Datenabholung";
 
         public string DatenartVersion { get; }
 

@@ -160,6 +160,11 @@ namespace Quanedex.Elster.Eric
         /// The public key as DER-encoded SubjectPublicKeyInfo.
         /// </summary>
         public byte[] GetPublicKey() => _certificate.CertificateStructure.SubjectPublicKeyInfo.GetDerEncoded();
+
+        /// <summary>
+        /// The sender the certificate was issued to (its subject).
+        /// </summary>
+        internal string Absender => _certificate.SubjectDN.ToString();
     }
 
     public class EricHoleZertifikatEigenschaften

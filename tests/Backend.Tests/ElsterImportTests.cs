@@ -1,9 +1,11 @@
 using System;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Backend.Tests.Database;
 using Eve;
 using Eve.DB;
+using Eve.EveTasks;
 using Eve.Exception.Elena;
 using NHibernate.Linq;
 using Quanedex.Entities;
@@ -98,6 +100,39 @@ public class ElsterImportTests
                 Assert.Equal(EveVersandStatus.Fehlgeschlagen, DbOperation.GetDatenSendungById(s, Id("LA000018.xml")).VersandStatus);
                 return 0;
             });
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+        }
+    }
+
+    [Fact]
+    public void ProtocolOfSentElsterRowIsFetchedOnce()
+    {
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using var db = new TestDatabase();
+            var mandant = new Mandant { Id = 1, Name = "Muster", Absender = ElsterCertificateTests.Absender() };
+            mandant.Absender.Ansprechpartner = "Abholung";
+            using (var session = db.Database.SessionFactory.OpenSession())
+            using (var tx = session.BeginTransaction())
+            {
+                session.Save(mandant.Absender);
+                session.Save(mandant);
+                session.Save(new EveSettings { Elster = new ElsterSettings { Mode = ElsterAuthenticationMode.EveSystem } });
+                session.Save(new EveImport { Mandant = mandant, Status = EveImportStatus.Created, Method = EveMeldeDatenVerfahrensKuerzel.ElsterSv, Data = Encoding.UTF8.GetBytes(ElsterValidationTests.LStA()), FileName = "LA000017.xml", Created = DateTime.Now });
+                tx.Commit();
+            }
+
+            Assert.Equal(1, EveMain.Instance.LoadMeldeDaten());
+            Assert.Equal(0, Program.Main(new[] { "/send:" + Load(db, s => s.Query<EveDatenSendung>().Single().EveDatenSendungId) }));
+
+            var fetch = new FetchAllLStBResponses(db.Database.SessionFactory, mandant);
+            Assert.Equal(1, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
+            Assert.Equal(0, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
         }
         finally
         {

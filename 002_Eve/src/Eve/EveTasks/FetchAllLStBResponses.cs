@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using NHibernate;
 using NLog;
+using Eve.Uebertragung.ElsterEric;
 using Quanedex.Entities;
 
 namespace Eve.EveTasks
@@ -24,10 +25,15 @@ namespace Eve.EveTasks
 
 		public Task<Result> ExecuteAsync(CancellationToken ct)
 		{
-			// The ELSTER data fetch (Uebertragung/ElsterEric/EricDatenabholungTransfer) is not built
-			// yet, so no protocol is fetched.
-			Log.Info("Die Abholung von ELSTER-Protokollen für den Mandanten {0} ist nicht verfügbar", _mandant.Name);
-			return Task.FromResult(new Result(0));
+			using (var session = _sessionFactory.OpenSession())
+			{
+				var mandant = session.Get<Mandant>(_mandant.Id);
+				var protokolle = new EricProtokollAbholung(EveMain.Instance, session, Log, mandant).Execute();
+				foreach (var protokoll in protokolle)
+					Log.Info("ELSTER-Protokoll für den Mandanten {0} abgeholt:\n{1}", mandant.Name, protokoll);
+
+				return Task.FromResult(new Result(protokolle.Count));
+			}
 		}
 
 		public class Result
