@@ -56,7 +56,7 @@ public class FetchAllResponsesTests
     {
         var (uri, folder) = Server.Value;
         var bn = DateTime.UtcNow.Ticks.ToString().Substring(10, 8);
-        var (certificate, pkcs12) = CreateCertificate($"CN=Sender,OU={bn},C=DE");
+        var (certificate, pkcs12) = TestCertificates.Create($"CN=Sender,OU={bn},C=DE");
         var senderFolder = Path.Combine(folder, "senders", bn);
         Directory.CreateDirectory(Path.Combine(senderFolder, "replies", "GkvUvsVanilla"));
         File.WriteAllBytes(Path.Combine(senderFolder, "sender.cer"), certificate.RawData);
@@ -110,7 +110,7 @@ public class FetchAllResponsesTests
         using var env = new Backend.Tests.Uebertragung.ExtraTestEnvironment();
         const string other = "87654321";
         env.AddReply("GkvUvsVanilla", "EUVS0000001", System.Text.Encoding.ASCII.GetBytes(Dssd01("V-4711", "M-0815") + "\r\n"));
-        var (otherCertificate, _) = CreateCertificate($"CN=Andere,OU={other},C=DE");
+        var (otherCertificate, _) = TestCertificates.Create($"CN=Andere,OU={other},C=DE");
         var otherFolder = Path.Combine(env.ServerFolder, "senders", other);
         Directory.CreateDirectory(Path.Combine(otherFolder, "replies", "GkvUvsVanilla"));
         File.WriteAllBytes(Path.Combine(otherFolder, "sender.cer"), otherCertificate.RawData);
@@ -161,23 +161,4 @@ public class FetchAllResponsesTests
         Assert.Equal("E010", Assert.Single(Assert.IsType<ExtraProtocolException>(ex.InnerException).Flags).Code);
     }
 
-    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
-    {
-        var generator = new RsaKeyPairGenerator();
-        generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        var keys = generator.GenerateKeyPair();
-        var certGenerator = new X509V3CertificateGenerator();
-        certGenerator.SetSerialNumber(BigInteger.ValueOf(4712));
-        certGenerator.SetSubjectDN(new X509Name(subject));
-        certGenerator.SetIssuerDN(new X509Name(subject));
-        certGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-        certGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
-        certGenerator.SetPublicKey(keys.Public);
-        var certificate = certGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
-        var store = new Pkcs12StoreBuilder().Build();
-        store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
-        var pkcs12 = new MemoryStream();
-        store.Save(pkcs12, "geheim".ToCharArray(), new SecureRandom());
-        return (new X509Certificate2(certificate.GetEncoded()), pkcs12.ToArray());
-    }
 }

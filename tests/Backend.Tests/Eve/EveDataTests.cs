@@ -114,30 +114,11 @@ public class EveDataTests
         Assert.Equal("Versand der Daten des UV-Verfahrens", sendung.GetFixedSendMessageType());
     }
 
-    private static (X509Certificate2 Certificate, byte[] Pkcs12) CreateCertificate(string subject)
-    {
-        var generator = new RsaKeyPairGenerator();
-        generator.Init(new KeyGenerationParameters(new SecureRandom(), 2048));
-        var keys = generator.GenerateKeyPair();
-        var certGenerator = new X509V3CertificateGenerator();
-        certGenerator.SetSerialNumber(BigInteger.ValueOf(4711));
-        certGenerator.SetSubjectDN(new X509Name(subject));
-        certGenerator.SetIssuerDN(new X509Name(subject));
-        certGenerator.SetNotBefore(DateTime.UtcNow.AddDays(-1));
-        certGenerator.SetNotAfter(DateTime.UtcNow.AddYears(1));
-        certGenerator.SetPublicKey(keys.Public);
-        var certificate = certGenerator.Generate(new Asn1SignatureFactory("SHA256WithRSA", keys.Private));
-        var store = new Pkcs12StoreBuilder().Build();
-        store.SetKeyEntry("key", new AsymmetricKeyEntry(keys.Private), new[] { new X509CertificateEntry(certificate) });
-        var pkcs12 = new MemoryStream();
-        store.Save(pkcs12, "geheim".ToCharArray(), new SecureRandom());
-        return (new X509Certificate2(certificate.GetEncoded()), pkcs12.ToArray());
-    }
 
     [Fact]
     public void J21_CertificateInfo_OfAReceivingOffice()
     {
-        var (certificate, _) = CreateCertificate("C=DE,O=Trust Center,OU=Firma,OU=12345678,CN=AOK Test");
+        var (certificate, _) = TestCertificates.Create("C=DE,O=Trust Center,OU=Firma,OU=12345678,CN=AOK Test");
         var agv = new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") };
 
         var info = agv.GetCertInfo();
@@ -163,7 +144,7 @@ public class EveDataTests
     [Fact]
     public void J18_SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
     {
-        var (certificate, pkcs12) = CreateCertificate("CN=Sender,OU=12345678,C=DE");
+        var (certificate, pkcs12) = TestCertificates.Create("CN=Sender,OU=12345678,C=DE");
         using var db = new TestDatabase();
         using var session = db.Database.SessionFactory.OpenSession();
         using var tx = session.BeginTransaction();
@@ -259,7 +240,7 @@ public class EveDataTests
 
             session.Save(absender);
             session.Save(new EveSettings());
-            var (certificate, _) = CreateCertificate("CN=AOK Test,OU=98765432,C=DE");
+            var (certificate, _) = TestCertificates.Create("CN=AOK Test,OU=98765432,C=DE");
             session.Save(new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") });
             session.Save(CertStoreDatabase.CreateCert(absender, CertStoreEntryType.Certificate, EveCertStoreStatus.Active));
             session.Flush();
