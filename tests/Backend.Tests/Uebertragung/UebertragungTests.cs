@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Xml.Linq;
 using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
@@ -57,7 +58,8 @@ internal sealed class ExtraTestEnvironment : IDisposable
                 DConfiguration.SetAppValue(appId, "Uri" + step, $"http://127.0.0.1:{port}/{appId}/{step}");
 
         var (senderCertificate, pkcs12) = CreateCertificate($"CN=Muster GmbH,OU={Sender},C=DE");
-        var (receiverCertificate, _) = CreateCertificate($"CN=AOK Test,OU={Receiver},C=DE");
+        var (receiverCertificate, receiverPkcs12) = CreateCertificate($"CN=AOK Test,OU={Receiver},C=DE");
+        ReceiverCertificate = new X509Certificate2(receiverPkcs12, "geheim");
         var (drvCertificate, drvPkcs12) = CreateCertificate($"CN=DRV,OU={Drv},C=DE", "");
         Directory.CreateDirectory(ServerFolder);
         File.WriteAllBytes(Path.Combine(ServerFolder, "server.pfx"), drvPkcs12);
@@ -92,13 +94,20 @@ internal sealed class ExtraTestEnvironment : IDisposable
 
     public string ServerFolder { get; }
 
+    /// <summary>The receiving office's certificate with its private key.</summary>
+    public X509Certificate2 ReceiverCertificate { get; }
+
     /// <summary>A DEÜV message of the sender (with the records given) to a receiving office, ready to be sent.</summary>
-    public int AddTransmission(int fileNumber, string receiver = Receiver, params string[] records)
+    public int AddTransmission(int fileNumber, string receiver = Receiver, params string[] records) =>
+        Write(UebertragungsVerfahren.Kks, Message(fileNumber, receiver, records), $"EDEUEV{fileNumber:D7}");
+
+    /// <summary>A DEÜV message file of the sender to a receiving office.</summary>
+    public static byte[] Message(int fileNumber, string receiver, params string[] records)
     {
         var lines = new[] { Line("VOSZ", "01", fileNumber.ToString("D7") + "Muster GmbH".PadRight(30), Sender, receiver) }
             .Concat(records)
             .Concat(new[] { Line("NCSZ", "01", fileNumber.ToString("D7") + records.Length.ToString("D9"), Sender, receiver) });
-        return Write(UebertragungsVerfahren.Kks, Encoding.ASCII.GetBytes(string.Join("\r\n", lines) + "\r\n"), $"EDEUEV{fileNumber:D7}");
+        return Encoding.ASCII.GetBytes(string.Join("\r\n", lines) + "\r\n");
     }
 
     /// <summary>The payroll data of the audited company for the euBP server, ready to be sent.</summary>
@@ -209,6 +218,35 @@ public class UebertragungTests
     }
 
     [Fact]
+    public void TakenOverGkvMessage_IsSentToTheCommunicationServerEncryptedForItsReceiver()
+    {
+        using var env = new ExtraTestEnvironment();
+        env.Load(session =>
+        {
+            session.Save(new EveImport { Mandant = session.Load<Mandant>(1), Status = EveImportStatus.Created, Method = EveMeldeDatenVerfahrensKuerzel.GKVD,
+                Data = ExtraTestEnvironment.Message(42, ExtraTestEnvironment.Receiver), FileName = "EGKVD0000042", Created = DateTime.Now });
+            session.Flush();
+            return 0;
+        });
+
+        Assert.Equal(0, Run("/takeover"));
+        var id = env.Load(session =>
+        {
+            // Released for sending, as the payroll program does with a prepared transmission.
+            var sendung = session.Query<EveDatenSendung>().Single();
+            sendung.VersandStatus = EveVersandStatus.ZumVersandBereit;
+            session.Flush();
+            return sendung.EveDatenSendungId;
+        });
+        Assert.Equal(0, Run("/send:" + id));
+
+        var request = XDocument.Parse(Assert.Single(env.Received()));
+        Assert.Contains(request.Descendants(), x => x.Name.LocalName == "ReceiverID" && x.Value == "19878051");
+        var data = Convert.FromBase64String(request.Descendants().Single(x => x.Name.LocalName == "Base64CharSequence").Value);
+        Assert.StartsWith("VOSZ", Encoding.ASCII.GetString(CryptSv.DecryptMessage(data, new[] { env.ReceiverCertificate })));
+    }
+
+    [Fact]
     public void DsrvSend_OfAMessageWithPensionInsuranceRecords_GoesToTheDsrv()
     {
         using var env = new ExtraTestEnvironment();
@@ -294,6 +332,25 @@ public class UebertragungTests
 
         Assert.Equal(0, Run("/fetch:1,Gkv,VSANRS"));
         Assert.Equal(1, env.Load(session => session.Query<EveSvnr>().Count()));
+    }
+
+    [Fact]
+    public void DsrvFetch_TakesInTheReplyToASentMessage_AndAcknowledgesItOnce()
+    {
+        using var env = new ExtraTestEnvironment();
+        var id = env.AddTransmission(42, ExtraTestEnvironment.Drv,
+            Line("DSME", "04", "65170839J003" + "20" + "".PadRight(20) + "NNN", ExtraTestEnvironment.Sender, ExtraTestEnvironment.Drv));
+        Assert.Equal(0, Run("/send:" + id));
+        env.AddReply("DEUEV", "EDEUEV0000042", Message(Dsvv("65170839J003")));
+
+        Assert.Equal(0, Run("/fetch:1,Dsrv,DEUEV"));
+
+        Assert.Equal(EveVersandStatus.Response, env.Load(session => DbOperation.GetDatenSendungById(session, id).VersandStatus));
+        Assert.False(env.Load(session => session.Query<EveServerFeedback>().Single()).IsAckRequired);
+        Assert.Contains("ConfirmationOfReceipt", env.Received().Last());
+
+        Assert.Equal(0, Run("/fetch:1,Dsrv,DEUEV"));
+        Assert.Equal(1, env.Load(session => session.Query<EveServerFeedback>().Count()));
     }
 
     [Fact]

@@ -10,7 +10,8 @@ namespace Eve.MeldeDaten
             switch (verfahren)
             {
                 case UebertragungsVerfahren.ExtraSvMeldung:
-                    return EveUebertragungsVerfahren.EveUvSvMeldung;
+                    // UebertragungFactory decides on sending whether the GKV server or the DSRV takes it.
+                    return EveUebertragungsVerfahren.EveUvGkvKomServer;
                 case UebertragungsVerfahren.ExtraSofortMeldung:
                     return EveUebertragungsVerfahren.Dsrv;
                 case UebertragungsVerfahren.Kks:

@@ -3,9 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Eve.Crypt;
+using Eve.DB;
 using Eve.MeldeDaten;
 using NHibernate;
 using NHibernate.Linq;
+using ExtraStandard.Extra14;
 using Quanedex.Entities;
 
 namespace Eve.Uebertragung
@@ -43,35 +45,85 @@ namespace Eve.Uebertragung
             var result = new Result();
             foreach (var file in files)
             {
-                var reply = file as MessageInfo ?? Read(file);
-                var matched = Candidates(mandant, reply).Where(x => Matches(x, reply)).ToList();
-                if (matched.Count == 0)
-                {
-                    result.SaveToBlob = true;
-                    continue;
-                }
+                var processed = Process(mandant, file, result);
+                if (processed != null)
+                    result.Results.Add(processed);
+            }
 
-                var errors = reply.Message.Datensaetze.SelectMany(x => x.DBFE).Where(x => x.IsError()).Select(x => x.FE).ToList();
-                foreach (var transmission in matched)
-                {
-                    transmission.VersandStatus = errors.Count == 0 ? EveVersandStatus.Response : EveVersandStatus.ResponseWithWarnings;
-                    transmission.ProtocolEntry = transmission.CreateProtocolEntry("Rückmeldung", reply.Verfahren.ToString(), transmission.Annahmestelle, mandant);
-                    transmission.ProtocolEntry.Response = errors.Count == 0 ? "OK" : string.Join("\n", errors);
-                    transmission.ProtocolEntry.IsError = errors.Count != 0;
-                    _session.Save(transmission.ProtocolEntry);
-                    _session.Update(transmission);
-                    result.TransmissionsToFiles[transmission] = reply;
-                    AddTransfer?.Invoke(this, new TransferEventArgs(transmission, errors.Count == 0, true));
-                }
+            return result;
+        }
 
+        /// <summary>
+        /// As above for the reply packages of an eXTra 1.4 data request; each package also gets its
+        /// open feedback, which the caller stores and acknowledges at the server.
+        /// </summary>
+        public Result Process(Mandant mandant, IReadOnlyCollection<Extra14.ExtraMessagePackage> packages)
+        {
+            var result = new Result();
+            foreach (var package in packages)
+            {
+                var request = new Extra14.ExtraRequestLogInfo(package.Result, "Query");
+                var responseId = package.Result.Response.TransportHeader.ResponseDetails.ResponseID.Value;
+                var errors = package.Package.PackageHeader.GetErrors().Select(x => x.AsExtraFlag()).ToList();
+                var processed = Process(mandant, package.File, result);
                 result.Results.Add(new ExtraQueryProcessingResult
                 {
-                    Transfers = matched,
-                    ResponseId = reply.Dateiname.TransferName,
+                    AckRequests = new[]
+                    {
+                        new EveServerFeedback
+                        {
+                            RequestId = request.RequestId,
+                            ResponseId = responseId,
+                            Mandant = mandant,
+                            RequestBlobId = request.BlobNameRequest,
+                            ResponseBlobId = request.BlobNameResponse,
+                            QueryBlobId = request.BlobNameQuery,
+                            Acknowledgements = new HashSet<EveServerAcknowledgement>(EveServerCommunicationComparer<EveServerAcknowledgement>.Default),
+                            Timestamp = request.RequestTimestampUtc,
+                            MessageType = package.GetVerfahren(),
+                            TrackingId = package.Package.PackageHeader.ResponseDetails.ResponseID.Value,
+                            IsAckRequired = true,
+                            Success = errors.Count == 0,
+                            ErrorMessage = TransferUtilities.GetMessage(errors),
+                        }
+                    },
+                    Transfers = processed?.Transfers ?? Array.Empty<EveDatenSendung>(),
+                    ResponseId = responseId,
+                    Flags = package.GetFlags().ToList(),
                 });
             }
 
             return result;
+        }
+
+        private ExtraQueryProcessingResult Process(Mandant mandant, EveFileInfo file, Result result)
+        {
+            var reply = file as MessageInfo ?? Read(file);
+            var matched = Candidates(mandant, reply).Where(x => Matches(x, reply)).ToList();
+            if (matched.Count == 0)
+            {
+                result.SaveToBlob = true;
+                return null;
+            }
+
+            var errors = reply.Message.Datensaetze.SelectMany(x => x.DBFE).Where(x => x.IsError()).Select(x => x.FE).ToList();
+            foreach (var transmission in matched)
+            {
+                transmission.VersandStatus = errors.Count == 0 ? EveVersandStatus.Response : EveVersandStatus.ResponseWithWarnings;
+                transmission.ProtocolEntry = transmission.CreateProtocolEntry("Rückmeldung", reply.Verfahren.ToString(), transmission.Annahmestelle, mandant);
+                transmission.ProtocolEntry.Response = errors.Count == 0 ? "OK" : string.Join("\n", errors);
+                transmission.ProtocolEntry.IsError = errors.Count != 0;
+                _session.Save(transmission.ProtocolEntry);
+                _session.Update(transmission);
+                result.TransmissionsToFiles[transmission] = reply;
+                AddTransfer?.Invoke(this, new TransferEventArgs(transmission, errors.Count == 0, true));
+            }
+
+            return new ExtraQueryProcessingResult
+            {
+                Transfers = matched,
+                ResponseId = reply.Dateiname.TransferName,
+            };
         }
 
         private MessageInfo Read(EveFileInfo file)

@@ -42,7 +42,7 @@ namespace Eve.Uebertragung.Extra14
 		public IReadOnlyCollection<ExtraMessagePackage> Packages =>
 			_packages ?? (_packages = Response?.TransportBody == null
 				? Array.Empty<ExtraMessagePackage>()
-				: Response.GetPackages().Select(x => new ExtraMessagePackage(x, DecryptionCertificates)).ToList());
+				: Response.GetPackages().Select(x => new ExtraMessagePackage(x, DecryptionCertificates) { Result = this }).ToList());
 
 		/// <summary>The transmissions the request asked about, if any.</summary>
 		public IReadOnlyCollection<EveDatenSendung> QueriedTransmissions { get; set; }
@@ -62,6 +62,9 @@ namespace Eve.Uebertragung.Extra14
 		}
 
 		public PackageResponseType Package { get; }
+
+		/// <summary>The answer the package came with.</summary>
+		public DataRequestResult Result { get; internal set; }
 
 		public IReadOnlyCollection<X509Certificate2> DecryptionCertificates { get; }
 

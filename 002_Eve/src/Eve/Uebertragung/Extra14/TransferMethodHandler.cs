@@ -101,7 +101,7 @@ namespace Eve.Uebertragung.Extra14
 				AddTransfer(ExtraSvMeldung.ExtraSvStep.QueryResponse, requestId, e.Transmission, requestData, responseData, e.IsSuccess, EveUebertragungsArt.Abholung, e.IsTransferStepFinished);
 			};
 
-			var result = responseHandler.Process(mandant, packages.Select(x => x.File));
+			var result = responseHandler.Process(mandant, packages);
 
 			// The handler may demand archiving, so the upload is forced even when transmission
 			// logging is off in configuration.
