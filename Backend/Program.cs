@@ -8,6 +8,7 @@ using Eve.DB;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Eve.EveServices;
+using System.Xml;
 using System.Xml.Linq;
 using Eve;
 using Eve.Elster;
@@ -41,7 +42,21 @@ namespace Backend;
 /// </summary>
 public static class Program
 {
+    /// <summary>Runs the job; a mistake ends with the message of what the job threw and exit code 1.</summary>
     public static int Main(string[] args)
+    {
+        try
+        {
+            return Run(args);
+        }
+        catch (Exception e) when (e is EveException or ArgumentException or XmlException or Quanedex.ApplicationManagement.ApplicationManagementException)
+        {
+            Console.Error.WriteLine(e.Message);
+            return 1;
+        }
+    }
+
+    private static int Run(string[] args)
     {
         var cmd = new DCmdLine(args);
         if (cmd.ParamExists("help") || args.Length == 0)
@@ -52,6 +67,7 @@ public static class Program
 
         SetUp(args, Path.Combine(DSystem.AppDir, "config.json"));
         RegistryFixes.Apply();
+        EveMain.Instance.CreateNewOperationId();
 
         if (cmd.ParamExists("import"))
         {
@@ -104,7 +120,13 @@ public static class Program
                 Console.Error.WriteLine("No connection to the database");
                 return 1;
             }
-            Console.WriteLine(con.ExecuteQueryString(cmd.GetParamString("sql")));
+            var value = con.ExecuteQueryString(cmd.GetParamString("sql"));
+            if (value == "")
+            {
+                Console.Error.WriteLine("The statement failed");
+                return 1;
+            }
+            Console.WriteLine(value);
             return 0;
         }
         if (cmd.ParamExists("migration-status"))

@@ -22,9 +22,8 @@ progressReporter.Report(new StatusAndProgress("Fertig.",null));}
 /// </summary>
 public static void PerformFinalRootPathCleanup(string rootPath){new UpdateEngineCleanup(rootPath,true).Run();List<string> leftoverFiles=Directory.EnumerateFiles(rootPath,"*",SearchOption.AllDirectories).Where(path=>!InstallationTargetPathCheck.IsAllowedFileInInstallationTargetPath(path)).ToList();if(leftoverFiles.Count>0){foreach(string path in leftoverFiles){Logger.Log("Warnung: Übriggebliebene Datei nach Deinstallation: "+path);}
 Logger.Log("Ordnermarkierung wird wegen übriggebliebener Dateien beibehalten");}else{VerctlManagedMarker.Unmark(rootPath);}
-// Directory.Delete without recursion only succeeds on an empty folder, so this check covers files
-// only; a root that still holds empty subfolders makes it throw.
-if(!Directory.EnumerateFiles(rootPath,"*",SearchOption.AllDirectories).Any()){Directory.Delete(rootPath);}}
+// When no file remains, the root goes with its empty subfolders.
+if(!Directory.EnumerateFiles(rootPath,"*",SearchOption.AllDirectories).Any()){Directory.Delete(rootPath,true);}}
 /// <summary>
 /// Reports i/count*100 before each delete, so with 4 files the values are 0, 25, 50 and 75. A
 /// locked file is moved to temp instead, and its parent folder is not queued for removal.

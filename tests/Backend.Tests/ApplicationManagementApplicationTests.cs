@@ -103,6 +103,18 @@ public class ApplicationManagementApplicationTests
     }
 
     [Fact]
+    public async Task AnEmptySubfolderGoesWithTheFolder()
+    {
+        using var tmp = new ApplicationManagementTestFolder();
+        var (info, root) = Installed(tmp, "");
+        Directory.CreateDirectory(Path.Combine(root, "logs"));
+
+        await Uninstall(info, root);
+
+        Assert.False(Directory.Exists(root));
+    }
+
+    [Fact]
     public async Task AFileLeftByTheUserKeepsTheFolderAndItsMarker()
     {
         using var tmp = new ApplicationManagementTestFolder();

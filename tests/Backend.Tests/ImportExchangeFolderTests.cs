@@ -86,6 +86,7 @@ public class ImportExchangeFolderTests : IDisposable
         Assert.Contains(session.Query<EveSvnr>().ToList(), x => x.Versicherungsnummer == "65170839J003" && x.DatenHerkunft == DatenHerkunft.EigeneArbeitnehmer);
         Assert.Equal(EveImportStatus.Done, session.Query<EveImport>().Single().Status);
         Assert.Equal(EveVersandStatus.Prepared, session.Query<EveDatenSendung>().Single().VersandStatus);
+        Assert.NotEqual(Guid.Empty, session.Query<EveDatenSendung>().Single().OperationId);
     }
 
     [Fact]

@@ -10,7 +10,6 @@ using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
 using Eve.DB;
-using Eve.Exception.Elena;
 using Eve.MeldeDaten;
 using ExtraServer;
 using NHibernate.Linq;
@@ -305,9 +304,8 @@ public class UebertragungTests
         using var env = new ExtraTestEnvironment(registerSender: false);
         var id = env.AddTransmission(42);
 
-        var ex = Assert.Throws<ElenaSendException>(() => Run("/send:" + id));
+        Assert.Equal(1, Run("/send:" + id));
 
-        Assert.Contains("E010", ex.Hinweis);
         env.Load(session =>
         {
             var sendung = DbOperation.GetDatenSendungById(session, id);
