@@ -22,8 +22,8 @@ using QUANEDEX.Olump.ConfigPage;
 namespace QUANEDEX.Olump
 {
     /// <summary>
-    /// The WPF program's start: sets up the settings, the logging and the services as the console
-    /// start does, then opens the main window with the certificate page.
+    /// The WPF program's start: sets up the settings, the logging, the services and the migration
+    /// status as the console start does, then opens the main window with the certificate page.
     /// </summary>
     public class Start : Application
     {
@@ -31,6 +31,8 @@ namespace QUANEDEX.Olump
         public static void Main(string[] args)
         {
             SetUp(args, Path.Combine(DSystem.AppDir, "config.json"));
+            using (var session = DbUtil.DatabaseHelper.SessionFactory.OpenSession())
+                DMigration.InitializeMigrationStatus(session);
             new Start().Run(CreateMainWindow());
         }
 

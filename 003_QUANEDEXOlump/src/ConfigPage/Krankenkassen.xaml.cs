@@ -262,7 +262,7 @@ namespace QUANEDEX.Olump.ConfigPage
                                             (certStoreCsrInfoActive.Status == EveCertStoreStatus.CsrInfo || certStoreCsrInfoActive.CertStoreBlob == null);
                 btnReadCertResponse.IsEnabled = hasPendingApplication;
 
-                var certInfo = App.GetCertInfo(certStore);
+                var certInfo = App.GetCertInfo(certStore ?? certStoreCsrInfoActive);
                 var now = DateTime.Now;
                 // The certificate counts as valid up to and including EndDatum. For example, an
                 // EndDatum 3 days and 5 hours ahead shows "3 Tag(e)", since Days truncates.

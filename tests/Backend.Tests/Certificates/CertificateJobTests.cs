@@ -90,29 +90,38 @@ public class CertificateJobTests
             transaction.Commit();
             id = entry.CertStoreId;
         }
+        var pending = context.Get<ISenderCertificateRequestStore>().AddPending(CertificateTestContext.NewApplication("alt"));
 
-        // ChangeCertEntryPassword with the old password decrypted from the entry.
+        // ChangeCertificatePassword: ChangeCertEntryPassword, with the old password decrypted from the
+        // active entry, for every entry of the sender stored with the same encrypted password.
         using (var session = context.OpenSession())
         using (var transaction = session.BeginTransaction())
         {
-            var entry = session.Get<EveCertStore>(id);
-            var passwordOld = CertStoreDatabase.DecryptPassword(entry.CertStorePwd);
-            entry.CertStoreBlob = new X509Certificate2(entry.CertStoreBlob, passwordOld, X509KeyStorageFlags.Exportable).Export(X509ContentType.Pfx, newPassword);
-            var keys = BouncyCastleUtilities.GetRsaKeyPair(PfxData.CreateRsaParams(entry.CertStoreKey, passwordOld).Single());
-            var pem = new System.IO.StringWriter();
-            new Org.BouncyCastle.OpenSsl.PemWriter(pem).WriteObject(keys.Private, "des-ede3-cbc", "neu".ToCharArray(), new Org.BouncyCastle.Security.SecureRandom());
-            entry.CertStoreKey = System.Text.Encoding.ASCII.GetBytes(pem.ToString());
-            entry.CertStorePwd = CertStoreDatabase.EncryptPassword(newPassword);
+            var encryptedPasswordOld = session.Get<EveCertStore>(id).CertStorePwd;
+            var passwordOld = CertStoreDatabase.DecryptPassword(encryptedPasswordOld);
+            foreach (var entry in session.Query<EveCertStore>().Where(x => x.CertStorePwd == encryptedPasswordOld && x.Absender == context.Sender).ToList())
+            {
+                if (entry.CertStoreBlob != null)
+                    entry.CertStoreBlob = new X509Certificate2(entry.CertStoreBlob, passwordOld, X509KeyStorageFlags.Exportable).Export(X509ContentType.Pfx, newPassword);
+                var keys = BouncyCastleUtilities.GetRsaKeyPair(PfxData.CreateRsaParams(entry.CertStoreKey, passwordOld).Single());
+                var pem = new System.IO.StringWriter();
+                new Org.BouncyCastle.OpenSsl.PemWriter(pem).WriteObject(keys.Private, "des-ede3-cbc", "neu".ToCharArray(), new Org.BouncyCastle.Security.SecureRandom());
+                entry.CertStoreKey = System.Text.Encoding.ASCII.GetBytes(pem.ToString());
+                entry.CertStorePwd = CertStoreDatabase.EncryptPassword(newPassword);
+            }
             transaction.Commit();
         }
 
         using (var session = context.OpenSession())
         {
             var entry = session.Get<EveCertStore>(id);
-            Assert.Equal("neu", CertStoreDatabase.ToString(CertStoreDatabase.DecryptPassword(entry.CertStorePwd)));
             Assert.True(CertStoreDatabase.GetCertInfo(entry).Certificate.HasPrivateKey);
-            Assert.Single(PfxData.CreateRsaParams(entry.CertStoreKey, newPassword));
             Assert.ThrowsAny<Exception>(() => PfxData.CreateRsaParams(entry.CertStoreKey, oldPassword).ToList());
+            foreach (var changed in new[] { entry, session.Get<EveCertStore>(pending.Id) })
+            {
+                Assert.Equal("neu", CertStoreDatabase.ToString(CertStoreDatabase.DecryptPassword(changed.CertStorePwd)));
+                Assert.Single(PfxData.CreateRsaParams(changed.CertStoreKey, newPassword));
+            }
         }
     }
 

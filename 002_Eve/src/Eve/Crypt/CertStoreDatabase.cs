@@ -14,11 +14,11 @@ namespace Eve.Crypt
 {
     /// <summary>
     /// The certificates of the senders (table EVECERTSTORE): a PKCS#12 container per entry, its
-    /// password kept encrypted for the current user.
+    /// password kept encrypted, the same password always as the same text.
     /// </summary>
     public static partial class CertStoreDatabase
     {
-        private static readonly byte[] PasswordEntropy = Encoding.UTF8.GetBytes("EveCertStore");
+        private static readonly byte[] PasswordKey = SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes("EveCertStore"));
 
         /// <summary>An entry found in the store.</summary>
         public class LoadCertResult
@@ -72,14 +72,20 @@ namespace Eve.Crypt
             if (password == null)
                 return null;
             var data = Encoding.UTF8.GetBytes(ToString(password));
-            return Convert.ToBase64String(ProtectedData.Protect(data, PasswordEntropy, DataProtectionScope.CurrentUser));
+            using (var aes = Aes.Create())
+            using (var encryptor = aes.CreateEncryptor(PasswordKey, new byte[16]))
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(data, 0, data.Length));
         }
 
         public static SecureString DecryptPassword(string encryptedPassword)
         {
             if (encryptedPassword == null)
                 return null;
-            var data = ProtectedData.Unprotect(Convert.FromBase64String(encryptedPassword), PasswordEntropy, DataProtectionScope.CurrentUser);
+            var cipher = Convert.FromBase64String(encryptedPassword);
+            byte[] data;
+            using (var aes = Aes.Create())
+            using (var decryptor = aes.CreateDecryptor(PasswordKey, new byte[16]))
+                data = decryptor.TransformFinalBlock(cipher, 0, cipher.Length);
             var password = new SecureString();
             foreach (var c in Encoding.UTF8.GetString(data))
                 password.AppendChar(c);
