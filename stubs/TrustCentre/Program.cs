@@ -9,6 +9,10 @@
 // /bearbeitung holds a first application "in Bearbeitung" for that long (as until the applicant's
 // registration is through); a follow-up application, sent with a current certificate of this CA,
 // is issued at once.
+//
+// The program's settings /ostc/ProductionUri and /ostc/TestUri have no default; set both to
+// http://127.0.0.1:<port>/ostc/, e.g. with Backend.exe /import:<file> and a file holding the
+// section [/ostc] with the lines ProductionUri=<address> and TestUri=<address>.
 using System;
 using System.Collections.Generic;
 using System.IO;

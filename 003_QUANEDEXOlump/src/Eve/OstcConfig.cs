@@ -15,14 +15,14 @@ namespace Eve
         public const string DefaultPathOstc = "/ostc";
 
         [SettingsPath(DefaultPathOstc, "ProductionUri")]
-        public static string ProductionUri {
-            get => DConfiguration.GetString(DefaultPathOstc, "ProductionUri", "http://127.0.0.1:8091/ostc/")!;
+        public static string? ProductionUri {
+            get => DConfiguration.GetString(DefaultPathOstc, "ProductionUri", null);
             set => DConfiguration.SetValue(DefaultPathOstc, "ProductionUri", value);
         }
 
         [SettingsPath(DefaultPathOstc, "TestUri")]
-        public static string TestUri {
-            get => DConfiguration.GetString(DefaultPathOstc, "TestUri", "http://127.0.0.1:8091/ostc/")!;
+        public static string? TestUri {
+            get => DConfiguration.GetString(DefaultPathOstc, "TestUri", null);
             set => DConfiguration.SetValue(DefaultPathOstc, "TestUri", value);
         }
 
@@ -44,7 +44,13 @@ namespace Eve
         public static ICredentials? CredentialsV2_5 =>
             string.IsNullOrEmpty(UserName) ? null : new NetworkCredential(UserName, Password);
 
-        public static Uri GetServiceUri(ServerType serverType) =>
-            new Uri(serverType == ServerType.Test ? TestUri : ProductionUri);
+        public static Uri GetServiceUri(ServerType serverType)
+        {
+            var key = serverType == ServerType.Test ? nameof(TestUri) : nameof(ProductionUri);
+            var uri = serverType == ServerType.Test ? TestUri : ProductionUri;
+            if (string.IsNullOrWhiteSpace(uri))
+                throw new InvalidOperationException($"Für den Trust-Center-Dienst (OSTC) ist keine Adresse eingestellt ({DefaultPathOstc}/{key}).");
+            return new Uri(uri);
+        }
     }
 }
