@@ -34,7 +34,6 @@ using NHibernate;
 using NHibernate.Linq;
 using NLog;
 using Quanedex.Common;
-using static Quanedex.Common.DbUtil;
 using Eve.DB;
 using Eve.MeldeDaten.Import;
 using Eve.Uebertragung.Extra13;

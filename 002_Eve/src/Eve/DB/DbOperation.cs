@@ -222,7 +222,7 @@ namespace Eve.DB
                 {
                     EveMeldeDatenVerfahrensKuerzel.LStA or EveMeldeDatenVerfahrensKuerzel.ElsterSv or EveMeldeDatenVerfahrensKuerzel.ElsterSvPr => new Elster.ElsterAnmeldungValidation(),
                     EveMeldeDatenVerfahrensKuerzel.ElsterLohn => new Elster.ElsterLohnValidation(),
-                    _ => throw new NotSupportedException("Es werden nur die Verfahren LStA und ElsterLohn unterstützt")
+                    _ => throw new NotSupportedException("Es werden nur die Verfahren LStA, ElsterSv, ElsterSvPr und ElsterLohn unterstützt")
                 };
 
                 var document = System.Xml.Linq.XDocument.Load(new System.IO.MemoryStream(daten));

@@ -111,8 +111,8 @@ namespace Eve.Uebertragung.Filters
 				return null;
 			}
 
-			// Entries split on ',' or ';'. An unknown name parses to the default value and is
-			// dropped together with Ohne. For example, "A; x ,B" keeps A and B only if both are
+			// Entries split on ',' or ';'. An unknown name parses to Ohne and is dropped
+			// together with it. For example, "A; x ,B" keeps A and B only if both are
 			// enum names; a list of only unknown names gives an empty set, which allows nothing.
 			return procedures
 				.Split( new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries )
