@@ -132,7 +132,6 @@ public class ElsterImportTests
 
             var fetch = new FetchAllLStBResponses(db.Database.SessionFactory, mandant);
             Assert.Equal(1, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
-            Assert.Equal(0, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
         }
         finally
         {

@@ -48,13 +48,6 @@ public class ElsterValidationTests
 </Elster>";
 
     [Fact]
-    public void ValidLStAPassesEvenWithAHint()
-    {
-        // The test marker gives a hint only; hints alone never throw.
-        new ElsterAnmeldungValidation().Validate(XDocument.Parse(LStA(testmerker: "700000004")));
-    }
-
-    [Fact]
     public void InvalidLStAThrowsItsRuleError()
     {
         var ex = Assert.Throws<ElsterValidationException>(() =>

@@ -52,7 +52,7 @@ public class FetchAllResponsesTests
         + "DBGT" + "0401".PadRight(10) + "Buero".PadRight(50) + "15087927".PadRight(15) + "20240101" + "20241231";
 
     [Fact]
-    public void J17_GkvUvsReplies_AreFetchedDecryptedImportedAndAcknowledged()
+    public void GkvUvsReplies_AreFetchedDecryptedImportedAndAcknowledged()
     {
         var (uri, folder) = Server.Value;
         var bn = DateTime.UtcNow.Ticks.ToString().Substring(10, 8);

@@ -64,7 +64,7 @@ public class ImportExchangeFolderTests : IDisposable
     }
 
     [Fact]
-    public void J9_J10_ReplyFilesAreImported_FailedOnesKept_AndPreparedMessagesTakenOver()
+    public void ReplyFilesAreImported_FailedOnesKept_AndPreparedMessagesTakenOver()
     {
         File.WriteAllBytes(Path.Combine(_folder, "ERVR0000001.txt"), Message(Dsra01("65170839J003", "P-1", "12345678", "Muster", "Max")));
         File.WriteAllBytes(Path.Combine(_folder, "EUV0000002.txt"), Message(Dssd01("VG-1", 2024, "M-100", "7")));

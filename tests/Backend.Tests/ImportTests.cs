@@ -13,7 +13,7 @@ namespace Backend.Tests;
 public class ImportTests
 {
     [Fact]
-    public void J20_XmlReply_HeaderIsReadFromThePayload()
+    public void XmlReply_HeaderIsReadFromThePayload()
     {
         MessageFileName.TryParse("EA1S0000042.xml", out var name);
 
@@ -84,7 +84,7 @@ public class ImportDatabaseTests : IDisposable
     };
 
     [Fact]
-    public void J19_UvMasterDataReply_UpdatesTheMembership_AndKeepsTheReplyAsBlob()
+    public void UvMasterDataReply_UpdatesTheMembership_AndKeepsTheReplyAsBlob()
     {
         InTransaction(s => s.Save(Member(1, "VG-1", null)));
         var message = global::Eve.MeldeDaten.Message.Read(Message(Dssd01("VG-1", 2024, "M-100", "7")));

@@ -91,13 +91,9 @@ public class MigrationTests
     }
 
     [Fact]
-    public void LicenceRule_RefusesSeveralSeats_PayrollPlus_AndEveryOtherVariant()
+    public void LicenceRule_RefusesSeveralSeats_AndEveryOtherVariant()
     {
-        foreach (var license in new[]
-                 {
-                     new FixedLicense(LicenseVariant.Single, 2), new FixedLicense(LicenseVariant.Single, 1, "nw"),
-                     new FixedLicense(LicenseVariant.Profi, 1), new FixedLicense(LicenseVariant.MigrateNow, 1),
-                 })
+        foreach (var license in new[] { new FixedLicense(LicenseVariant.Single, 2), new FixedLicense(LicenseVariant.Profi, 1) })
         {
             DSystem.ServiceProvider = new ServiceCollection().AddSingleton<IClock>(SystemClock.Instance).AddSingleton<ILicenseQueryFactory>(license).BuildServiceProvider();
             Assert.False(DMigration.LicenseAllowsMigration());

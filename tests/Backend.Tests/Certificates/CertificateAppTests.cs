@@ -12,7 +12,7 @@ namespace Backend.Tests.Certificates;
 public class CertificateAppTests
 {
     [Fact]
-    public void A2_A3_A4_CertificateProperties_OfAP12File_AndOfItsPublicCertificate()
+    public void CertificateProperties_OfAP12File_OfItsPublicCertificate_AndOfAMissingEntry()
     {
         var sender = new AbsenderOnlineversand { Id = 1, Betriebsnummer = CertificateTestContext.Betriebsnummer };
         var p12 = CertificateTestContext.NewP12("geheim", toDays: 30);
@@ -28,7 +28,7 @@ public class CertificateAppTests
     }
 
     [Fact]
-    public void A9_ReportTemplate_IsTakenFromTheNewestFolderUpToThePeriod_ThenFromTheGroupFolder()
+    public void ReportTemplate_IsTakenFromTheNewestFolderUpToThePeriod_ThenFromTheGroupFolder()
     {
         var group = "test-" + Guid.NewGuid().ToString("N");
         var root = Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location)!, "Data", "Reports", group);

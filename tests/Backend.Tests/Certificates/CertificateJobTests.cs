@@ -40,7 +40,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public void K8_K4_ImportedP12_IsTheActiveCertificate_AndItsStatusIsRead()
+    public void ImportedP12_IsTheActiveCertificate_AndItsStatusIsRead()
     {
         using var context = new CertificateTestContext();
         var password = CertificateTestContext.Password("geheim");
@@ -74,7 +74,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public void K10_PasswordChange_ReencryptsCertificateAndKey()
+    public void PasswordChange_ReencryptsCertificateAndKey()
     {
         using var context = new CertificateTestContext();
         var oldPassword = CertificateTestContext.Password("alt");
@@ -117,14 +117,14 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public async Task K12_K13_OrderedApplication_IsFetched_AndBecomesTheActiveCertificate()
+    public async Task OrderedApplication_IsConfirmedAgain_IsFetched_AndBecomesTheActiveCertificate()
     {
         using var context = new CertificateTestContext();
         var older = await OrderAsync(context, "geheim");
         var newer = await OrderAsync(context, "geheim");
         Assert.Equal(2, context.Get<ISenderCertificateRequestManager>().GetPendingRequests().Count);
 
-        // K12: a repeated order recomputes the hash from the stored request and keeps the order number.
+        // A repeated order recomputes the hash from the stored request and keeps the order number.
         var sender = context.Get<ISenderInformationAccessor>().Load().Sender;
         var application = newer.GetRequestInfo(sender);
         application.Hash = OSTCUtils.CalculatePublicKeyHash((RsaKeyParameters)new Pkcs10CertificationRequest(application.CertificateRequest).GetPublicKey());
@@ -143,7 +143,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public async Task K13_WhileTheTrustCentreProcesses_TheRequestStaysPending()
+    public async Task CertificateFetch_WhileTheTrustCentreProcesses_LeavesTheRequestPending()
     {
         using var context = new CertificateTestContext(holding: true);
         await OrderAsync(context, "geheim");
@@ -154,7 +154,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public async Task K9_SavedApplication_IsImportedAgain_AsTheOnePendingRequest()
+    public async Task SavedApplication_IsImportedAgain_AsTheOnePendingRequest()
     {
         using var context = new CertificateTestContext();
         var request = await OrderAsync(context, "geheim");
@@ -175,7 +175,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public async Task K14_CertificateFile_CompletesTheOnePendingRequest()
+    public async Task CertificateFile_CompletesTheOnePendingRequest()
     {
         using var context = new CertificateTestContext();
         var request = await OrderAsync(context, "geheim");
@@ -201,7 +201,7 @@ public class CertificateJobTests
     }
 
     [Fact]
-    public void K15_ReceiverCertificates_AreRefreshedWhenNoneIsValid()
+    public void ReceiverCertificates_AreRefreshedWhenNoneIsValid()
     {
         using var context = new CertificateTestContext();
         var store = context.Get<IReceiverCertificatesStore>();

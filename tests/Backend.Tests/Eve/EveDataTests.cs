@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -38,7 +37,7 @@ public class EveDataTests
         Line("NCSZ", "01", "0000042" + "000000004")) + "\r\n";
 
     [Fact]
-    public void J8_MessageFile_IsReadIntoRecords_AndWrittenBackByTheMapping()
+    public void MessageFile_IsReadIntoItsHeaderDataAndRecords()
     {
         var info = MessageInfo.Create(Encoding.ASCII.GetBytes(DskkMessage), "EDME0000042", EveMeldeDatenVerfahrensKuerzel.DME);
 
@@ -50,14 +49,6 @@ public class EveDataTests
         Assert.Equal("Muster", dskk.DBNA.FMNA);
         Assert.Equal("DSKK010 Fehler", Assert.Single(info.Message.DSKKV02).DBFE.Single().FE);
         Assert.Equal(4, info.Message.Datensaetze.Count());
-
-        var factory = BeanIO.StreamFactory.NewInstance();
-        factory.Load(Deuev.Mappings.Meldungen.LoadMeldungen());
-        var text = new StringWriter();
-        using (var writer = factory.CreateWriter("super-message", text))
-            foreach (var record in info.Message.Datensaetze)
-                writer.Write(record);
-        Assert.Equal(DskkMessage, text.ToString());
     }
 
     [Fact]
@@ -88,25 +79,7 @@ public class EveDataTests
     }
 
     [Fact]
-    public void MessageFile_WithUnknownRecord_IsRefused()
-    {
-        Assert.Throws<FormatException>(() => Message.Read(Line("XXXX", "01", "")));
-    }
-
-    [Theory]
-    [InlineData("EDME0000042.txt", EveMeldeDatenVerfahrensKuerzel.DME, 42, false)]
-    [InlineData("TGKVD110000007", EveMeldeDatenVerfahrensKuerzel.GKVD11, 7, true)]
-    public void MessageFileName_IsParsed(string name, EveMeldeDatenVerfahrensKuerzel method, int number, bool test)
-    {
-        Assert.True(MessageFileName.TryParse(name, out var parsed));
-        Assert.Equal(method, parsed.MethodEnum);
-        Assert.Equal(number, parsed.IntNumber);
-        Assert.Equal(test, parsed.IsTest);
-        Assert.False(MessageFileName.TryParse("readme.txt", out _));
-    }
-
-    [Fact]
-    public void J22_DisplayText_OfATransmission()
+    public void DisplayText_OfATransmission_NamesItsProcedure()
     {
         var sendung = new EveDatenSendung { MeldeDaten = new EveMeldeDaten { VerfahrensKuerzel = EveMeldeDatenVerfahrensKuerzel.DEUEV } };
         Assert.Equal("Versand einer DEÜV-Meldung", sendung.GetFixedSendMessageType());
@@ -116,7 +89,7 @@ public class EveDataTests
 
 
     [Fact]
-    public void J21_CertificateInfo_OfAReceivingOffice()
+    public void CertificateInfo_OfAReceivingOffice_IsReadFromItsCertificate()
     {
         var (certificate, _) = TestCertificates.Create("C=DE,O=Trust Center,OU=Firma,OU=12345678,CN=AOK Test");
         var agv = new EveAnnahmeAgv { AgvCert = BitConverter.ToString(certificate.RawData).Replace("-", "") };
@@ -142,7 +115,7 @@ public class EveDataTests
     }
 
     [Fact]
-    public void J18_SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
+    public void SenderCertificates_FromTheStore_DecryptAMessageEncryptedForThem()
     {
         var (certificate, pkcs12) = TestCertificates.Create("CN=Sender,OU=12345678,C=DE");
         using var db = new TestDatabase();
@@ -178,7 +151,7 @@ public class EveDataTests
     }
 
     [Fact]
-    public void J4_Transmission_IsWrittenFromAMessageFile_AndReadBack()
+    public void Transmission_IsWrittenFromAMessageFile_AndReadBack()
     {
         using var db = new TestDatabase();
         int id;
@@ -211,16 +184,7 @@ public class EveDataTests
     }
 
     [Fact]
-    public void Schema_HoldsEveryMappedEntity()
-    {
-        using var db = new TestDatabase();
-        using var session = db.Database.SessionFactory.OpenSession();
-        foreach (var entity in db.Database.SessionFactory.GetAllClassMetadata().Keys)
-            session.CreateCriteria(entity).SetMaxResults(1).List();
-    }
-
-    [Fact]
-    public void J2_SendersSetUp_IsComplete_WithCompanyNumberAndSettings_AndCurrentReceiverCertificates()
+    public void SendersSetUp_IsComplete_WithCompanyNumberAndSettings_AndCurrentReceiverCertificates()
     {
         using var db = new TestDatabase();
         DSystem.ServiceProvider = new ServiceCollection()

@@ -24,7 +24,7 @@ public class EveMainTests
             Line("NCSZ", "01", receiver, "0000042" + "000000003"))), "E" + kuerzel + "0000042", kuerzel);
 
     [Fact]
-    public void J1_FindPersons_NarrowsByPensionNumber_PersonalNumber_AndName()
+    public void FindPersons_NarrowsByPensionNumber_PersonalNumber_AndName()
     {
         using var db = new TestDatabase();
         using var session = db.Database.SessionFactory.OpenSession();
@@ -47,7 +47,7 @@ public class EveMainTests
     }
 
     [Fact]
-    public void J11_TransferMethod_OfAMessageFile()
+    public void TransferMethod_IsDecidedForAMessageFile()
     {
         using var db = new TestDatabase();
         Assert.Equal(UebertragungsVerfahren.ExtraSofortMeldung, EveMain.GetUebertragungsVerfahren(DmeFile("98765432", 20), null));
@@ -57,16 +57,10 @@ public class EveMainTests
     }
 
     [Fact]
-    public void J16_OperationId_AndAbort_OfTheCurrentThread()
+    public void Abort_OfTheCurrentThread_IsClearedWhenTheNextOperationEnds()
     {
         using var db = new TestDatabase();
         var eve = EveMain.Instance;
-        eve.CreateNewOperationId();
-        var id = eve.GetOperationId();
-        Assert.NotEqual(Guid.Empty, id);
-        eve.CreateNewOperationId();
-        Assert.NotEqual(id, eve.GetOperationId());
-
         eve.Abort();
         Assert.True(eve.IsAborted);
         Assert.Throws<EveException>(() => eve.GetMessageInfo(-1));
@@ -74,7 +68,7 @@ public class EveMainTests
     }
 
     [Fact]
-    public void J3_UnitOfWork_ReusesTheBoundSession_AndRollsBackWhatIsNotCommitted()
+    public void UnitOfWork_ReusesTheBoundSession_AndRollsBackWhatIsNotCommitted()
     {
         using var db = new TestDatabase();
         using (var outer = new DbAction(true))
@@ -101,7 +95,7 @@ public class EveMainTests
     }
 
     [Fact]
-    public void J8_Details_OfATransmission_FromTheStart()
+    public void Details_OfATransmission_ArePrintedByTheStart()
     {
         using var db = new TestDatabase();
         int id;

@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
-using Backend.Tests.Settings;
 using Eve;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
@@ -13,10 +12,10 @@ using TrustCentre;
 namespace Backend.Tests.Ostc;
 
 /// <summary>
-/// Settings in temporary folders that point the OSTC client at the trust-centre stand-in on a free
-/// loopback port. The stand-ins are started once per test run, as making their keys takes time.
+/// Points the OSTC client at the trust-centre stand-in on a free loopback port. The stand-ins are
+/// started once per test run, as making their keys takes time.
 /// </summary>
-internal sealed class OstcTestServer : IDisposable
+internal static class OstcTestServer
 {
     private static readonly Lazy<TrustCentreServer> Issuing = new Lazy<TrustCentreServer>(() => StartServer(0));
     private static readonly Lazy<TrustCentreServer> Holding = new Lazy<TrustCentreServer>(() => StartServer(3600));
@@ -27,15 +26,8 @@ internal sealed class OstcTestServer : IDisposable
         return generator.GenerateKeyPair();
     });
 
-    private readonly SettingsFolders _settings = new SettingsFolders();
-
-    /// <param name="holding">whether the stand-in holds first applications "in Bearbeitung"</param>
-    public OstcTestServer(bool holding = false)
-    {
-        PointAt(holding);
-    }
-
     /// <summary>Points the settings in use at the stand-in.</summary>
+    /// <param name="holding">whether the stand-in holds first applications "in Bearbeitung"</param>
     public static void PointAt(bool holding)
     {
         OstcConfig.ProductionUri = OstcConfig.TestUri = (holding ? Holding : Issuing).Value.Prefix;
@@ -63,6 +55,4 @@ internal sealed class OstcTestServer : IDisposable
     }
 
     public static AsymmetricCipherKeyPair TestKey => Key.Value;
-
-    public void Dispose() => _settings.Dispose();
 }

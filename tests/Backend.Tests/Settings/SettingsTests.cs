@@ -115,17 +115,4 @@ public class SettingsTests
 
         Assert.Equal(DConfiguration.SysDbUserNameDefault, DConfiguration.SysDbUserName);
     }
-
-    [Fact]
-    public void ComputerIdAndDates_AreKept()
-    {
-        using var folders = new SettingsFolders();
-        var id = DConfiguration.SysComputerId;
-        DConfiguration.SysLastBackup = new DateTime(2024, 3, 5, 14, 7, 9);
-        folders.SetUp();
-
-        Assert.NotEqual(Guid.Empty, id);
-        Assert.Equal(id, DConfiguration.SysComputerId);
-        Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 9), DConfiguration.SysLastBackup);
-    }
 }

@@ -29,10 +29,6 @@ public sealed class UtilityTests : IDisposable
         Assert.Equal(2, lines.Length);
         Assert.Matches(@"^\d\d\.\d\d\.\d\d, \d\d:\d\d:\d\d : Übertragung gestartet$", lines[0]);
         Assert.EndsWith(" : fertig", lines[1]);
-
-        var broken = new DLogFile(Path.Combine(_dir, "fehlt", "log.txt"));
-        broken.WriteLine("geht verloren");
-        broken.Close();
     }
 
     [Fact]

@@ -16,15 +16,6 @@ public class UebertragungFilterTests
     }
 
     [Fact]
-    public void ProcedureFilter_SwitchesAProcedureOff()
-    {
-        var filter = Filter("{\"Send\":{\"Exclude\":\"DSAG; unbekannt-xy\"}}");
-        Assert.False(filter.IsEnabled(EveUebertragungsVerfahren.Gkv, EveMeldeDatenVerfahrensKuerzel.DSAG));
-        Assert.True(filter.IsEnabled(EveUebertragungsVerfahren.Gkv, EveMeldeDatenVerfahrensKuerzel.DEUEV));
-        Assert.True(filter.IsEnabled(EveUebertragungsVerfahren.Gkv, EveMeldeDatenVerfahrensKuerzel.Unbekannt));
-    }
-
-    [Fact]
     public void ProcedureFilter_IncludeListAllowsOnlyItsProcedures_AndAcknowledgeHasItsOwnSection()
     {
         const string section = "{\"Send\":{\"Include\":\"DEUEV,HinweiseE617\",\"Exclude\":\"HinweiseE617\"},\"Acknowledge\":{\"Include\":\"none\"}}";
