@@ -53,6 +53,4 @@ internal static class OstcTestServer
         key ??= Key.Value;
         return new Pkcs10CertificationRequest("SHA256WITHRSA", new X509Name($"C=DE, O=Firma, OU=BN{betriebsnummer}, CN=Firma"), key.Public, null, key.Private).GetEncoded();
     }
-
-    public static AsymmetricCipherKeyPair TestKey => Key.Value;
 }
