@@ -1,9 +1,14 @@
 // Stand-in for the processing steps of ERiC's managed wrapper (ELSTER, the tax administration's
 // library): a check of a document, and a send whose server answer is made here from the document
 // given (transfer ticket, return code 0 per block) when the check finds no rule error. The answers
-// sent are kept per sender (the certificate's subject) until a data fetch (Datenabholung) returns them once.
+// sent wait, as on the ELSTER server, until a data fetch (Datenabholung) of the same sender (the
+// certificate's subject) returns them once: one file each in <folder>/senders/<subject>/, where the
+// folder is QUANEDEX_ERIC_FOLDER or, when that is not set, Quanedex.Elster.Eric in the user's local
+// application data, so that a later program run finds them.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -38,7 +43,48 @@ namespace Quanedex.Elster.Eric.Bearbeitung
             _cryptoParameter = cryptoParameter ?? throw new ArgumentNullException(nameof(cryptoParameter), "Für den authentifizierten Versand ist ein Zertifikat nötig.");
         }
 
-        private static readonly Dictionary<string, List<string>> Protokolle = new Dictionary<string, List<string>>();
+        /// <summary>
+        /// The sender's folder of answers not fetched yet; characters not allowed in a folder name
+        /// (and %) are written as %XX, so that each subject has its own folder.
+        /// </summary>
+        private static string Ordner(string absender)
+        {
+            var ablage = Environment.GetEnvironmentVariable("QUANEDEX_ERIC_FOLDER");
+            if (string.IsNullOrEmpty(ablage))
+                ablage = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Quanedex.Elster.Eric");
+            var name = string.Concat(absender.Select(c => c < ' ' || "\\/:*?\"<>|%".IndexOf(c) >= 0 ? "%" + ((int)c).ToString("X2", CultureInfo.InvariantCulture) : c.ToString()));
+            return Path.Combine(ablage, "senders", name);
+        }
+
+        /// <summary>
+        /// The sender's answers in the order sent, each taken (moved aside) before it is read, so that
+        /// two fetches at once never return the same answer.
+        /// </summary>
+        private static List<string> Abholen(string absender)
+        {
+            var ordner = Ordner(absender);
+            var offen = new List<string>();
+            if (!Directory.Exists(ordner))
+                return offen;
+
+            foreach (var datei in Directory.GetFiles(ordner, "*.xml").OrderBy(x => x, StringComparer.Ordinal))
+            {
+                var genommen = datei + "." + Guid.NewGuid().ToString("N");
+                try
+                {
+                    File.Move(datei, genommen);
+                }
+                catch (IOException)
+                {
+                    continue; // taken by another fetch
+                }
+
+                offen.Add(File.ReadAllText(genommen));
+                File.Delete(genommen);
+            }
+
+            return offen;
+        }
 
         public ErgebnisVersand Ausfuehren()
         {
@@ -49,14 +95,7 @@ namespace Quanedex.Elster.Eric.Bearbeitung
                 if (_document.Root?.Name != ns + "Elster")
                     return new ErgebnisVersand(_bearbeitung.Pruefe(_document), null);
 
-                List<string> offen;
-                lock (Protokolle)
-                {
-                    Protokolle.TryGetValue(absender, out offen);
-                    Protokolle.Remove(absender);
-                }
-
-                var abholung = new XElement(ns + "Elster", new XElement(ns + "DatenTeil", (offen ?? new List<string>()).Select(x => new XElement(ns + "Protokoll", x))));
+                var abholung = new XElement(ns + "Elster", new XElement(ns + "DatenTeil", Abholen(absender).Select(x => new XElement(ns + "Protokoll", x))));
                 return new ErgebnisVersand(new EricBearbeiteVorgang(new List<object> { new ErfolgTyp() }), new XDocument(abholung).ToString());
             }
 
@@ -80,12 +119,11 @@ namespace Quanedex.Elster.Eric.Bearbeitung
                 })));
 
             var serverAntwort = new XDocument(antwort).ToString();
-            lock (Protokolle)
-            {
-                if (!Protokolle.TryGetValue(absender, out var liste))
-                    Protokolle[absender] = liste = new List<string>();
-                liste.Add(serverAntwort);
-            }
+            var ordner = Ordner(absender);
+            Directory.CreateDirectory(ordner);
+            var datei = Path.Combine(ordner, DateTime.UtcNow.Ticks.ToString("D19", CultureInfo.InvariantCulture) + "-" + Guid.NewGuid().ToString("N"));
+            File.WriteAllText(datei + ".tmp", serverAntwort);
+            File.Move(datei + ".tmp", datei + ".xml");
 
             return new ErgebnisVersand(rueckgabe, serverAntwort);
         }

@@ -1,13 +1,14 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using Backend.Tests.Database;
 using Eve;
 using Eve.DB;
-using Eve.EveTasks;
 using Eve.Exception.Elena;
 using NHibernate.Linq;
+using Quanedex.Common;
 using Quanedex.Entities;
 using Quanedex.Entities.Settings;
 using Xunit;
@@ -107,36 +108,58 @@ public class ElsterImportTests
         }
     }
 
+    /// <summary>
+    /// Each program run is a child process: two senders' rows are sent, a later /fetchall receives
+    /// both protocols and the next one none.
+    /// </summary>
     [Fact]
-    public void ProtocolOfSentElsterRowIsFetchedOnce()
+    public void ProtocolsSentInEarlierRunsAreFetchedOncePerSenderInALaterRun()
     {
-        var home = Environment.GetEnvironmentVariable("HOME");
-        Environment.SetEnvironmentVariable("HOME", System.IO.Path.GetTempPath() + Guid.NewGuid().ToString("N"));
+        var root = Path.Combine(Path.GetTempPath(), "eric-" + Guid.NewGuid().ToString("N"));
+        string Run(string command)
+        {
+            var info = new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" {command}") { UseShellExecute = false, RedirectStandardOutput = true };
+            info.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
+            info.EnvironmentVariables["QUANEDEX_ERIC_FOLDER"] = Path.Combine(root, "eric");
+            using var process = Process.Start(info)!;
+            var output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.True(process.ExitCode == 0, output);
+            return output;
+        }
+
         try
         {
             using var db = new TestDatabase();
-            var mandant = new Mandant { Id = 1, Name = "Muster", Absender = ElsterCertificateTests.Absender() };
-            mandant.Absender.Ansprechpartner = "Abholung";
             using (var session = db.Database.SessionFactory.OpenSession())
             using (var tx = session.BeginTransaction())
             {
-                session.Save(mandant.Absender);
-                session.Save(mandant);
                 session.Save(new EveSettings { Elster = new ElsterSettings { Mode = ElsterAuthenticationMode.EveSystem } });
-                session.Save(new EveImport { Mandant = mandant, Status = EveImportStatus.Created, Method = EveMeldeDatenVerfahrensKuerzel.ElsterSv, Data = Encoding.UTF8.GetBytes(ElsterValidationTests.LStA()), FileName = "LA000017.xml", Created = DateTime.Now });
+                foreach (var id in new[] { 1, 2 })
+                {
+                    var absender = ElsterCertificateTests.Absender();
+                    (absender.Id, absender.Ansprechpartner) = (id, "Sender " + id);
+                    session.Save(absender);
+                    var mandant = new Mandant { Id = id, Name = "Muster " + id, Absender = absender };
+                    session.Save(mandant);
+                    session.Save(new EveImport { Mandant = mandant, Status = EveImportStatus.Created, Method = EveMeldeDatenVerfahrensKuerzel.ElsterSv, Data = Encoding.UTF8.GetBytes(ElsterValidationTests.LStA()), FileName = $"LA00001{id}.xml", Created = DateTime.Now });
+                }
                 tx.Commit();
             }
+            (DConfiguration.SysCurrentCompanyId, DConfiguration.SysGetElsterRueckmeldungen) = (1, true);
+            DConfiguration.SetValue("/Oluemp/ProcedureFilters/Elster", "Include", "LStBElsterProtokoll");
 
-            Assert.Equal(1, EveMain.Instance.LoadMeldeDaten());
-            Assert.Equal(0, Program.Main(new[] { "/send:" + Load(db, s => s.Query<EveDatenSendung>().Single().EveDatenSendungId) }));
+            Run("/takeover");
+            foreach (var id in Load(db, s => s.Query<EveDatenSendung>().Select(x => x.EveDatenSendungId).ToList()))
+                Run("/send:" + id);
 
-            var fetch = new FetchAllLStBResponses(db.Database.SessionFactory, mandant);
-            Assert.Equal(1, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
-            Assert.Equal(0, fetch.ExecuteAsync(CancellationToken.None).Result.ReceivedCount);
+            Assert.Contains("2 reply(ies) received", Run("/fetchall:Elster"));
+            Assert.Contains("0 reply(ies) received", Run("/fetchall:Elster"));
         }
         finally
         {
-            Environment.SetEnvironmentVariable("HOME", home);
+            if (Directory.Exists(root))
+                Directory.Delete(root, true);
         }
     }
 
