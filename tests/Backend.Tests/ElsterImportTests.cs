@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -116,13 +115,8 @@ public class ElsterImportTests
         var root = Path.Combine(Path.GetTempPath(), "eric-" + Guid.NewGuid().ToString("N"));
         string Run(string command)
         {
-            var info = new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" {command}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            info.EnvironmentVariables["HOME"] = Path.Combine(root, "home");
-            info.EnvironmentVariables["QUANEDEX_ERIC_FOLDER"] = Path.Combine(root, "eric");
-            using var process = Process.Start(info)!;
-            var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
-            process.WaitForExit();
-            Assert.True(process.ExitCode == 0, output);
+            var (output, exitCode) = MigrationStandIns.RunStart(new[] { "HOME=" + Path.Combine(root, "home"), "QUANEDEX_ERIC_FOLDER=" + Path.Combine(root, "eric") }, command);
+            Assert.True(exitCode == 0, output);
             return output;
         }
 

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -50,16 +49,8 @@ public class ImportExchangeFolderTests : IDisposable
 
     private string Start(string command)
     {
-        var info = new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" {command}")
-        {
-            UseShellExecute = false,
-            RedirectStandardOutput = true,
-        };
-        info.EnvironmentVariables["HOME"] = Path.Combine(_root, "home");
-        using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, output);
+        var (output, exitCode) = MigrationStandIns.RunStart(new[] { "HOME=" + Path.Combine(_root, "home") }, command);
+        Assert.True(exitCode == 0, output);
         return output;
     }
 

@@ -59,9 +59,10 @@ internal sealed class MigrationStandIns : IDisposable
     }
 
     /// <summary>
-    /// Runs the start as its own process with the given environment and waits for its end.
+    /// Runs the start as its own process with the given environment and waits for its end: its
+    /// output followed by its error output, and its exit code.
     /// </summary>
-    public string RunStart(string[] environment, params string[] args)
+    public static (string Output, int ExitCode) RunStart(string[] environment, params string[] args)
     {
         var startInfo = new ProcessStartInfo("mono", $"\"{Path.Combine(Bin, "Backend.exe")}\" " + string.Join(" ", args))
         {
@@ -75,7 +76,7 @@ internal sealed class MigrationStandIns : IDisposable
         var error = start.StandardError.ReadToEndAsync();
         string output = start.StandardOutput.ReadToEnd();
         start.WaitForExit();
-        return output + error.Result;
+        return (output + error.Result, start.ExitCode);
     }
 
     public void Dispose()

@@ -41,7 +41,7 @@ public class MigrationTests
             // The new program starts the finalization with the token (and a port without its
             // password) in the environment; the start ends itself by closing its main window.
             standIns.StartNext("db-1");
-            standIns.RunStart(new[] { "QUANEDEX_DUE_LEGACYDBID=db-1", "QUANEDEX_DUE_MEHRPLATZ_PORT=4711" }, "/migration-finalize");
+            MigrationStandIns.RunStart(new[] { "QUANEDEX_DUE_LEGACYDBID=db-1", "QUANEDEX_DUE_MEHRPLATZ_PORT=4711" }, "/migration-finalize");
             Assert.Contains("MigrationSuccessNotice", standIns.NextRecords);
 
             using var session = db.Database.SessionFactory.OpenSession();
