@@ -106,11 +106,10 @@ namespace QUANEDEX.Olump
         /// </summary>
         public static bool CreateItsgCert(Window owner, AbsenderOnlineversand absender)
         {
-            var frm = new CreateCertV2();
+            var frm = new CreateCertV2 { Owner = owner };
 
-            frm.ShowDialog();
-
-            return true;
+            // True only when the dialog placed the application.
+            return frm.ShowDialog() == true;
         }
 
 

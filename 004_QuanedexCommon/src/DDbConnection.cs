@@ -44,6 +44,11 @@ namespace Quanedex.Common
 
         public DbConnection BaseConnection { get; private set; }
 
+        /// <summary>The outcome of the last call, and the message of its error.</summary>
+        public Results Result => result;
+
+        public string Error => error;
+
         /// <summary>
         /// Returns false on any failure and keeps only ConnectionError as the result; the exception
         /// itself is not kept. The company argument is not used.
@@ -60,6 +65,7 @@ namespace Quanedex.Common
                         BaseConnection.Open();
                         break;
                     case DbType.MSSQL:
+                    default:
                         throw new NotSupportedException();
                 }
 
@@ -105,7 +111,7 @@ namespace Quanedex.Common
             catch (Exception e)
             {
                 // Errors are caught and turned into AccessError with the message kept, so callers
-                // learn of failure only through the return value.
+                // learn of failure through Result and Error.
                 result = Results.AccessError;
                 error = e.Message;
                 return 0;
@@ -122,12 +128,14 @@ namespace Quanedex.Common
                 {
                     case DbType.Default:
                         var provider = _dbHelper.GetProvider();
-                        var da = provider.CreateDataAdapter();
-                        var cmd = provider.CreateCommand();
-                        cmd.CommandText = command;
-                        cmd.Connection = BaseConnection;
-                        da.SelectCommand = cmd;
-                        da.Fill(ds);
+                        using (var da = provider.CreateDataAdapter())
+                        using (var cmd = provider.CreateCommand())
+                        {
+                            cmd.CommandText = command;
+                            cmd.Connection = BaseConnection;
+                            da.SelectCommand = cmd;
+                            da.Fill(ds);
+                        }
                         break;
                     case DbType.MSSQL:
                         new SqlDataAdapter(command, sqlcon).Fill(ds);
@@ -157,10 +165,12 @@ namespace Quanedex.Common
                 switch (db)
                 {
                     case DbType.Default:
-                        var cmd = BaseConnection.CreateCommand();
-                        cmd.Connection = BaseConnection;
-                        cmd.CommandText = command;
-                        val = cmd.ExecuteScalar();
+                        using (var cmd = BaseConnection.CreateCommand())
+                        {
+                            cmd.Connection = BaseConnection;
+                            cmd.CommandText = command;
+                            val = cmd.ExecuteScalar();
+                        }
                         break;
                     case DbType.MSSQL:
                         val = new SqlCommand(command, sqlcon).ExecuteScalar();
@@ -210,7 +220,8 @@ namespace Quanedex.Common
                     break;
                 case DbType.MySQL:
                 case DbType.Oracle:
-                    throw new NotSupportedException();
+                    // Nothing is opened for these types, so there is nothing to release.
+                    break;
             }
 
             // Cleared for every type, so BaseConnection is always null after Dispose returns.

@@ -109,7 +109,7 @@ namespace Quanedex.Common
         // Eingabefenster, Rückgabe null wenn nicht bestätigt
         public static string InputBox(string text, int len, bool passwordChar = false)
         {
-            var wnd = new Form();
+            using var wnd = new Form();
             var label = new Label();
             var textbox = new TextBox();
             var button = new Button();
@@ -158,9 +158,12 @@ namespace Quanedex.Common
 
         public static Bitmap LoadBitmap(string bitmapFileName)
         {
+            // A copy is returned, since a bitmap read from a stream needs that stream for its whole
+            // lifetime.
             using (var s = typeof(DDialog).Assembly.GetManifestResourceStream($"Quanedex.Common.Resources.{bitmapFileName}"))
+            using (var bitmap = new Bitmap(s ?? throw new InvalidOperationException($"Das Bitmap {bitmapFileName} konnte nicht geladen werden")))
             {
-                return new Bitmap(s ?? throw new InvalidOperationException($"Das Bitmap {bitmapFileName} konnte nicht geladen werden"));
+                return new Bitmap(bitmap);
             }
         }
     }

@@ -108,6 +108,10 @@ public static class DSystem
             catch
             {
             }
+            finally
+            {
+                p.Dispose();
+            }
         }
 
         // The current process is among the matches, so more than one means another instance runs.
@@ -134,7 +138,7 @@ public static class DSystem
     /// </summary>
     public static bool IsRunAsAdmin()
     {
-        WindowsIdentity wi = WindowsIdentity.GetCurrent();
+        using WindowsIdentity wi = WindowsIdentity.GetCurrent();
         WindowsPrincipal wp = new(wi);
         return wp.IsInRole(WindowsBuiltInRole.Administrator);
     }

@@ -50,8 +50,11 @@ public static class RegistryFixes
         else
         {
             var subKeyName = path[pathOffset];
-            // CreateSubKey opens or creates each level; the opened keys are not disposed here.
-            Apply(key.CreateSubKey(subKeyName)!, path, pathOffset + 1, value, kind);
+            // CreateSubKey opens or creates each level; each opened key is disposed after use.
+            using (var subKey = key.CreateSubKey(subKeyName)!)
+            {
+                Apply(subKey, path, pathOffset + 1, value, kind);
+            }
         }
     }
 }

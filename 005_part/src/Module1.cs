@@ -82,7 +82,7 @@ internal partial class Module1 {
         // When lParam names a control, every combo except the one that sent it is closed through
         // ivt.
         if (lParam != 0) {
-            CPerStSVSVDlg* combo4, combo3, combo2;
+            CPerStSVSVDlg* combo5, combo4, combo3, combo2;
             CPerStSVSVDlg* combo1 = (CPerStSVSVDlg*)((nint)dlg + 1128);
             if (iru((CWnd*)combo1) != lParam) {
                 ivt((CProComboBoxNet*)combo1);
@@ -98,6 +98,10 @@ internal partial class Module1 {
             combo4 = (CPerStSVSVDlg*)((nint)dlg + 728);
             if (iru((CWnd*)combo4) != lParam) {
                 ivt((CProComboBoxNet*)combo4);
+            }
+            combo5 = (CPerStSVSVDlg*)((nint)dlg + 328);
+            if (iru((CWnd*)combo5) != lParam) {
+                ivt((CProComboBoxNet*)combo5);
             }
         }
         return 0;

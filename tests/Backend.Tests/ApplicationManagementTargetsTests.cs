@@ -20,11 +20,13 @@ public class ApplicationManagementTargetsTests
     {
         using var tmp = new ApplicationManagementTestFolder();
 
-        var info = Invocation(tmp, false, "--flag=beta", "--flag=!silent", "--keep-cache");
+        var info = Invocation(tmp, false, "--flag=beta", "--flag=!silent", "--keep-cache", "--no-su");
 
         Assert.Equal(tmp.Root, info.DataDirectory);
         Assert.True(info.IsDataDirectoryOverridden);
         Assert.True(info.DontDeleteLocalBlobs);
+        // "--no-su" turns super-user mode off, whoever runs it.
+        Assert.False(info.IsSuperUser);
         Assert.Equal(new[] { "beta:False", "silent:True" }, info.RequestFlags!.Select(f => f.Name + ":" + f.Negated));
         // No targets.xml yet: nothing is listed and nothing can be added.
         Assert.Null(info.TargetConfiguration);

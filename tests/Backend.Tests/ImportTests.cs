@@ -125,6 +125,39 @@ public class ImportDatabaseTests : IDisposable
     }
 
     [Fact]
+    public void UvMasterDataReplyV2_WithoutCompanyNumber_GoesToNoMemberWithoutOne()
+    {
+        InTransaction(s => { var member = Member(1, "VG-1", 7); member.UNr = ""; s.Save(member); return 0; });
+        var message = global::Eve.MeldeDaten.Message.Read(Message(Line("DSSD", "02", "UNBEKANNT".PadRight(20) + "2024" + "M-999".PadRight(20) + "  7"
+            + "Lohnsumme".PadRight(20) + "".PadRight(15) + "N" + "".PadRight(32))));
+
+        InTransaction(s => new UvStammdatenImport(s, message, "EUV0000042").ExecuteImport());
+
+        InTransaction(s => { Assert.Empty(s.Get<BerufsgenossenschaftMitgliedsdaten>(1).Ruckmeldungen); return 0; });
+    }
+
+    [Fact]
+    public void DbbmReply_IsStoredForTheCompanyOfItsNotification_AndOneOfAnUnknownNotificationSkipped()
+    {
+        InTransaction(s =>
+        {
+            var mandant = new Mandant { Id = 8 };
+            s.Save(mandant);
+            var firma = new Firma { Id = 8, Mandant = mandant, Betriebsnummer = "11111111" };
+            s.Save(firma);
+            s.Save(new FirmaMeldungGKV { Id = "4711", Firma = firma });
+            return 0;
+        });
+        string Dbbm(string dsid) => Line("DSME", "04", "65170839J003" + "10" + dsid.PadRight(20) + "NNJ" + "DBBM" + "65170839J004");
+        var reply = MessageInfo.Create(Message(Dbbm("0815"), Dbbm("4711")), "EDEUEV0000043", EveMeldeDatenVerfahrensKuerzel.DEUEV);
+
+        using (var session = _db.Database.SessionFactory.OpenSession())
+            Assert.True(global::Eve.MeldeDaten.SvMeldungImport.ImportDbbm(session, session.Get<Mandant>(8), new[] { reply }, (s, m) => true));
+
+        InTransaction(s => { Assert.Equal(8, Assert.Single(s.Query<FirmaRueckmeldung>().ToList()).Firma.Id); return 0; });
+    }
+
+    [Fact]
     public void EelReply_IsKeptAsPending_ThenTakenOverIntoTheProtocol()
     {
         InTransaction(s => s.Save(new Mandant { Id = 3 }));
@@ -265,7 +298,7 @@ public class ImportDatabaseTests : IDisposable
         InTransaction(s =>
         {
             var sendung = s.Query<EveDatenSendung>().Single();
-            Assert.Equal(EveVersandStatus.Verarbeitet, sendung.VersandStatus);
+            Assert.Equal(EveVersandStatus.Fehlgeschlagen, sendung.VersandStatus);
             Assert.Equal("Dateifehler E01: Datei leer", sendung.ProtocolEntry.Response);
             return 0;
         });

@@ -24,7 +24,15 @@ namespace Eve
             _tempPath = NewTempPath();
             IsTemporary = true;
 
-            Zertifikat = CreateCertStore(absender, _tempPath).Open();
+            // A failure removes the temp directory, since Dispose never runs for this instance.
+            try
+            {
+                Zertifikat = CreateCertStore(absender, _tempPath).Open();
+            }
+            catch when (RemoveTempPath(_tempPath))
+            {
+                throw new NotSupportedException();
+            }
 
             _getCryptoParameter = () => Zertifikat.CreateCryptoParameter(_ericDefaultPin);
             _getPublicKey = () => Zertifikat.CreateCryptoParameter(_ericDefaultPin).GetPublicKey();

@@ -97,10 +97,10 @@ namespace Eve
         public static EveMain StaticInstance => _staticInstance.Value;
 
         /// <summary>
-        /// StaticInstance is a single instance outside the per-thread ones. Its Lazy is created
-        /// without thread safety.
+        /// StaticInstance is a single instance outside the per-thread ones, created once even when
+        /// several threads ask for it first.
         /// </summary>
-        private static readonly Lazy<EveMain> _staticInstance = new Lazy<EveMain>(() => new EveMain(), isThreadSafe: false);
+        private static readonly Lazy<EveMain> _staticInstance = new Lazy<EveMain>(() => new EveMain(), isThreadSafe: true);
 
         public static EveMain Instance => _threadLocalInstance.Value;
 
@@ -458,13 +458,14 @@ namespace Eve
                     {
                         handler.AcknowledgeProcessingResult(ackRequestsToAcknowledge);
                     }
-                    catch
+                    catch (System.Exception e)
                     {
+                        _log.Error(e, "Fehler bei der Quittierung");
                     }
                 }
 
                 // The query results are returned even if the acknowledgement fails. Any error in
-                // the acknowledgement itself is kept away from the caller.
+                // the acknowledgement itself is logged and kept away from the caller.
                 return queryResults;
             }
         }

@@ -33,7 +33,7 @@ public class Backup
     {
         // Recorded before the dialog opens, so the reminder is reset even if the user cancels.
         DConfiguration.SysLastBackup = this._currentTimestamp;
-        Form frm = (Form)Activator.CreateInstance(Configurator.GetConfigType("Quanedex.BackupInfoForm"));
+        using Form frm = (Form)Activator.CreateInstance(Configurator.GetConfigType("Quanedex.BackupInfoForm"));
         var testForm = DOffice.MainWindow;
         switch (testForm)
         {

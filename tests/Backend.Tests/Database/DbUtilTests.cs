@@ -39,10 +39,22 @@ public class DbUtilTests
             Assert.Equal(FbDatabase.DbUpdateEntries.Count, con.ExecuteNonQuery("DELETE FROM DBVERSION"));
             Assert.Equal("0", con.ExecuteQueryString("SELECT COUNT(*) FROM DBVERSION"));
             Assert.Null(con.ExecuteQuery("SELECT * FROM NO_SUCH_TABLE"));
+            con.ExecuteNonQuery("DELETE FROM NO_SUCH_TABLE");
+            Assert.Equal(DDbConnection.Results.AccessError, con.Result);
+            Assert.Contains("NO_SUCH_TABLE", con.Error);
         }
 
         Assert.True(DbUtil.UpdatesVorhanden(new Version(1, 0)));
         Assert.False(DbUtil.UpdatesVorhanden(Newest));
+    }
+
+    [Fact]
+    public void AConnectionOfATypeWithoutProvider_IsRefused_AndDisposedQuietly()
+    {
+        using var con = new DDbConnection(DDbConnection.DbType.Oracle);
+
+        Assert.False(con.Connect(0));
+        Assert.Equal(DDbConnection.Results.ConnectionError, con.Result);
     }
 
     [Fact]

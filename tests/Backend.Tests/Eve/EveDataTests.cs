@@ -6,6 +6,7 @@ using Backend.Tests.Database;
 using Eve;
 using Eve.Crypt;
 using Eve.MeldeDaten;
+using Eve.Uebertragung;
 using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Generators;
@@ -107,6 +108,13 @@ public class EveDataTests
     {
         Assert.Equal("3 Jahr(e), 1 Monat(e) 23 Tag(e)", CertInfo.GetPeriod(new DateTime(2020, 1, 15), new DateTime(2023, 3, 10)));
         Assert.Equal("0 Jahr(e), 2 Monat(e) 5 Tag(e)", CertInfo.GetPeriod(new DateTime(2023, 3, 15), new DateTime(2023, 1, 10)));
+        Assert.Equal("0 Jahr(e), 1 Monat(e) 1 Tag(e)", CertInfo.GetPeriod(new DateTime(2023, 1, 31), new DateTime(2023, 3, 1)));
+    }
+
+    [Fact]
+    public void ContainerName_RebuiltFromAFileName_IsTheCanonicalName()
+    {
+        Assert.Equal("EEAU0000042", "eeau0000042.xml".GetDataContainerName());
     }
 
     private sealed class FirstTenant : Quanedex.Global.ITenantAccessor

@@ -92,6 +92,19 @@ public class EveMainTests
             Assert.Null(check.Transaction);
             Assert.Equal(new[] { 1 }, check.Session.Query<Mandant>().Select(x => x.Id).ToList());
         }
+
+        // An action on another session binds it only for its own lifetime.
+        using (var outer = new DbAction(false))
+        using (var other = db.Database.SessionFactory.OpenSession())
+        {
+            using (new DbAction(other, false))
+            {
+            }
+            using (var inner = new DbAction(false))
+            {
+                Assert.Same(outer.Session, inner.Session);
+            }
+        }
     }
 
     [Fact]

@@ -120,7 +120,7 @@ internal sealed class ExtraTestEnvironment : IDisposable
         return Write(UebertragungsVerfahren.ExtraEuBp, data, "EEUBP0000042");
     }
 
-    private int Write(UebertragungsVerfahren verfahren, byte[] data, string name)
+    public int Write(UebertragungsVerfahren verfahren, byte[] data, string name)
     {
         using var session = Db.Database.SessionFactory.OpenSession();
         using var tx = session.BeginTransaction();
@@ -283,6 +283,20 @@ public class UebertragungTests
             Assert.True(Assert.Single(sendung.Uebertragungen).Erfolg);
             return 0;
         });
+    }
+
+    [Fact]
+    public void Send_OfAMessageOfAnotherSenderThanTheCertificateHolder_IsRefused_WhateverItsId()
+    {
+        using var env = new ExtraTestEnvironment();
+        env.Load(session => session.CreateSQLQuery("ALTER SEQUENCE EVE_ID RESTART WITH 91").ExecuteUpdate());
+        var data = Encoding.ASCII.GetString(ExtraTestEnvironment.Message(42, ExtraTestEnvironment.Receiver)).Replace(ExtraTestEnvironment.Sender, "99999999");
+        var id = env.Write(UebertragungsVerfahren.Kks, Encoding.ASCII.GetBytes(data), "EDEUEV0000042");
+        Assert.Equal(93, id);
+
+        Run("/send:" + id);
+
+        Assert.Empty(env.Received());
     }
 
     [Fact]

@@ -31,9 +31,10 @@ namespace Eve.Crypt
                 mesDif--;
                 var menos = new DateTime(end.Year, end.Month, end.Day);
                 menos = menos.AddMonths(-1);
-                // When the end day is before the start day, the days of the month before the end
-                // date are added, e.g. 15 Jan to 10 Mar gives 1 month and 23 days.
-                diaDif += (end - menos).Days;
+                // When the end day is before the start day, the days are counted from the start
+                // day in the month before the end date (its last day when that month is shorter),
+                // e.g. 15 Jan to 10 Mar gives 1 month and 23 days, 31 Jan to 1 Mar 1 month and 1 day.
+                diaDif = (end - new DateTime(menos.Year, menos.Month, Math.Min(start.Day, DateTime.DaysInMonth(menos.Year, menos.Month)))).Days;
             }
             if (mesDif >= 0)
             {

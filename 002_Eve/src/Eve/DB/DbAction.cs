@@ -25,6 +25,7 @@ namespace Eve.DB
         private readonly ITransaction? _transaction;
         private readonly bool _sessionBound;
         private readonly bool _isNewSession;
+        private readonly ISession? _previousSession;
         private readonly static Logger _logger = LogManager.GetCurrentClassLogger();
 
         private static ISessionFactory? SessionFactory => EveMain.SessionFactory;
@@ -52,9 +53,10 @@ namespace Eve.DB
             }
 
             // Binds the given session when nothing is bound or another session is bound. Dispose
-            // then clears the binding instead of restoring the earlier one.
+            // then restores the earlier binding.
             if (!HasBind(SessionFactory) || !ReferenceEquals(GetCurrentSession, session))
             {
+                _previousSession = GetCurrentSession;
                 Bind(session);
                 _sessionBound = true;
             }
@@ -117,6 +119,10 @@ namespace Eve.DB
             if (_sessionBound)
             {
                 Unbind(SessionFactory);
+                if (_previousSession != null)
+                {
+                    Bind(_previousSession);
+                }
             }
             if (_isNewSession)
             {

@@ -40,7 +40,10 @@ namespace Eve.DB
                                                 .Where(svnrEntry => svnrEntry.Dateiname == svnr.Dateiname)
                                                 .FirstOrDefault();
                 }
-            } catch { }
+            } catch (System.Exception e) {
+                Log.Error(e, "Die Prüfung auf doppelte SVNR-Datensätze ist fehlgeschlagen");
+                throw;
+            }
             if (duplSvnrDatensatzVsnr == null && duplSvnrDatensatzDV == null) {
                 session.Save(svnr);
             }
@@ -148,7 +151,7 @@ namespace Eve.DB
 
             var nutzdatenHeader = doc.SelectNodes("/e:Elster/e:DatenTeil/e:Nutzdatenblock/e:NutzdatenHeader", nsMgr).Cast<System.Xml.XmlElement>().ToList();
             // Falls back to the first non-empty sender header, taking the part before the first
-            // ';'. If no header has one, FirstOrDefault returns null and Split throws.
+            // ';'. If no header has one, the name stays null.
             if (string.IsNullOrWhiteSpace(absenderName))
             {
                 absenderName = nutzdatenHeader
@@ -156,7 +159,7 @@ namespace Eve.DB
                               .Where(x => x != null && !string.IsNullOrWhiteSpace(x.InnerText))
                               .Select(x => x.InnerText)
                               .FirstOrDefault()
-                              .Split(';')
+                              ?.Split(';')
                               .Select(x => x.Trim())
                               .FirstOrDefault();
             }

@@ -21,8 +21,8 @@ namespace Eve.EveTasks
 	public class FetchAllResponses : EveTask<FetchAllResponses.Result>
 	{
 		/// <summary>
-		/// FetchInfo is the generic fetch for one transfer method and procedure pair. It returns 0
-		/// even when responses arrived, so these procedures add nothing to the total count.
+		/// FetchInfo is the generic fetch for one transfer method and procedure pair. It returns the
+		/// number of responses received, which the job adds to its total count.
 		/// </summary>
 		private class FetchInfo
 		{
@@ -129,7 +129,7 @@ namespace Eve.EveTasks
 						logger.Debug("Es wurden für die Rückmeldung ({0}) {1} Datensätze gefunden", item.ResponseId, numTransfers);
 					}
 				}
-				return 0;
+				return results.Count;
 			}
 		}
 

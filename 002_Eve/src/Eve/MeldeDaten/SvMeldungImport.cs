@@ -631,9 +631,13 @@ namespace Eve.MeldeDaten
                         .Concat(mddFile.Message.DSMEV08.Where(x => x.DBBM != null).Select(x => x.DSID));
                     foreach (var id in ids)
                     {
-                        // Get returns null when no notification has this id, and request.Firma
-                        // below then fails.
+                        // A record whose id names no notification of this database belongs to
+                        // no company here and is skipped.
                         var request = session.Get<FirmaMeldungGKV>(id);
+                        if (request == null)
+                        {
+                            continue;
+                        }
                         var builder = new StringWriter();
 
 

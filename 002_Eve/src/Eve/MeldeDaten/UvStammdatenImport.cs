@@ -219,8 +219,8 @@ namespace Eve.MeldeDaten
         var vorgangsId = meldung.VOID;
         var bgMitglieder = _session.Query<BerufsgenossenschaftMitgliedsdaten>()
           .Where(x => x.VorgangsIdVorlaeufig == vorgangsId || x.VorgangsId == vorgangsId).ToList();
-        // Trimmed, and empty when absent; the lookups below require a non-null UNr, so an empty
-        // number still matches members whose stored UNr is empty.
+        // Trimmed, and empty when absent; the lookups below require a non-empty UNr, so an empty
+        // number matches no member by company number.
         var unternehmensnummer = meldung.UNTERNEHMENSNUMMERUNRS?.Trim() ?? string.Empty;
 
         if (bgMitglieder.Count == 0)
@@ -229,12 +229,12 @@ namespace Eve.MeldeDaten
           {
             x => x.Jahr == meldung.JAHR && ((x.Mitgliedsnummer != null && x.Mitgliedsnummer == meldung.MNR)
           ||
-          (x.UNr != null && x.UNr == unternehmensnummer)
+          (x.UNr != null && x.UNr != "" && x.UNr == unternehmensnummer)
           )
           && x.LfdNr == meldung.LFDNR,
             x => x.Jahr == meldung.JAHR &&((x.Mitgliedsnummer != null && x.Mitgliedsnummer == meldung.MNR)
             ||
-            (x.UNr != null && x.UNr == unternehmensnummer)
+            (x.UNr != null && x.UNr != "" && x.UNr == unternehmensnummer)
             )
   && x.LfdNr == null
           };

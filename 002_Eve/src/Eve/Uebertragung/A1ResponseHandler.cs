@@ -81,12 +81,12 @@ namespace Eve.Uebertragung
                             break;
 
                         case IVerarbeitungsergebnis result:
-                            // The unmatched message is added only if nothing was recorded yet, so
+                            // The unmatched message is added only if it is not recorded yet, so
                             // several processing results in one package produce it at most once.
-                            if (deliveries.Count == 0 && deliveryErrors.Count == 0)
-                                deliveryErrors.Add(
-                                    "Die Rückmeldung konnte in Olümp keiner Versandmeldung eindeutig zugeordnet werden. Suchparameter " +
-                                    string.Join("/", expected));
+                            var unmatched = "Die Rückmeldung konnte in Olümp keiner Versandmeldung eindeutig zugeordnet werden. Suchparameter " +
+                                            string.Join("/", expected);
+                            if (deliveries.Count == 0 && !deliveryErrors.Contains(unmatched))
+                                deliveryErrors.Add(unmatched);
                             // Only the response text of the last processing result survives,
                             // because each call overwrites deliveryResponse.
                             ParseVerarbeitungsergebnis(result, deliveryErrors, out deliveryResponse);

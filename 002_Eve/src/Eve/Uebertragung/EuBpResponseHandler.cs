@@ -37,10 +37,10 @@ namespace Eve.Uebertragung
         };
 
         /// <summary>
-        /// Takes the run of 8 to 13 digits just before an underscore in the file name as the
+        /// Takes the whole run of 8 to 13 digits just before an underscore in the file name as the
         /// company number. If nothing matches, the audit result is stored without a company.
         /// </summary>
-        private static readonly Regex PruefbescheidBbnrvuRegex = new Regex(@".*(?<bbnrvu>\d{8,13})_.*");
+        private static readonly Regex PruefbescheidBbnrvuRegex = new Regex(@".*(?<!\d)(?<bbnrvu>\d{8,13})_.*");
 
         /// <summary>
         /// Takes the 8 digits just before the file extension and reads them as yyyyMMdd. Digits

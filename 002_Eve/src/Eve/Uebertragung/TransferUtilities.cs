@@ -261,10 +261,8 @@ namespace Eve.Uebertragung
               , true
             );
 
-            // This takes everything after the procedure code, including the separating 0, so the
-            // rebuilt name gains one more leading 0 whenever that part is shorter than six
-            // characters.
-            var dateiNummer = nameOnly.Substring(4);
+            // This takes everything after the procedure code and the separating 0.
+            var dateiNummer = nameOnly.Substring(5);
 
             return method.GetDataContainerName(dateiNummer, isTest);
         }

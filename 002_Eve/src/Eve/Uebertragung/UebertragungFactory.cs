@@ -45,7 +45,7 @@ namespace Eve.Uebertragung
             // mdd is null when the file data is not a MessageInfo; the sender check is then
             // skipped.
             MessageInfo mdd = EveFileInfo.FromBytes(sendung.MeldeDaten.Daten, sendung.MeldeDaten.DateiName) as MessageInfo;
-            if (mdd != null && sendung.EveDatenSendungId != 93 && sendung.Verfahren != EveUebertragungsVerfahren.EveUvProtokollElster && !BnIstGueltig(mdd, info))
+            if (mdd != null && sendung.Verfahren != EveUebertragungsVerfahren.EveUvProtokollElster && !BnIstGueltig(mdd, info))
             {
                 throw new EveException("Die Betriebsnummer des Absenders muss identisch sein mit der Betriebsnummer des Zertifikatsinhabers. Bitte prüfen Sie diese Angaben und senden Sie danach Ihre Datei(en) erneut.");
             }

@@ -76,23 +76,20 @@ namespace Eve.Uebertragung
                 builder.Append(info.Meldung);
             }
 
-            // Without a message the code stands alone; otherwise it follows the message in
-            // parentheses.
-            if (builder.Length == 0)
+            // With withCode, the code stands alone without a message; otherwise it follows the
+            // message in parentheses.
+            if (withCode && builder.Length == 0)
             {
                 builder.Append(info.Code);
             }
-            else
+            else if (withCode)
             {
                 builder.Append(" (").Append(info.Code).Append(")");
             }
 
-            // withCode actually controls whether Hinweis is shown; the code itself is always part
-            // of the text.
-            if (withCode && !string.IsNullOrWhiteSpace(info.Hinweis))
+            if (!string.IsNullOrWhiteSpace(info.Hinweis))
             {
-                // The builder always holds at least the code at this point, so the Hinweis always
-                // goes on a new line.
+                // The Hinweis goes on a new line after any text before it.
                 if (builder.Length == 0)
                 {
                     builder.Append(info.Hinweis);

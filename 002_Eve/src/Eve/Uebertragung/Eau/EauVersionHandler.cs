@@ -120,9 +120,8 @@ namespace Eve.Uebertragung.Eau
 
             foreach (var datenSendung in versandmeldungen)
             {
-                // A file error still sets the shipment to Verarbeitet, because success is true;
-                // only the protocol text carries the error.
-                UpdateVersandmeldung(datenSendung, true, "Dateifehler " + fehlernummer + ": " + fehlertext);
+                // A file error marks the shipment as failed; the protocol text carries the error.
+                UpdateVersandmeldung(datenSendung, false, "Dateifehler " + fehlernummer + ": " + fehlertext);
             }
         }
         

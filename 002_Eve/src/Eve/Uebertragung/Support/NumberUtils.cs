@@ -5,31 +5,40 @@ namespace Eve.Uebertragung.Support
     public class NumberUtils
     {
         /// <summary>
-        /// Local time, 12-hour format without an AM/PM marker, plus a random number and the
-        /// postfix; so the id is not strictly unique, and its length varies with the digit counts.
+        /// One generator for all calls, so calls in quick succession do not share a seed.
+        /// </summary>
+        private static readonly Random Zufall = new Random();
+
+        /// <summary>
+        /// Local time in 24-hour format, plus a random number and the postfix; so the id is not
+        /// strictly unique, and its length varies with the digit counts.
         /// </summary>
         public static string GetUniqueId(int postfix)
         {
-            string siAufloesung = DateTime.Now.ToString("yyyyMMddhhmmssffff");
+            string siAufloesung = DateTime.Now.ToString("yyyyMMddHHmmssffff");
 
-            string signum  = new Random()
-                                     .Next(0, int.MaxValue).ToString();
+            string signum;
+            lock (Zufall)
+            {
+                signum = Zufall.Next(0, int.MaxValue).ToString();
+            }
             
             string sender     = siAufloesung + signum + postfix;
 
             return sender;
         }
         /// <summary>
-        /// Both random numbers come from one generator; two calls in quick succession can yield the
-        /// same values.
+        /// Both random numbers come from the shared generator.
         /// </summary>
         public static string GetUniqueId()
         {
-            string siAufl   = DateTime.Now.ToString("yyyyMMddhhmmssffff");
-            Random zahlll   = new Random();
-
-            string signum   = zahlll.Next(0, int.MaxValue).ToString();
-            string abruf    = zahlll.Next(0, int.MaxValue).ToString();
+            string siAufl   = DateTime.Now.ToString("yyyyMMddHHmmssffff");
+            string signum, abruf;
+            lock (Zufall)
+            {
+                signum = Zufall.Next(0, int.MaxValue).ToString();
+                abruf  = Zufall.Next(0, int.MaxValue).ToString();
+            }
             string asAufl   = siAufl + signum + abruf;
 
             return asAufl;

@@ -141,7 +141,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 									  ItemsElementName = new[]
 													   {
 														   ItemsChoiceType4
-															  .GE,
+															  .GT,
 													   },
 									  Items = new object[]
 											  {
