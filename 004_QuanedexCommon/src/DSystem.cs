@@ -138,7 +138,7 @@ public static class DSystem
     /// </summary>
     public static bool IsRunAsAdmin()
     {
-        using WindowsIdentity wi = WindowsIdentity.GetCurrent();
+        WindowsIdentity wi = WindowsIdentity.GetCurrent();
         WindowsPrincipal wp = new(wi);
         return wp.IsInRole(WindowsBuiltInRole.Administrator);
     }

@@ -24,15 +24,7 @@ namespace Eve
             _tempPath = NewTempPath();
             IsTemporary = true;
 
-            // A failure removes the temp directory, since Dispose never runs for this instance.
-            try
-            {
-                Zertifikat = CreateCertStore(absender, _tempPath).Open();
-            }
-            catch when (RemoveTempPath(_tempPath))
-            {
-                throw new NotSupportedException();
-            }
+            Zertifikat = CreateCertStore(absender, _tempPath).Open();
 
             _getCryptoParameter = () => Zertifikat.CreateCryptoParameter(_ericDefaultPin);
             _getPublicKey = () => Zertifikat.CreateCryptoParameter(_ericDefaultPin).GetPublicKey();

@@ -458,14 +458,13 @@ namespace Eve
                     {
                         handler.AcknowledgeProcessingResult(ackRequestsToAcknowledge);
                     }
-                    catch (System.Exception e)
+                    catch
                     {
-                        _log.Error(e, "Fehler bei der Quittierung");
                     }
                 }
 
                 // The query results are returned even if the acknowledgement fails. Any error in
-                // the acknowledgement itself is logged and kept away from the caller.
+                // the acknowledgement itself is kept away from the caller.
                 return queryResults;
             }
         }

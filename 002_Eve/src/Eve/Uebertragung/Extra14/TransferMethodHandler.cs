@@ -416,7 +416,7 @@ namespace Eve.Uebertragung.Extra14
 						QueryBlobId = requestLogInfo.BlobNameQuery,
 						Acknowledgements = new HashSet<EveServerAcknowledgement>(EveServerCommunicationComparer<EveServerAcknowledgement>.Default),
 						Timestamp = requestLogInfo.RequestTimestampUtc.ToUniversalTime(),
-						MessageType = package.GetVerfahren(),
+						MessageType = EveMeldeDatenVerfahrensKuerzel.DEUEV,
 						TrackingId = packageResponseId,
 						IsAckRequired = true,
 						Success = success,

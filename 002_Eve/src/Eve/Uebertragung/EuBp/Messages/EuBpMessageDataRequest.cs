@@ -141,7 +141,7 @@ namespace Eve.Uebertragung.EuBp.Messages
 									  ItemsElementName = new[]
 													   {
 														   ItemsChoiceType4
-															  .GT,
+															  .GE,
 													   },
 									  Items = new object[]
 											  {
