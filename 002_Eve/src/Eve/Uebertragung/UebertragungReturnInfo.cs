@@ -78,13 +78,16 @@ namespace Eve.Uebertragung
 
             // With withCode, the code stands alone without a message; otherwise it follows the
             // message in parentheses.
-            if (withCode && builder.Length == 0)
+            if (withCode)
             {
-                builder.Append(info.Code);
-            }
-            else if (withCode)
-            {
-                builder.Append(" (").Append(info.Code).Append(")");
+                if (builder.Length == 0)
+                {
+                    builder.Append(info.Code);
+                }
+                else
+                {
+                    builder.Append(" (").Append(info.Code).Append(")");
+                }
             }
 
             if (!string.IsNullOrWhiteSpace(info.Hinweis))
